@@ -1,0 +1,6 @@
+namespace Selrinor
+{
+    public class GroupNameCache
+    {
+    }
+}

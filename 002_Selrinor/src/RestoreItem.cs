@@ -1,0 +1,9 @@
+namespace Selrinor
+{
+    public interface RestoreItem
+    {
+        void Process(RestoreJob theRestoreJob, BufferSet theBufferSet, DataTransferDelegate theDTD);
+        long BytesProcessed();
+        long FilesProcessed();
+    }
+}

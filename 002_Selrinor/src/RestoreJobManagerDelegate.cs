@@ -1,0 +1,8 @@
+namespace Selrinor
+{
+    public interface RestoreJobManagerDelegate
+    {
+        void RestoreActivityDidChange(Activity theActivity);
+        void RestoreActivityDidFinish(Activity theActivity);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Selrinor
+{
+    public interface SnapshotMigratorDelegate
+    {
+        void SnapshotMigratorDidProcessItems(long theCount);
+    }
+}
