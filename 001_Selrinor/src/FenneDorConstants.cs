@@ -30,6 +30,11 @@ namespace Selrinor
 			private set;
 		}
 
+		public string SelrinorProServiceURLString {
+			get;
+			private set;
+		}
+
 		public long AgentRequestPort {
 			get;
 			private set;
@@ -55,6 +60,16 @@ namespace Selrinor
 			private set;
 		}
 
+		public string DeleteLogsDir {
+			get;
+			private set;
+		}
+
+		public string DownloadLogsDir {
+			get;
+			private set;
+		}
+
 		public string Arq5LibraryDir {
 			get;
 			private set;
@@ -67,6 +82,7 @@ namespace Selrinor
             FError error = null;
             this.ApplicationSupportDir = Strings.GetUnixPathForWindowsPath(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "FenneDor"), ref error);
 			this.ArqServiceURLString = "https://cloud.backupservice.example";
+			this.SelrinorProServiceURLString = "https://pro.backupservice.example";
 			this.AgentRequestPort = 49050;
             this.WebSocketPort = 49051;
             this.Arq5LibraryDir = Strings.GetUnixPathForWindowsPath(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Arq"), ref error);
@@ -77,6 +93,8 @@ namespace Selrinor
 			this.BackupLogsDir = this.ApplicationSupportDir + "/backup";
 			this.RestoreLogsDir = this.ApplicationSupportDir + "/restore";
 			this.ImportLogsDir = this.ApplicationSupportDir + "/import";
+			this.DeleteLogsDir = this.ApplicationSupportDir + "/delete";
+			this.DownloadLogsDir = this.ApplicationSupportDir + "/download";
 		}
 	}
 }

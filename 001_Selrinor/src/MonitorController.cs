@@ -10,17 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Selrinor {
     /// <summary>
-    /// Values rise from Unclassified 0 to High 4; numeric comparisons rely on this order.
-    /// </summary>
-    public enum ActivityErrorSeverity : int {
-        Unclassified = 0,
-        Filtered = 1,
-        Retried = 2,
-        Moderate = 3,
-        High = 4
-    }
-    
-    /// <summary>
     /// OK is 1 and Cancel is 0.
     /// </summary>
     public enum ModalResponse : int {

@@ -77,7 +77,7 @@ namespace Selrinor{
         /// Builds an activity from a database row. Nullable columns are read only when not null, so
         /// the matching properties stay null instead of taking a column default.
         /// </summary>
-        public Activity(SelrinorResultSet rs) {
+        public Activity(ArqResultSet rs) {
             // Times are stored as seconds since 1970 in a double and are converted back to UTC.
             CreatedDateUTC = Dates.UtcDateWithTimeIntervalSince1970(rs.GetDoubleForColumn("created_time"));
             UpdatedDateUTC = Dates.UtcDateWithTimeIntervalSince1970(rs.GetDoubleForColumn("updated_time"));

@@ -15,7 +15,7 @@ namespace Selrinor{
             Severity = ActivityErrorSeverity.Unclassified;
             AggregatedCount = 1;
         }
-        public ActivityError(SelrinorResultSet rs){
+        public ActivityError(ArqResultSet rs){
             // The stored integer is cast straight to the enum. An unknown value is not rejected,
             // and SeverityLabel reports it as Unclassified.
             Severity = (ActivityErrorSeverity)rs.GetIntForColumn("severity");

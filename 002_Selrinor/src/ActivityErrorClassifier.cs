@@ -14,7 +14,7 @@ namespace Selrinor{
             if(theErrorDomain != null){
                 // Database corruption, read-only and not-a-database errors from the agent's own
                 // database always count as High.
-                if(theErrorDomain.Equals(SelrinorDatabase.GetErrorDomain()) && (theErrorCode == SQLiteConstants.SQLITE_CORRUPT || theErrorCode == SQLiteConstants.SQLITE_READONLY || theErrorCode == SQLiteConstants.SQLITE_NOTADB)){
+                if(theErrorDomain.Equals(ArqDatabase.GetErrorDomain()) && (theErrorCode == SQLiteConstants.SQLITE_CORRUPT || theErrorCode == SQLiteConstants.SQLITE_READONLY || theErrorCode == SQLiteConstants.SQLITE_NOTADB)){
                     return ActivityErrorSeverity.High;
                 }
                 if(theErrorDomain.Equals("StorageLocationFSErrorDomain") && theErrorCode == -47){

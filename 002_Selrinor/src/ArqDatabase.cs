@@ -183,6 +183,138 @@ public static ArqDatabase NewArqDatabase(string theDBPath, ref FError error)
             return _dbConnection.BeginTransaction();
         }
 
+        /// <summary>
+        /// Runs theAction in a transaction on this connection, committing unless it sets rollback.
+        /// Returns false with LastError set only when the transaction cannot begin, commit or roll
+        /// back; a body that fails without setting rollback still commits what it did.
+        /// </summary>
+        public bool DoInTransaction(ArqDatabaseQueue.TransactionAction theAction)
+        {
+            SQLiteTransaction transaction;
+            try
+            {
+                transaction = _dbConnection.BeginTransaction();
+            }
+            catch (SQLiteException ex)
+            {
+                _lastErrorCode = ex.ErrorCode;
+                _lastErrorMessage = ex.Message;
+                return false;
+            }
+            using (transaction)
+            {
+                bool rollback = false;
+                theAction(this, ref rollback);
+                try
+                {
+                    if (rollback)
+                    {
+                        transaction.Rollback();
+                    }
+                    else
+                    {
+                        transaction.Commit();
+                    }
+                }
+                catch (SQLiteException ex)
+                {
+                    _lastErrorCode = ex.ErrorCode;
+                    _lastErrorMessage = ex.Message;
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// ExecuteUpdate that hands the failure back in error.
+        /// </summary>
+        public bool Update(string theStmt, List<Object> theArgs, ref FError error)
+        {
+            if (!ExecuteUpdate(theStmt, theArgs))
+            {
+                error = LastError();
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// A statement run many times with different values (BindValues, ExecuteStep, Reset).
+        /// Failures are recorded on this database, so LastError() reports them.
+        /// </summary>
+        public PreparedUpdate PrepareUpdate(string theStmt)
+        {
+            try
+            {
+                SQLiteCommand cmd = _dbConnection.CreateCommand();
+                cmd.CommandText = theStmt;
+                return new PreparedUpdate(this, cmd);
+            }
+            catch (Exception ex)
+            {
+                log.Error(@"exception preparing '" + theStmt + @"': " + ex.ToString());
+                _lastErrorCode = -1;
+                _lastErrorMessage = ex.Message;
+                return null;
+            }
+        }
+
+        public class PreparedUpdate : IDisposable
+        {
+            private readonly ArqDatabase _db;
+            private SQLiteCommand _cmd;
+
+            internal PreparedUpdate(ArqDatabase theDB, SQLiteCommand theCommand)
+            {
+                _db = theDB;
+                _cmd = theCommand;
+            }
+
+            public bool BindValues(List<Object> theValues)
+            {
+                _cmd.Parameters.Clear();
+                return _db.AddArgsToCommand(theValues, _cmd);
+            }
+
+            public bool ExecuteStep()
+            {
+                try
+                {
+                    _cmd.ExecuteNonQuery();
+                    return true;
+                }
+                catch (SQLiteException ex)
+                {
+                    log.Debug(@"SQLite exception executing '" + _cmd.CommandText + @"': " + ex.ToString());
+                    _db._lastErrorCode = ex.ErrorCode;
+                    _db._lastErrorMessage = ex.Message;
+                    return false;
+                }
+                catch (Exception ex)
+                {
+                    log.Error(@"exception executing '" + _cmd.CommandText + @"': " + ex.ToString());
+                    _db._lastErrorCode = -1;
+                    _db._lastErrorMessage = ex.Message;
+                    return false;
+                }
+            }
+
+            public void Reset()
+            {
+                _cmd.Parameters.Clear();
+            }
+
+            public void Dispose()
+            {
+                if (_cmd != null)
+                {
+                    _cmd.Dispose();
+                    _cmd = null;
+                }
+            }
+        }
+
 
         public FError LastError()
         {

@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Arq.Backup;
-using Arq.Backup.PackSetDB;
 
 namespace Selrinor
 {

@@ -249,7 +249,7 @@ namespace Selrinor {
 
 			// Insert or update and the sync timestamp run in one transaction, so a false result
 			// undoes both.
-			this._dbq.InTransaction((ArqDatabase db1, ref long rollbackDbId) => {
+			this._dbq.InTransaction((ArqDatabase db1, ref bool rollback) => {
 				ret = theBackupPlan;
 				bool fResult = true;
 
@@ -292,7 +292,7 @@ namespace Selrinor {
 					} else {
 						// The new row id is stored on the plan so the sync update and the re-read
 						// below can find it.
-						ret.PlanDbId = db1.LastInsertRowId();
+						ret.PlanDbId = db1.LastInsertRowId;
 					}
 				} else {
 					using(TempString planPlistXBinary = Base64String.EncodeToTempFile(theBackupPlan.PlanPlistXBinary, ref myError)) {
@@ -334,7 +334,7 @@ namespace Selrinor {
 					if(setSyncNeeded) {
 						// NOTE: "UPDATE backup_plans SET updated_at = updated_at WHERE id = ?" did not trigger the trigger.
 						// It might work in later versions of sqlite.
-						long planDbId = ret.PlanDbId != null ? (long)ret.PlanDbId : db1.LastInsertRowId();
+						long planDbId = ret.PlanDbId != null ? (long)ret.PlanDbId : db1.LastInsertRowId;
 						// Writing the current Unix time rather than re-assigning updated_at to
 						// itself is what makes the row change fire the update trigger that marks
 						// the plan as needing sync.
@@ -343,7 +343,7 @@ namespace Selrinor {
 						}
 					}
 				}
-				return fResult;
+				rollback = !fResult;
 			});
 			if(ret == null) {
 				error = myError;

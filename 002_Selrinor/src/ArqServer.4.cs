@@ -4,25 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Timers;
-using Arq.Backup;
-using Arq.Cloud;
-using Arq.Common.Cryptography;
-using Arq.Crypto;
-using Arq.FileSystem;
-using Arq.Jobs;
-using Arq.Manifest;
-using Arq5;
-using Arq5.Trees;
-using Arq7Agent;
-using Arq7Backup.Backup;
-using ArqCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using log4net;
 using log4net.Config;
-using RestoreMetadatas.Configuration;
 using Renci.SshNet.Security.Cryptography;
-using AlphaFS;
 using File = System.IO.File;
 using System.Xml.Linq;
 using Tasks = System.Threading.Tasks;
@@ -678,18 +664,18 @@ namespace Selrinor{
             FError myError = null;
             // The exclude items of plans at this location are deleted before the location row, in
             // one transaction, so a failure leaves both in place.
-            this._dbq.InTransaction (delegate {
-                ret = this._dbq.ExecuteUpdate ("DELETE FROM backup_exclude_items WHERE backup_plan_id IN (SELECT id FROM backup_plans WHERE storage_location_id = ?)", new List<object> {
+            this._dbq.InTransaction (delegate (ArqDatabase db, ref bool rollback) {
+                ret = db.ExecuteUpdate ("DELETE FROM backup_exclude_items WHERE backup_plan_id IN (SELECT id FROM backup_plans WHERE storage_location_id = ?)", new List<object> {
                     theDbId
                 });
                 if (!ret) {
-                    myError = this._dbq.LastError ();
+                    myError = db.LastError (); rollback = true;
                     return;
                 }
-                ret = this._dbq.ExecuteUpdate ("DELETE FROM storage_locations WHERE id = ?",
+                ret = db.ExecuteUpdate ("DELETE FROM storage_locations WHERE id = ?",
                                               new List<object> { theDbId } );
                 if (!ret) {
-                    myError = this._dbq.LastError ();
+                    myError = db.LastError (); rollback = true;
                     return;
                 }
             });

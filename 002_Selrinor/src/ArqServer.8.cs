@@ -835,6 +835,12 @@ namespace Selrinor
                         myError = db.LastError();
                         return;
                     }
+                    // The update below needs the column that migration 12 adds; 12 then finds it.
+                    if (!db.ExecuteUpdate("ALTER TABLE activities ADD storage_location_id INTEGER") && !db.LastError().Description.Contains("duplicate column"))
+                    {
+                        myError = db.LastError();
+                        return;
+                    }
                     ret = true;
                 });
                 if (!ret)
@@ -861,13 +867,13 @@ namespace Selrinor
                 myError = null;
                 // All activity updates run in one transaction, so either every row gets its
                 // storage_location_id or none does.
-                _dbq.InTransaction(delegate(ArqDatabase db)
+                _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback)
                 {
                     using (ArqResultSet rs = db.ExecuteQuery("SELECT uuid, plan_uuid FROM activities"))
                     {
                         if (rs == null)
                         {
-                            myError = db.LastError();
+                            myError = db.LastError(); rollback = true;
                             return;
                         }
                         while (rs.Next())
@@ -887,12 +893,12 @@ namespace Selrinor
                             }
 
                             List<object> parms = new List<object>() {
-                                plan.StorageLocationId,
+                                plan.StorageLocationDbId,
                                 uuid
                             };
                             if (!db.ExecuteUpdate("UPDATE activities SET storage_location_id = ? WHERE uuid = ?", parms))
                             {
-                                myError = db.LastError();
+                                myError = db.LastError(); rollback = true;
                                 return;
                             }
                         }
@@ -1212,25 +1218,25 @@ namespace Selrinor
             bool migRet = false;
             // These five steps share one transaction and one version bump. A failure in any of
             // them rolls all five back, and they run again together on the next startup.
-            _dbq.InTransaction(delegate(ArqDatabase db) {
+            _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
               if (!PlanPreflightPostflightMigrationV19.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               if (!BackupRecordPlanV20.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               if (!ActivityRestoreArq7V21.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               if (!RestoreJobOriginalLocationConvertV22.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               if (!ActivityRestoreFlagV23.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               migRet = true;
@@ -1249,13 +1255,13 @@ namespace Selrinor
             FError migErr = null;
             bool migRet = false;
             // Both steps commit together or not at all, under a single version increment.
-            _dbq.InTransaction(delegate(ArqDatabase db) {
+            _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
               if (!BackupPlanLowPriorityV24.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               if (!BackupPlanNoSnapshotV25.Run(db)) {
-                migErr = db.LastError();
+                migErr = db.LastError(); rollback = true;
                 return;
               }
               migRet = true;
@@ -1394,9 +1400,26 @@ namespace Selrinor
             }
           }
 
+          if (_serverDBSchemaVersion.Value == 23) {
+            // Create activity_errors, which the activity error code reads and writes.
+            FError migErr = null;
+            _dbq.InDatabase((db) => {
+              if (!db.TableExists("activity_errors")) {
+                MigrateDb_to_4(db, 23, ref migErr);
+              }
+            });
+            if (migErr != null) {
+              error = migErr;
+              return false;
+            }
+            if (!IncrementSchemaVersion(ref error)) {
+              return false;
+            }
+          }
+
           // A version above the highest one this code handles means the database came from a newer
           // agent. Opening it could misread its columns, so startup stops with instructions.
-          if (_serverDBSchemaVersion.Value > 23) {
+          if (_serverDBSchemaVersion.Value > 24) {
             error = new FError(GetErrorDomain(), -1, "FenneDor database is a newer version than expected (" + _serverDBSchemaVersion.Value.ToString() + "). Please install, remove C:\\ProgramData\\FenneDor, and re-install.");
             return false;
           }

@@ -37,7 +37,7 @@ namespace Selrinor
                 migRet = true;
             }))
             {
-                error = migErr.CopyWithStackTrace();
+                error = (migErr ?? db.LastError()).CopyWithStackTrace();
                 return;
             }
             // The transaction can succeed while the body exited early. In that case migRet stays

@@ -576,7 +576,7 @@ namespace Selrinor
             List<Activity> updatedActivities = new List<Activity>();
             // The results are filled inside the callback into lists captured from outside, and ret
             // is set only as the last step. Any early return leaves ret false and reports myError.
-            this._dbq.InTransaction((theDB, theRollback) => {
+            this._dbq.InTransaction((ArqDatabase theDB, ref bool theRollback) => {
                 if(!theDB.ExecuteUpdate("PRAGMA foreign_keys")) {
                     myError = theDB.LastError();
                     return;
@@ -639,7 +639,7 @@ namespace Selrinor
         {
             FError myError = null;
             bool ret = false;
-            this._dbq.InTransaction((theDB, theRollback) => {
+            this._dbq.InTransaction((ArqDatabase theDB, ref bool theRollback) => {
                 if(!theDB.ExecuteUpdate("PRAGMA foreign_keys")) {
                     myError = theDB.LastError();
                     return;
@@ -684,7 +684,7 @@ namespace Selrinor
         {
             FError myError = null;
             bool ret = false;
-            this._dbq.InTransaction((theDB, theRollback) => {
+            this._dbq.InTransaction((ArqDatabase theDB, ref bool theRollback) => {
                 if(!theDB.ExecuteUpdate("PRAGMA foreign_keys")) {
                     myError = theDB.LastError();
                     return;
@@ -716,7 +716,7 @@ namespace Selrinor
         {
             FError myError = null;
             bool ret = false;
-            this._dbq.InTransaction((theDB, theRollback) => {
+            this._dbq.InTransaction((ArqDatabase theDB, ref bool theRollback) => {
                 if (!theDB.ExecuteUpdate("PRAGMA foreign_keys")) {
                     myError = theDB.LastError();
                     return;

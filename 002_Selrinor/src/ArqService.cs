@@ -1,10 +1,3 @@
-using Arq.DataTypes;
-using Arq.Library.Alerts;
-using Arq.Library.Backup;
-using Arq.Library.IO;
-using Arq.Library.Restore;
-using Arq.Library.Streaming;
-using Arq.Library.Util;
 using log4net;
 using log4net.Config;
 using Microsoft.Win32;

@@ -6,9 +6,6 @@ using System.Timers;
 using System.Windows.Forms;
 using log4net;
 using Newtonsoft.Json.Linq;
-using Arq.Library.Util;
-using Arq.Library.Backup;
-using Arq.Library.IO;
 
 namespace Selrinor {
     /// <summary>

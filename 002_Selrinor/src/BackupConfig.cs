@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Arq.Library.Util;
 using System.Reflection;
 using log4net;
 

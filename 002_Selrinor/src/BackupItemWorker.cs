@@ -139,7 +139,7 @@ namespace Selrinor
                         {
                             // Files count as scanned whether they were uploaded or only measured,
                             // so calculate and backup runs report the same scan totals.
-                            _status.CountOfBytesScanned += backupItem.BackupItemFileSize();
+                            _status.CountOfBytesScanned += (long)backupItem.BackupItemFileSize();
                             _status.CountOfFilesScanned++;
                         }
                         (_backupRunnerRef.Target as BackupRunner).BackupItemWorkerDidUpdateStatus(_workerId, _status, _calculateOnly);

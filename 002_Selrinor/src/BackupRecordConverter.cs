@@ -83,7 +83,7 @@ namespace Selrinor
             // it, e.g. a record from 10:00:00 becomes 10:01:00, and readers that take the newest
             // record pick the conversion.
             DateTime convertDate = theBackupRecord.CreationDateUtc.AddMinutes(1.0);
-            Arq5Tree tree = repo.Tree(theBackupRecord.Arq5TreeBlobKey, theOD, ref error);
+            Arq5Tree tree = repo.Tree(theBackupRecord.Selrinor5TreeBlobKey, theOD, ref error);
             if (tree == null)
             {
                 return null;
@@ -111,7 +111,7 @@ namespace Selrinor
             // the result is read through Node alone.
             BackupRecord converted = theBackupRecord.Copy();
             converted.CreationDateUtc = convertDate;
-            converted.Arq5TreeBlobKey = null;
+            converted.Selrinor5TreeBlobKey = null;
             converted.Node = node;
             log.Info("saving conversion BackupRecord " + convertDate.ToString());
             if (!_backupSetWriter.PutBackupRecord(converted, null, 0L, _workBuffer, null, theOD, ref error))
@@ -181,7 +181,7 @@ namespace Selrinor
                 // widths Node takes.
                 ret = new Node(
                     treeBlobLocs,
-                    theArq5Node.St_ino == 0 ? ComputerOSType.COMPUTEROS_WINDOWS : ComputerOSType.COMPUTEROS_POSIX,
+                    theArq5Node.St_ino == 0 ? ComputerOSType.kComputerOSTypeWindows : ComputerOSType.kComputerOSTypeMac,
                     aclBlobLoc,
                     extAttrsBlobLocs,
                     totalDataSize,
@@ -260,7 +260,7 @@ namespace Selrinor
                 }
                 extAttrsBlobLocs.Add(xAttrsBlobLoc);
             }
-            return new Node(treeBlobLoc, theArq5Tree.St_ino == 0 ? ComputerOSType.COMPUTEROS_WINDOWS : ComputerOSType.COMPUTEROS_POSIX, aclBlobLoc, extAttrsBlobLocs, totalDataSize, totalFileCount,
+            return new Node(treeBlobLoc, theArq5Tree.St_ino == 0 ? ComputerOSType.kComputerOSTypeWindows : ComputerOSType.kComputerOSTypeMac, aclBlobLoc, extAttrsBlobLocs, totalDataSize, totalFileCount,
                 theArq5Tree.Mtime_sec, theArq5Tree.Mtime_nsec, theArq5Tree.Ctime_sec, theArq5Tree.Ctime_nsec,
                 theArq5Tree.CreateTime_sec, theArq5Tree.CreateTime_nsec, null, null, false, theArq5Tree.St_dev, (ulong)theArq5Tree.St_ino,
                 (ushort)theArq5Tree.Mode, (ushort)theArq5Tree.St_nlink, (ushort)theArq5Tree.Uid, (ushort)theArq5Tree.Gid, theArq5Tree.St_rdev, (uint)theArq5Tree.Flags, 0u);

@@ -653,7 +653,7 @@ namespace Selrinor
                     {
                         backupRecord = new BackupRecord();
                         backupRecord.Version = BackupRecord.CURRENT_BACKUP_RECORD_VERSION;
-                        backupRecord.ArqVersion = Agent.GetAppVersion();
+                        backupRecord.SelrinorVersion = Agent.GetAppVersion();
                         backupRecord.BackupFolderUUID = theBackupRunnerFolder.BackupFolderUUID;
                         backupRecord.BackupPlanUUID = _originalBackupPlan.PlanUUID;
                         backupRecord.ComputerOSType = ComputerOSType.kComputerOSTypeWindows;
@@ -1120,7 +1120,7 @@ namespace Selrinor
                     bytesUploaded, filesUploaded, largestUploadingFile, _dateFinishedUtc, null,
                     stopRequested, stopReason, _originalBackupPlan.PlanUUID, _originalBackupPlan.PlanDbId,
                     _originalBackupPlan.StorageLocationDbId, activityLocalLogPath, activityRemoteLogDir,
-                    _allBackupRecordErrors.Count, pauseReason: pauseReason);
+                    _allBackupRecordErrors.Count, null, null, null, null, pauseReason);
                 return activity;
             }
             catch (Exception e)
@@ -2749,9 +2749,9 @@ namespace Selrinor
                     }
                     // Records made by known-bad versions are treated as absent. The folder then
                     // behaves as if it had no earlier record.
-                    if (latestBackupRecord.CreatedByBadArqVersion())
+                    if (latestBackupRecord.CreatedByBadSelrinorVersion())
                     {
-                        log.Debug("ignoring backup record created by Arq " + latestBackupRecord.ArqVersion + ": " + latestBackupRecord.RelativePath());
+                        log.Debug("ignoring backup record created by Arq " + latestBackupRecord.SelrinorVersion + ": " + latestBackupRecord.RelativePath());
                         latestBackupRecord = null;
                         latestBackupRecordRelativePath = null;
                     }
@@ -2775,9 +2775,9 @@ namespace Selrinor
                     {
                         return false;
                     }
-                    if (latestCompleteBackupRecord.CreatedByBadArqVersion())
+                    if (latestCompleteBackupRecord.CreatedByBadSelrinorVersion())
                     {
-                        log.Debug("ignoring backup record created by Arq " + latestCompleteBackupRecord.ArqVersion + ": " + latestCompleteBackupRecord.RelativePath());
+                        log.Debug("ignoring backup record created by Arq " + latestCompleteBackupRecord.SelrinorVersion + ": " + latestCompleteBackupRecord.RelativePath());
                         latestCompleteBackupRecord = null;
                         latestCompleteBackupRecordRelativePath = null;
                     }
@@ -2989,7 +2989,7 @@ namespace Selrinor
 
             foreach (BackupRunnerFolder brf in _backupRunnerFoldersByBackupFolderUUID.Values)
             {
-                if (brf.LatestBackupRecord != null && brf.LatestBackupRecord.Arq5TreeBlobKey != null)
+                if (brf.LatestBackupRecord != null && brf.LatestBackupRecord.Selrinor5TreeBlobKey != null)
                 {
                     log.Debug("creating Arq 7 backup record from latest Arq 5 backup record");
                     BackupRecordConverter converter = new BackupRecordConverter(_storageLocation, _slfs, _keySet, _originalBackupPlan.PlanDbId.Value, _backupSetWriter, _activityLogger);
@@ -4293,7 +4293,7 @@ namespace Selrinor
                             /* Only write backup record if the node changed. */
                             log.Debug("creating new in-progress backup record");
                             BackupRecord backupRecord = new BackupRecord();
-                            backupRecord.ArqVersion = Agent.GetAppVersion();
+                            backupRecord.SelrinorVersion = Agent.GetAppVersion();
                             backupRecord.BackupFolderUUID = backupFolderUUID;
                             backupRecord.BackupPlanUUID = _originalBackupPlan.PlanUUID;
                             backupRecord.ComputerOSType = ComputerOSType.kComputerOSTypeWindows;
@@ -4612,7 +4612,7 @@ namespace Selrinor
                     }
 
                     /* Folders whose latest complete backup record carries a high-severity error don't count. */
-                    if (backupRecord.MaxErrorSeverity() >= ActivityErrorSeverity.HighSeverity)
+                    if (backupRecord.MaxErrorSeverity() >= ActivityErrorSeverity.High)
                     {
                         log.Debug("latest complete backup record for " + brf.BackupFolderUUID + " has high-severity errors; not counting toward lastCompleteSnapshotCreationDate");
                         continue;

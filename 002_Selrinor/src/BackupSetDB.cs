@@ -1256,8 +1256,8 @@ namespace Selrinor {
                         }
                     }
                 }
-                else if (theBackupRecord.Arq5TreeBlobKey != null) {
-                    // Records without a Node point at a tree through Arq5TreeBlobKey, so the
+                else if (theBackupRecord.Selrinor5TreeBlobKey != null) {
+                    // Records without a Node point at a tree through Selrinor5TreeBlobKey, so the
                     // caller must pass that tree's BlobLoc. The tree must already be in the
                     // database.
                     if (theArq5TreeBlobLoc == null) {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
-using Selrinor.Asyncify.Security.Cryptography;
 using log4net;
 
 namespace Selrinor {
@@ -1058,7 +1057,7 @@ namespace Selrinor {
 					// stored object's header, so re-encryption reproduces the stored bytes exactly
 					// and their checksums can be compared.
 					if (this._keySet.EncryptionVersion != 1) {
-						if (!this._slfs.ReadContentsOfRange((long)theBlobLoc.Offset, 4, theBlobLoc.RelativePath, theValidationBufferSet.EncryptedCompressedBuffer, null, theOD, ref error)) {
+						if (!this._slfs.ReadContentsOfRange((long)theBlobLoc.Offset, Encryptor.EncryptedBlobHeaderLength, theBlobLoc.RelativePath, theValidationBufferSet.EncryptedCompressedBuffer, null, theOD, ref error)) {
 							return false;
 						}
 						if (!this._decryptor.MasterIVDataIVAndSymmetricKeyFromEncryptedObjectHeader(theValidationBufferSet.EncryptedCompressedBuffer, ref iv, ref symmetricKey, ref error)) {

@@ -15,7 +15,7 @@ namespace Selrinor
 
 		private string _dbPath;
 
-		private SelrinorDatabaseQueue _dbq;
+		private ArqDatabaseQueue _dbq;
 
 		public static ItemDB New(long theId, ref FError error) {
 			return new ItemDB().Init(theId, ref error);
@@ -29,7 +29,7 @@ namespace Selrinor
 		public Dictionary<string, Item> ItemsByNameInDirectory(string thePath, ref FError error) {
 			Dictionary<string, Item> ret = null;
 			FError myError = null;
-			_dbq.InTransaction(delegate(SelrinorDatabase db, ref bool rollback) {
+			_dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
 				long? myDirectoryId = IdForDirectory(thePath, db, ref myError);
 				if (myDirectoryId == null) {
 					// IdForDirectory sets code -2 only when the path has no row, so any other code
@@ -44,7 +44,7 @@ namespace Selrinor
 					}
 				}
 
-				using (SelrinorResultSet rs = db.ExecuteQuery("SELECT i.item_id, i.name, i.is_directory, i.file_size, i.file_last_modified, i.created_date, i.storage_class, i.checksum "
+				using (ArqResultSet rs = db.ExecuteQuery("SELECT i.item_id, i.name, i.is_directory, i.file_size, i.file_last_modified, i.created_date, i.storage_class, i.checksum "
 				                                         + "FROM items i "
 				                                         + "WHERE i.directory_id = ? ",
                                                          new List<object>(){
@@ -94,7 +94,7 @@ namespace Selrinor
 		public bool SetItemsByName(Dictionary<string, Item> theItemsByName, string theDirectory, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InTransaction(delegate(SelrinorDatabase db, ref bool rollback) {
+			_dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
 				bool myRollback = false;
 				long? myDirectoryId = IdForDirectory(theDirectory, db, ref myError);
 				if (myDirectoryId == null) {
@@ -140,7 +140,7 @@ namespace Selrinor
 		public bool SetItem(Item theItem, string theFullPath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InTransaction(delegate(SelrinorDatabase db, ref bool rollback) {
+			_dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
 				string itemDir = Strings.GetStringByDeletingLastPathComponent(theFullPath);
 				long? itemDirId = IdForDirectory(itemDir, db, ref myError);
 				if (itemDirId == null) {
@@ -168,7 +168,7 @@ namespace Selrinor
 		public bool RemoveItemIfDirectoryIsLoaded(Item theItem, string theFullPath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InTransaction(delegate(SelrinorDatabase db, ref bool rollback) {
+			_dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
 				string itemDir = Strings.GetStringByDeletingLastPathComponent(theFullPath);
 				long? itemDirId = IdForDirectory(itemDir, db, ref myError);
 				if (itemDirId == null) {
@@ -199,7 +199,7 @@ namespace Selrinor
 		public bool RemoveAllRows(ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InTransaction(delegate(SelrinorDatabase db, ref bool rollback) {
+			_dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
 				// Items go before directories because items.directory_id references
 				// directories(id).
 				if (!db.ExecuteUpdate("DELETE FROM items")) {
@@ -237,9 +237,9 @@ namespace Selrinor
 		}
 
 		// return null if directory is not in db
-		private long? IdForDirectory(string theDirectory, SelrinorDatabase db, ref FError error) {
+		private long? IdForDirectory(string theDirectory, ArqDatabase db, ref FError error) {
 			long? ret = null;
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT id FROM directories WHERE path = ?",
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT id FROM directories WHERE path = ?",
 			                                         new List<object>(){
 				theDirectory
 			})) {
@@ -256,7 +256,7 @@ namespace Selrinor
 			return ret;
 		}
 
-		private long? InsertDirectory(string theDirectory, SelrinorDatabase db, ref FError error) {
+		private long? InsertDirectory(string theDirectory, ArqDatabase db, ref FError error) {
 			// "/" is the root and has no parent, so it gets no entry in items; every other
 			// directory also appears as an is_directory item in its parent's listing.
 			if (!theDirectory.Equals("/")) {
@@ -286,9 +286,9 @@ namespace Selrinor
 		/// Insert-or-update on (directory_id, name). A SQLITE_CONSTRAINT failure from the insert
 		/// means the row exists after all, so it falls through to the UPDATE instead of failing.
 		/// </summary>
-		private bool SaveItem(Item theItem, long theDirectoryId, SelrinorDatabase db, ref FError error) {
+		private bool SaveItem(Item theItem, long theDirectoryId, ArqDatabase db, ref FError error) {
 			int count = 0;
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT COUNT(*) FROM items WHERE directory_id = ? AND name = ?", new List<object>(){
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT COUNT(*) FROM items WHERE directory_id = ? AND name = ?", new List<object>(){
 				theDirectoryId,
 				theItem.Name
 			})) {
@@ -329,7 +329,7 @@ namespace Selrinor
 			return true;
 		}
 
-		private bool InsertItem(Item theItem, long theDirectoryId, SelrinorDatabase db, ref FError error) {
+		private bool InsertItem(Item theItem, long theDirectoryId, ArqDatabase db, ref FError error) {
 			if (!db.ExecuteUpdate("INSERT INTO items (directory_id, item_id, name, is_directory, file_size, file_last_modified, created_date, storage_class, checksum) "
 			                      + "VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)",
 			                      new List<object>(){
@@ -358,14 +358,14 @@ namespace Selrinor
 		/// resumes at the same step next time.
 		/// </summary>
 		private bool InitDatabaseQueue(ref FError error) {
-			_dbq = SelrinorDatabaseQueue.NewSelrinorDatabaseQueue(_dbPath, ref error);
+			_dbq = ArqDatabaseQueue.NewArqDatabaseQueue(_dbPath, ref error);
 			if (_dbq == null) {
 				return false;
 			}
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase(delegate(SelrinorDatabase db) {
-				using (SelrinorResultSet rs = db.ExecuteQuery("PRAGMA journal_mode=WAL")) {
+			_dbq.InDatabase(delegate(ArqDatabase db) {
+				using (ArqResultSet rs = db.ExecuteQuery("PRAGMA journal_mode=WAL")) {
 					if (rs == null) {
 						myError = db.LastError();
 						return;
@@ -430,13 +430,13 @@ namespace Selrinor
 		}
 
 		// returns null on error
-		public int? GetSchemaVersion(SelrinorDatabase db, ref FError error) {
+		public int? GetSchemaVersion(ArqDatabase db, ref FError error) {
 			if (!db.ExecuteUpdate("CREATE TABLE IF NOT EXISTS index_schema (version INTEGER PRIMARY KEY)")) {
 				error = db.LastError();
 				return null;
 			}
 			int ret = 0;
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT version FROM index_schema")) {
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT version FROM index_schema")) {
 				if (rs == null) {
 					error = db.LastError();
 					return null;
@@ -456,7 +456,7 @@ namespace Selrinor
 		/// <summary>
 		/// Assumes index_schema holds exactly one row, as GetSchemaVersion ensures.
 		/// </summary>
-		private int? IncrementSchemaVersion(int theSchemaVersion, SelrinorDatabase db, ref FError error) {
+		private int? IncrementSchemaVersion(int theSchemaVersion, ArqDatabase db, ref FError error) {
 			if (!db.ExecuteUpdate("UPDATE index_schema SET version = ?", theSchemaVersion+1)) {
 				error = db.LastError();
 				return null;

@@ -80,7 +80,7 @@ namespace Selrinor
 		public bool UpdateItemIdForPath(string theItemId, string thePath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				if (!db.ExecuteUpdate("UPDATE items SET item_id = ? WHERE path = ?", new List<object>(new object[] { theItemId, thePath }))) {
 					myError = db.LastError();
 					return;
@@ -100,14 +100,14 @@ namespace Selrinor
 		public string InsertItem(Item theItem, string theParentItemId, string thePath, ref FError error) {
 			string ret = theItem.ItemId;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				if (!db.ExecuteUpdate("INSERT INTO items (item_id, path, parent_item_id, is_directory, file_size, file_last_modified, checksum) VALUES (?, ?, ?, ?, ?, ?, ?)", new List<object>(new object[] { theItem.ItemId, thePath, theParentItemId, theItem.IsDirectory, theItem.FileSize, theItem.FileLastModifiedUtc, theItem.Checksum }))) {
 					ret = null;
 					myError = db.LastError();
 					// A constraint failure means the path is already cached, so the stored id is
 					// read back instead of reporting an error.
 					if (myError.Code == SQLiteConstants.SQLITE_CONSTRAINT) {
-						using (SelrinorResultSet rs = db.ExecuteQuery("SELECT item_id FROM items WHERE path = ?", new List<object>(new object[] { thePath }))) {
+						using (ArqResultSet rs = db.ExecuteQuery("SELECT item_id FROM items WHERE path = ?", new List<object>(new object[] { thePath }))) {
 							if (rs == null) {
 								myError = db.LastError();
 								return;
@@ -130,7 +130,7 @@ namespace Selrinor
 		public Dictionary<string, Item> ItemsByNameInDirectory(string thePath, ref FError error) {
 			Dictionary<string, Item> ret = null;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				ret = ItemsByNameInDirectory(thePath, db, ref myError);
 			});
 			if (ret == null) {
@@ -139,7 +139,7 @@ namespace Selrinor
 			return ret;
 		}
 		
-		private Dictionary<string, Item> ItemsByNameInDirectory(string thePath, SelrinorDatabase db, ref FError error) {
+		private Dictionary<string, Item> ItemsByNameInDirectory(string thePath, ArqDatabase db, ref FError error) {
 			bool isDir = false;
 			
 			string itemId = SelectItemIdForPath(thePath, db, ref isDir, ref error);
@@ -154,10 +154,10 @@ namespace Selrinor
 			return ItemsByNameInDirectoryItemId(itemId, db, ref error);
 		}
 
-		private Dictionary<string, Item> ItemsByNameInDirectoryItemId(string theDirectoryItemId, SelrinorDatabase db, ref FError error) {
+		private Dictionary<string, Item> ItemsByNameInDirectoryItemId(string theDirectoryItemId, ArqDatabase db, ref FError error) {
 			// Children are found by parent item id, not by path prefix, so a renamed parent keeps
 			// its children as long as its id is unchanged.
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT path, item_id, is_directory, file_size, file_last_modified, checksum FROM items WHERE parent_item_id = ?", new List<object>(new object[] { theDirectoryItemId }))) {
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT path, item_id, is_directory, file_size, file_last_modified, checksum FROM items WHERE parent_item_id = ?", new List<object>(new object[] { theDirectoryItemId }))) {
 				if (rs == null) {
 					error = db.LastError();
 					if (error == null) {
@@ -200,7 +200,7 @@ namespace Selrinor
 		public bool SetItemsByName(Dictionary<string, Item> theItemsByName, string theDirectoryItemId, string theDirectoryPath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InTransaction((SelrinorDatabase db, ref bool outRollback) => {
+			_dbq.InTransaction((ArqDatabase db, ref bool outRollback) => {
 				ret = SetItemsByName(theItemsByName, theDirectoryItemId, theDirectoryPath, db, ref myError);
 				if (!ret) {
 					outRollback = true;
@@ -217,7 +217,7 @@ namespace Selrinor
 		/// change only their item id; size, date and checksum are written only for newly inserted
 		/// rows.
 		/// </summary>
-		private bool SetItemsByName(Dictionary<string, Item> theItemsByName, string theDirectoryItemId, string theDirectoryPath, SelrinorDatabase db, ref FError error) {
+		private bool SetItemsByName(Dictionary<string, Item> theItemsByName, string theDirectoryItemId, string theDirectoryPath, ArqDatabase db, ref FError error) {
 			Dictionary<string, Item> existingItemsByName = ItemsByNameInDirectoryItemId(theDirectoryItemId, db, ref error);
 			if (existingItemsByName == null) {
 				return false;
@@ -275,7 +275,7 @@ namespace Selrinor
 			}
 			
 			// The directory is marked loaded last, only after its children have been fully synced.
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT COUNT(*) from loaded_directories WHERE path = ?", new List<object>(new object[] { theDirectoryPath }))) {
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT COUNT(*) from loaded_directories WHERE path = ?", new List<object>(new object[] { theDirectoryPath }))) {
 				if (rs == null) {
 					error = db.LastError();
 					return false;
@@ -296,7 +296,7 @@ namespace Selrinor
 		public bool RemoveFile(string thePath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				if (!db.ExecuteUpdate("DELETE FROM items WHERE path = ?", new List<object>(new object[] { thePath }))) {
 					myError = db.LastError();
 					return;
@@ -312,7 +312,7 @@ namespace Selrinor
 		public bool MarkDirNotLoaded(string thePath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				if (!db.ExecuteUpdate("DELETE FROM loaded_directories WHERE path = ?", new List<object>(new object[] { thePath }))) {
 					myError = db.LastError();
 					return;
@@ -329,7 +329,7 @@ namespace Selrinor
 		public bool RemoveDir(string thePath, ref FError error) {
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				// "/a" becomes "/a/%", so descendants match but a sibling such as "/ab" does not.
 				// Underscores or percent signs in the path still act as LIKE wildcards.
 				string pathLike = (thePath.EndsWith("/") ? thePath : thePath + "/") + "%";
@@ -377,17 +377,17 @@ namespace Selrinor
 		}
 		
 		private bool InitDatabaseQueue(ref FError error) {
-			_dbq = SelrinorDatabaseQueue.NewSelrinorDatabaseQueue(_dbPath, ref error);
+			_dbq = ArqDatabaseQueue.NewArqDatabaseQueue(_dbPath, ref error);
 			if (_dbq == null) {
 				return false;
 			}
 			
 			bool ret = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				// WAL must be set before the schema work. The mode SQLite reports is logged,
 				// because the request can be refused.
-				using (SelrinorResultSet rs = db.ExecuteQuery("PRAGMA journal_mode=WAL")) {
+				using (ArqResultSet rs = db.ExecuteQuery("PRAGMA journal_mode=WAL")) {
 					if (rs == null) {
 						myError = db.LastError();
 						return;
@@ -516,7 +516,7 @@ namespace Selrinor
 			string ret = null;
 			bool isDir = false;
 			FError myError = null;
-			_dbq.InDatabase((SelrinorDatabase db) => {
+			_dbq.InDatabase((ArqDatabase db) => {
 				ret = SelectItemIdForPath(thePath, db, ref isDir, ref myError);
 			});
 			outIsDirectory = isDir;
@@ -526,7 +526,7 @@ namespace Selrinor
 			return ret;
 		}
 		
-		public string SelectItemIdForPath(string thePath, SelrinorDatabase db, ref bool outIsDirectory, ref FError error) {
+		public string SelectItemIdForPath(string thePath, ArqDatabase db, ref bool outIsDirectory, ref FError error) {
 			if (thePath.Equals("/")) {
 				outIsDirectory = true;
 				return _rootFolderId;
@@ -537,7 +537,7 @@ namespace Selrinor
 			bool isDir = false;
 			// Ordering by rowid returns the oldest row first if more than one row ever shares a
 			// path.
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT item_id, is_directory FROM items WHERE path = ? ORDER BY rowid", new List<object>(new object[] { thePath }))) {
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT item_id, is_directory FROM items WHERE path = ? ORDER BY rowid", new List<object>(new object[] { thePath }))) {
 				if (rs == null) {
 					err = db.LastError();
 				} else {
@@ -563,8 +563,8 @@ namespace Selrinor
 		/// </summary>
 		public bool DirIsLoaded(string thePath) {
 			bool ret = false;
-			_dbq.InDatabase((SelrinorDatabase db) => {
-				using (SelrinorResultSet rs = db.ExecuteQuery("SELECT COUNT(*) FROM loaded_directories WHERE path = ?", new List<object>(new object[] { thePath }))) {
+			_dbq.InDatabase((ArqDatabase db) => {
+				using (ArqResultSet rs = db.ExecuteQuery("SELECT COUNT(*) FROM loaded_directories WHERE path = ?", new List<object>(new object[] { thePath }))) {
 					if (rs == null) {
 						return;
 					}
@@ -614,14 +614,14 @@ namespace Selrinor
 		/// Creates the version table and seeds it with 0 on first use, so a new database starts at
 		/// 0.
 		/// </summary>
-		public int? GetSchemaVersion(SelrinorDatabase db, ref FError error) {
+		public int? GetSchemaVersion(ArqDatabase db, ref FError error) {
 			if (!db.ExecuteUpdate("CREATE TABLE IF NOT EXISTS index_schema (version INTEGER PRIMARY KEY)")) {
 				error = db.LastError();
 				return null;
 			}
 			
 			int schemaVersion = 0;
-			using (SelrinorResultSet rs = db.ExecuteQuery("SELECT version FROM index_schema")) {
+			using (ArqResultSet rs = db.ExecuteQuery("SELECT version FROM index_schema")) {
 				if (rs == null) {	
 					error = db.LastError();
 					return null;
@@ -638,7 +638,7 @@ namespace Selrinor
 			return schemaVersion;
 		}
 		
-		private int? IncrementSchemaVersion(int theSchemaVersion, SelrinorDatabase db, ref FError error) {
+		private int? IncrementSchemaVersion(int theSchemaVersion, ArqDatabase db, ref FError error) {
             // The table holds a single row, so this update changes it without a WHERE clause.
             if (!db.ExecuteUpdate("UPDATE index_schema SET version = ?", theSchemaVersion + 1)) {
                 error = db.LastError();
@@ -649,7 +649,7 @@ namespace Selrinor
 
 		private string _rootFolderId;
 		private string _dbPath;
-		private SelrinorDatabaseQueue _dbq;
+		private ArqDatabaseQueue _dbq;
 		private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
 		#endregion
 	}

@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using System.Text;
 using System.Reflection;
-using Utilities;
 
 namespace Selrinor {
 	public class Repo : OpDelegate, IDisposable{

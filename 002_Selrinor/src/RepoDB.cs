@@ -1,4 +1,3 @@
-using Arq.RepoDBHelpers;
 using log4net;
 using Newtonsoft.Json.Linq;
 using System;

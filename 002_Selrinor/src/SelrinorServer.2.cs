@@ -105,7 +105,7 @@ namespace Selrinor {
         public bool IsLegacyCommitImportedWithSHA1(string theSHA1, string theBucketUUID) {
             var ret = false;
 
-            _dbq.InDatabase(delegate(SelrinorDatabase db) {
+            _dbq.InDatabase(delegate(ArqDatabase db) {
                 using (var rs = db.ExecuteQuery("SELECT COUNT(*) FROM imported_legacy_commits WHERE sha1 = ? AND bucket_uuid = ?", new List<object> { theSHA1, theBucketUUID})) {
                     if (rs == null) {
                         log.Error("query error: " + db.LastError().Description);
@@ -126,7 +126,7 @@ namespace Selrinor {
             var ret = false;
             FError myError = null;
 
-            _dbq.InDatabase(delegate(SelrinorDatabase db) {
+            _dbq.InDatabase(delegate(ArqDatabase db) {
                 // Recording fails if the insert fails, and the database error is passed to the
                 // caller.
                 if (!db.ExecuteUpdate("INSERT INTO imported_legacy_commits (sha1, bucket_uuid) VALUES (?, ?)", new List<object> { theSHA1, theBucketUUID })) {
@@ -705,7 +705,7 @@ namespace Selrinor {
         public bool? Selrinor5ImportInProgress(ref FError error) {
             bool? ret = null;
             FError myError = null;
-            _dbq.InDatabase(delegate(SelrinorDatabase db) {
+            _dbq.InDatabase(delegate(ArqDatabase db) {
                 // An import counts as in progress while its activity row has no finished time.
                 using (var rs = db.ExecuteQuery("SELECT COUNT(*) FROM activities WHERE type = 'import' AND finished_time IS NULL")) {
                     if (rs == null) {
@@ -810,14 +810,14 @@ namespace Selrinor {
             DispatchQueue.AssertOnMainThread();
             FError myError = null;
             var ret = false;
-            _dbq.InTransaction(delegate(SelrinorDatabase db) {
+            _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
                 // A failure reported without a message keeps the message already stored for the
                 // activity instead of clearing it.
                 if (Activity.STATUS_FAILED.Equals(theActivity.Status) && theActivity.ErrorMessage == null) {
                     using (var rs = db.ExecuteQuery("SELECT error_message FROM activities WHERE uuid = ?", new List<object> { theActivity.UUID })) {
                         if (rs == null) {
                             myError = db.LastError();
-                            return false;
+                            rollback = true; return;
                         }
                         if (rs.Next()) {
                             // preserve extant error message
@@ -896,10 +896,9 @@ namespace Selrinor {
                 // and the UUID is appended last for the WHERE clause.
                 if (!db.ExecuteUpdate("UPDATE activities SET " + Strings.Join(", ", new List<string>(d.Keys.Select(s => s + " = ?"))) + " WHERE uuid = ?", new List<object>(d.Values) { theActivity.UUID })) {
                     myError = db.LastError();
-                    return false;
+                    rollback = true; return;
                 }
                 ret = true;
-                return true;
             });
             if (!ret) {
                 // A failed update is only logged; the activity change is still passed on to the
@@ -917,36 +916,36 @@ namespace Selrinor {
             }
             FError myError = null;
             var ret = false;
-            _dbq.InTransaction(delegate(SelrinorDatabase db) {
+            _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
                 using (var updateStatement = db.PrepareUpdate("INSERT INTO activity_errors (severity, error_domain, error_code, error_message, local_path, relative_path, volume_name, disk_identifier, backup_folder_uuid, path_is_directory, aggregated_count, created_time, activity_uuid) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)")) {
                     if (updateStatement == null) {
                         myError = db.LastError();
-                        return false;
+                        rollback = true; return;
                     }
                     foreach (var ae in theErrors) {
                         List<object> values = new List<object>();
-                        values.Add(ae.Severity);
-                        values.Add(ae.Error.Domain);
-                        values.Add(ae.Error.Code);
-                        values.Add(ae.Error.Description);
+                        values.Add((int)ae.Severity);
+                        values.Add(ae.ErrorDomain);
+                        values.Add(ae.ErrorCode);
+                        values.Add(ae.ErrorMessage);
                         values.Add(ae.LocalPath);
-                        values.Add(ae.RelativePathRepresentation);
+                        values.Add(ae.RelativePath);
                         values.Add(ae.VolumeName);
                         values.Add(ae.DiskIdentifier);
                         values.Add(ae.BackupFolderUUID);
-                        values.Add(ae.IsDirectory);
+                        values.Add(ae.PathIsDirectory);
                         values.Add(ae.AggregatedCount);
-                        values.Add(DateUtil.StringFromDate(ae.CreatedDateUTC));
+                        values.Add(Dates.TimeIntervalSince1970(ae.CreatedDateUTC));
                         values.Add(theActivityUUID);
                         // The first row that fails to bind or run stops the loop and fails the
                         // whole call.
                         if (!updateStatement.BindValues(values)) {
                             myError = db.LastError();
-                            return false;
+                            rollback = true; return;
                         }
                         if (!updateStatement.ExecuteStep()) {
                             myError = db.LastError();
-                            return false;
+                            rollback = true; return;
                         }
                         // The prepared statement is reset after each row so it can be bound again
                         // for the next error.
@@ -955,7 +954,6 @@ namespace Selrinor {
                 }
 
                 ret = true;
-                return true;
             });
             if (!ret) {
                 error = myError;
@@ -970,7 +968,7 @@ namespace Selrinor {
         public List<ActivityError> ActivityErrorsForActivityUUID(string theActivityUUID, Int32 theLimit, ref FError error) {
             List<ActivityError> ret = null;
             FError myError = null;
-            _dbq.InDatabase(delegate(SelrinorDatabase db) {
+            _dbq.InDatabase(delegate(ArqDatabase db) {
                 // Rows come back in insertion order by id.
                 string query = "SELECT severity, error_domain, error_code, error_message, local_path, relative_path, volume_name, disk_identifier, backup_folder_uuid, path_is_directory, aggregated_count, created_time FROM activity_errors WHERE activity_uuid = ? ORDER BY id";
                 List<object> values;

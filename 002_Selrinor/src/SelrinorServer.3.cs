@@ -38,7 +38,7 @@ namespace Selrinor
             bool ret = false;
             _dbq.InDatabase((db) =>
             {
-                using (SelrinorResultSet rs = db.ExecuteQuery("PRAGMA foreign_keys"))
+                using (ArqResultSet rs = db.ExecuteQuery("PRAGMA foreign_keys"))
                 {
                     if (rs == null)
                     {
@@ -71,7 +71,7 @@ namespace Selrinor
         /// side effects before returning. Returns null and sets error on any failure, and then
         /// earlier saves are not undone.
         /// </summary>
-        public static BackupPlan BackupPlanFromResultSet(SelrinorResultSet rs,
+        public static BackupPlan BackupPlanFromResultSet(ArqResultSet rs,
                                                          ref FError error)
         {
             try
@@ -434,7 +434,7 @@ namespace Selrinor
                     log.Error("db create table: error=" + db.LastError().Description);
                     return;
                 }
-                using (SelrinorResultSet rs = db.ExecuteQuery("select version FROM items_schema", new List<object>()))
+                using (ArqResultSet rs = db.ExecuteQuery("select version FROM items_schema", new List<object>()))
                 {
                     if (rs == null)
                     {
@@ -491,7 +491,7 @@ namespace Selrinor
         }
 
         private int? IncrementSchemaVersion(int? theVersion,
-                                           SelrinorDatabase db,
+                                           ArqDatabase db,
                                            ref FError error)
         {
             List<object> args = new List<object>();
@@ -527,7 +527,7 @@ namespace Selrinor
             }
             _dbq.InDatabase((db) =>
             {
-                using (SelrinorResultSet rs = db.ExecuteQuery(stmt))
+                using (ArqResultSet rs = db.ExecuteQuery(stmt))
                 {
                     if (rs == null)
                     {

@@ -4,7 +4,6 @@ using System.IO;
 using Newtonsoft.Json.Linq;
 using System.Threading;
 using log4net;
-using Selrinor.Resources;
 using System.Reflection;
 
 namespace Selrinor
@@ -303,7 +302,7 @@ namespace Selrinor
                 // Write backup record(s).
                 BackupRecord backupRecord = new BackupRecord();
                 backupRecord.Version = theSnapshot.Version;
-                backupRecord.SelrinorVersion = theSnapshot.SelrinorVersion;
+                backupRecord.SelrinorVersion = theSnapshot.ArqVersion;
                 backupRecord.BackupFolderUUID = backupFolderUUID;
                 backupRecord.BackupPlanUUID = _backupPlan.PlanUUID;
                 backupRecord.StorageClass = theBlobStorageClass;

@@ -4,11 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Selrinor.AWS;
-using Selrinor.Google;
-using Selrinor.B2;
-using Selrinor.AmazonDrive;
-using Selrinor.AWS.S3;
 
 namespace Selrinor
 {
@@ -405,7 +400,7 @@ namespace Selrinor
                     CachesPacksLocally = false;
                 }
             } else if (theStorageLocation.ProviderType.Equals("arqpremium")) {
-                SLFSType = SLFSType.kSLFSTypeSelrinorPremium;
+                SLFSType = SLFSType.kSLFSTypeArqPremium;
                 // If the region name is missing, one attempt is made to fetch it. When that fails,
                 // it is only logged here, and the check below turns it into an error.
                 if (theStorageLocation.RegionName == null) {

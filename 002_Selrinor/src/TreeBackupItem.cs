@@ -1,4 +1,3 @@
-using Selrinor.Shared;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -105,8 +105,14 @@ namespace Selrinor
             double mgdMbps = BenchProvider("AesManaged              ", delegate { return new AesManaged(); },
                                             key, iv, plaintext, warmup, bigIters);
             Console.WriteLine($"  AesCryptoServiceProvider : {encMbps,8:F0} MB/s   [current — measured above]");
-            BenchProvider("AesCng                  ", delegate { return new AesCng(); },
-                          key, iv, plaintext, warmup, bigIters);
+            // AesCng is Windows CNG: under Mono its constructor throws, so it is skipped there.
+            bool haveAesCng = true;
+            try { new AesCng().Dispose(); } catch (NotImplementedException) { haveAesCng = false; } catch (PlatformNotSupportedException) { haveAesCng = false; }
+            if (haveAesCng)
+                BenchProvider("AesCng                  ", delegate { return new AesCng(); },
+                              key, iv, plaintext, warmup, bigIters);
+            else
+                Console.WriteLine("  AesCng                   : not available on this platform");
             BenchProvider("Aes.Create()            ", delegate { return Aes.Create(); },
                           key, iv, plaintext, warmup, bigIters);
 
@@ -114,8 +120,11 @@ namespace Selrinor
             Console.WriteLine("Provider comparison (REUSED provider; transform still per-call):");
             BenchReusedProvider("AesCryptoServiceProvider ", new AesCryptoServiceProvider(),
                                 key, iv, plaintext, warmup, bigIters);
-            BenchReusedProvider("AesCng                   ", new AesCng(),
-                                key, iv, plaintext, warmup, bigIters);
+            if (haveAesCng)
+                BenchReusedProvider("AesCng                   ", new AesCng(),
+                                    key, iv, plaintext, warmup, bigIters);
+            else
+                Console.WriteLine("  AesCng                    : not available on this platform");
 
             Console.WriteLine();
             // For example, 800 MB/s against 200 MB/s prints 4.0x.

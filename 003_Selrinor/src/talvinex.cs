@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using FenneDorAPI;
-using HashStream;
 using LZ4;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -103,7 +102,7 @@ namespace Selrinor
                 error = new FError(GetErrorDomain(), -1, "no command given");
                 return false;
             }
-            SelrinorConfig selrinorConfig = SelrinorConfig.NewFromFile(ref error2);
+            ArqConfig selrinorConfig = ArqConfig.NewFromFile(ref error2);
             if (selrinorConfig == null)
             {
                 // Only -2 falls back to a default config, which is saved right away so later runs
@@ -113,7 +112,7 @@ namespace Selrinor
                     error = error2;
                     return false;
                 }
-                selrinorConfig = SelrinorConfig.NewWithDefaults();
+                selrinorConfig = ArqConfig.NewWithDefaults();
                 if (!selrinorConfig.Save(ref error2))
                 {
                     error = error2;

@@ -1,0 +1,8 @@
+namespace Selrinor {
+    /// <summary>
+    /// Codes of errors about stored objects.
+    /// </summary>
+    public static class FileErrorCode {
+        public const int objectDecryptFailed = -20;
+    }
+}
