@@ -10,7 +10,7 @@ namespace Selrinor{
     /// </summary>
     public class ActivityErrorRecorder {
         public ActivityErrorRecorder(
-            SelrinorServer theSelrinorServer,
+            ArqServer theSelrinorServer,
             string theActivityUUID){
             _selrinorServer = theSelrinorServer;
             _activityUUID = theActivityUUID;
@@ -49,7 +49,7 @@ namespace Selrinor{
         }
 
         
-        private readonly SelrinorServer _selrinorServer;
+        private readonly ArqServer _selrinorServer;
         private readonly string _activityUUID;
         
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -11,7 +11,7 @@ namespace Selrinor {
     /// </summary>
     public class Agent : VolumeManagerListener, RestoreJobManagerDelegate, BackupSetDownloadManagerDelegate, BackupSetUploadManagerDelegate {
         public static string GetAppVersion() {
-            return System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).FileVersion;
+            return System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Agent).Assembly.Location).FileVersion;
         }
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

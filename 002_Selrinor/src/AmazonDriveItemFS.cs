@@ -127,7 +127,7 @@ namespace Selrinor {
                 return null;
             }
 
-            string parentPath = thePath.GetStringByDeletingLastPathComponent();
+            string parentPath = Strings.GetStringByDeletingLastPathComponent(thePath);
 
             bool parentIsDir = false;
             string parentItemId = null;
@@ -140,7 +140,7 @@ namespace Selrinor {
                 return null;
             }
 
-            return _amazonDrive.ItemInDirectoryItemIdWithName(parentItemId, parentPath, thePath.GetLastPathComponent(), theOD, ref error);
+            return _amazonDrive.ItemInDirectoryItemIdWithName(parentItemId, parentPath, Strings.GetLastPathComponent(thePath), theOD, ref error);
         }
 
         public byte[] ContentsOfFile(string thePath, DataTransferDelegate theDTD, OpDelegate theOD, ref FError error) {
@@ -227,7 +227,7 @@ namespace Selrinor {
                 return null;
             }
 
-            string parentPath = thePath.GetStringByDeletingLastPathComponent();
+            string parentPath = Strings.GetStringByDeletingLastPathComponent(thePath);
 
             bool parentIsDir = false;
             FError parentPathExistsError = null;
@@ -259,7 +259,7 @@ namespace Selrinor {
                 }
             }
 
-            string lastPathComponent = thePath.GetLastPathComponent();
+            string lastPathComponent = Strings.GetLastPathComponent(thePath);
             bool didReplaceExisting = false;
             // The upload itself runs outside the lock. The cache updates that follow are also
             // unlocked in this method.
@@ -443,12 +443,12 @@ namespace Selrinor {
                     return null;
                 }
 
-                string parentPath = thePath.GetStringByDeletingLastPathComponent();
+                string parentPath = Strings.GetStringByDeletingLastPathComponent(thePath);
                 string parentItemId = LockedCreateDirectory(parentPath, theOD, ref error);
                 if (parentItemId == null) {
                     return null;
                 }
-                string directoryName = thePath.GetLastPathComponent();
+                string directoryName = Strings.GetLastPathComponent(thePath);
 
                 itemId = _amazonDrive.CreateDirectory(directoryName, parentItemId, theOD, ref error);
                 if (itemId == null) {
@@ -464,7 +464,7 @@ namespace Selrinor {
                 // will not already have directory amongst parentItemIdsByName! so add it manually:
                 Item item = new Item();
                 item.ItemId = itemId;
-                item.Name = thePath.GetLastPathComponent();
+                item.Name = Strings.GetLastPathComponent(thePath);
                 item.IsDirectory = true;
                 item.CreatedDateUtc = startTime;
 
@@ -494,7 +494,7 @@ namespace Selrinor {
                 return _rootFolderId;
             }
 
-            string parentPath = thePath.GetStringByDeletingLastPathComponent();
+            string parentPath = Strings.GetStringByDeletingLastPathComponent(thePath);
 
             if (!_itemIdCache.DirIsLoaded(parentPath)) {
                 log.Debug("itemidForPath(" + thePath + "): querying contents of " + thePath + " because cache not loaded");

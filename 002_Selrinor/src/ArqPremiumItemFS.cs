@@ -12,7 +12,7 @@ namespace Selrinor {
 	public class ArqPremiumItemFS : ItemFS {
 		private static readonly log4net.ILog log = log4net.LogManager.GetLogger (MethodBase.GetCurrentMethod ().DeclaringType);
 
-		private ArqPremiumStorage _arqPremiumStorage;
+		private SelrinorPremiumStorage _arqPremiumStorage;
 		/// <summary>
 		/// The password is kept so the computer status can be checked again later.
 		/// </summary>
@@ -22,7 +22,7 @@ namespace Selrinor {
 		public ArqPremiumItemFS (string thePassword, string theComputerSerial, string theRegionName) {
 			_gcsCreds = thePassword;
 			_computerSerial = theComputerSerial;
-			_arqPremiumStorage = new ArqPremiumStorage (thePassword, theComputerSerial, theRegionName);
+			_arqPremiumStorage = new SelrinorPremiumStorage (thePassword, theComputerSerial, theRegionName);
 		}
 
 		public string GetErrorDomain () {

@@ -222,7 +222,7 @@ namespace Selrinor {
 			return this.SaveBackupPlan(theBackupPlan, true, ref error);
 		}
 
-		// Saves the plan; when setSyncNeeded is true, updated_at is set to now after the insert or update.
+		// Saves the plan; when setSyncNeeded is true, the row is flagged sync_needed.
 		public BackupPlan SaveBackupPlan(BackupPlan theBackupPlan, bool setSyncNeeded, ref FError error) {
 			if(theBackupPlan == null) {
 				error = new FError(GetErrorDomain(), -1, "cannot save; backup plan is nil");
@@ -247,111 +247,13 @@ namespace Selrinor {
 				}
 			}
 
-			// Insert or update and the sync timestamp run in one transaction, so a false result
-			// undoes both.
-			this._dbq.InTransaction((ArqDatabase db1, ref bool rollback) => {
-				ret = theBackupPlan;
-				bool fResult = true;
-
-				// insert or update
-				if(ret.PlanDbId == null) {
-					// The plist data is written as a base64 temp file first; if that fails nothing
-					// is inserted.
-					using(TempString planPlistXBinary = Base64String.EncodeToTempFile(theBackupPlan.PlanPlistXBinary, ref myError)) {
-						if(planPlistXBinary == null) {
-							fResult = false;
-						} else {
-							// New rows start with no last backup or failure time, no reinitialize
-							// flags and an uninitialized backup set, whatever the plan object
-							// holds.
-							string sql = "INSERT INTO backup_plans (uuid, name, critical, wake_for_backup, active, storage_location_id, last_backed_up_at, last_failed_at, plan_json, plan_xml2, plan_plist_xbinary, reinitialize_backup_set, reinitialize_backup_set_with_empty_dirs, backup_set_is_initialized, fennedor_minimum_version, arq_version_last_ran, fennedor_computer_uuid, created_at, updated_at) VALUES (?, ?, ?, ?, ?, ?, 0, 0, ?, ?, ?, 0, 0, 0, ?, ?, ?, ?, ?)";
-							List<object> argsList = new List<object>();
-							argsList.Add(ret.PlanUUID);
-							argsList.Add(ret.Name);
-							argsList.Add(ret.Critical ? 1 : 0);
-							argsList.Add(ret.WakeForBackup ? 1 : 0);
-							argsList.Add(ret.Active ? 1 : 0);
-							if(ret.StorageLocationDbId == null) {
-								argsList.Add(null);
-							} else {
-								argsList.Add((long)ret.StorageLocationDbId);
-							}
-							argsList.Add(JSONSerialization.JSONStringWithDictionary(ret.PlanJSON, false));
-							argsList.Add(ret.PlanXML2);
-							argsList.Add(Encoding.UTF8.GetBytes((string)planPlistXBinary)); // BLOB
-							argsList.Add(ret.FenneDorMinimumVersion);
-							argsList.Add(ret.ArqVersionLastRan);
-							argsList.Add(ret.FenneDorComputerUUID);
-							argsList.Add(Arq5DateString(ret.CreationDateUtc));
-							argsList.Add(Arq5DateString(ret.UpdatedDateUtc));
-							fResult = db1.Update(sql, argsList, ref myError);
-						}
-					}
-					if(!fResult) {
-						ret = null;
-					} else {
-						// The new row id is stored on the plan so the sync update and the re-read
-						// below can find it.
-						ret.PlanDbId = db1.LastInsertRowId;
-					}
-				} else {
-					using(TempString planPlistXBinary = Base64String.EncodeToTempFile(theBackupPlan.PlanPlistXBinary, ref myError)) {
-						if(planPlistXBinary == null) {
-							fResult = false;
-						} else {
-							string sql = "UPDATE backup_plans SET uuid = ?, name = ?, critical = ?, wake_for_backup = ?, active = ?, storage_location_id = ?, last_backed_up_at = ?, last_failed_at = ?, plan_json = ?, plan_xml2 = ?, plan_plist_xbinary = ?, reinitialize_backup_set = ?, reinitialize_backup_set_with_empty_dirs = ?, backup_set_is_initialized = ?, fennedor_minimum_version = ?, arq_version_last_ran = ?, fennedor_computer_uuid = ?, created_at = ?, updated_at = ? WHERE id = ?";
-							List<object> argsList = new List<object>();
-							argsList.Add(ret.PlanUUID);
-							argsList.Add(ret.Name);
-							argsList.Add(ret.Critical ? 1 : 0);
-							argsList.Add(ret.WakeForBackup ? 1 : 0);
-							argsList.Add(ret.Active ? 1 : 0);
-							if(ret.StorageLocationDbId == null) {
-								argsList.Add(null);
-							} else {
-								argsList.Add(ret.StorageLocationDbId);
-							}
-							// Missing backup and failure times are stored as 0.
-							argsList.Add(ret.LastBackedUpUtc == null ? 0 : ((DateTime)ret.LastBackedUpUtc).UnixTime());
-							argsList.Add(ret.LastFailedUtc == null ? 0 : ((DateTime)ret.LastFailedUtc).UnixTime());
-							argsList.Add(JSONSerialization.JSONStringWithDictionary(ret.PlanJSON, false));
-							argsList.Add(ret.PlanXML2);
-							argsList.Add(planPlistXBinary);
-							argsList.Add(ret.ReinitializeBackupSet ? 1 : 0);
-							argsList.Add(ret.ReinitializeBackupSetWithEmptyDirs ? 1 : 0);
-							argsList.Add(ret.BackupSetIsInitialized ? 1 : 0);
-							argsList.Add(ret.FenneDorMinimumVersion);
-							argsList.Add(ret.ArqVersionLastRan);
-							argsList.Add(ret.FenneDorComputerUUID);
-							argsList.Add(Arq5DateString(ret.CreationDateUtc));
-							argsList.Add(Arq5DateString(ret.UpdatedDateUtc));
-							argsList.Add(ret.PlanDbId);
-							fResult = db1.Update(sql, argsList, ref myError);
-						}
-					} // ret.PlanDbId != null
-				}
-				if(ret != null) {
-					if(setSyncNeeded) {
-						// NOTE: "UPDATE backup_plans SET updated_at = updated_at WHERE id = ?" did not trigger the trigger.
-						// It might work in later versions of sqlite.
-						long planDbId = ret.PlanDbId != null ? (long)ret.PlanDbId : db1.LastInsertRowId;
-						// Writing the current Unix time rather than re-assigning updated_at to
-						// itself is what makes the row change fire the update trigger that marks
-						// the plan as needing sync.
-						if(!db1.Update("UPDATE backup_plans SET updated_at = ? WHERE id = ?", new List<object>() { DateTime.UtcNow.UnixTime(), planDbId }, ref myError)) {
-							fResult = false;
-						}
-					}
-				}
-				rollback = !fResult;
-			});
-			if(ret == null) {
-				error = myError;
-			}
+			// AddBackupPlan writes the real backup_plans columns (json, active, storage_location_id,
+			// last_backed_up, sync_needed) in one transaction.
+			ret = this.AddBackupPlan(theBackupPlan, setSyncNeeded, ref error);
 
 			if(ret != null) {
 				// The plan is re-read from the database so callers and delegates get the stored
-				// values, including the new row id and the updated_at written above, not the
+				// values, including the new row id and the updated_time written above, not the
 				// object passed in.
 				ret = this.BackupPlanWithDbId((long)ret.PlanDbId, ref error);
 			}
@@ -390,10 +292,13 @@ namespace Selrinor {
 					return null;
 				}
 			}
-			// Volume watching is started or stopped on the main queue, synchronously, so the watch
-			// state matches the saved plan before this method returns.
+			// Schedules are rechecked, and a running backup of a modified plan restarted, on the main
+			// queue, synchronously, so both match the saved plan before this method returns.
 			DispatchQueue.GetMainQueue().ProcessSync(() => {
-				this._agent.StopOrStartWatchingVolumesForBackupPlan(ret);
+				this._agent.CheckBackupSchedules();
+				if(theBackupPlan.PlanDbId != null) {
+					this._agent.BackupPlanWasModified(ret);
+				}
 			});
 			return ret;
 		}

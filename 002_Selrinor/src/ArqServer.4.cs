@@ -662,16 +662,7 @@ namespace Selrinor{
                 return false;
             }
             FError myError = null;
-            // The exclude items of plans at this location are deleted before the location row, in
-            // one transaction, so a failure leaves both in place.
             this._dbq.InTransaction (delegate (ArqDatabase db, ref bool rollback) {
-                ret = db.ExecuteUpdate ("DELETE FROM backup_exclude_items WHERE backup_plan_id IN (SELECT id FROM backup_plans WHERE storage_location_id = ?)", new List<object> {
-                    theDbId
-                });
-                if (!ret) {
-                    myError = db.LastError (); rollback = true;
-                    return;
-                }
                 ret = db.ExecuteUpdate ("DELETE FROM storage_locations WHERE id = ?",
                                               new List<object> { theDbId } );
                 if (!ret) {
@@ -684,12 +675,10 @@ namespace Selrinor{
                 return false;
             }
 
-            // The object read before the delete is saved back as inactive. With no DbId row left,
-            // the UPDATE touches nothing, and the reload by DbId then fails with "not found".
+            // The row is gone, so the delegate is told of the location as inactive.
             sl.Active = false;
-            sl = SaveStorageLocation (sl, ref error);
-            if (sl == null) {
-                return false;
+            if (Delegate != null) {
+                Delegate.ArqServerStorageLocationWasModified (sl);
             }
 
             // remove cached backups

@@ -112,7 +112,7 @@ namespace Selrinor
             var allStorageLocations_tmp = new List<StorageLocation>();
             var allBackupPlans_tmp = new List<BackupPlan>();
             var updatedActivities_tmp = new List<Activity>();
-            if (!_db.DoInTransaction((ArqDatabase db, ref bool rollback) =>
+            if (!DoInTransaction((ArqDatabase db, ref bool rollback) =>
             {
                 using (var rs = db.ExecuteQuery("PRAGMA foreign_keys"))
                 {
@@ -233,7 +233,7 @@ namespace Selrinor
         {
             FError myError = null;
             bool ret = false;
-            if (!_db.DoInTransaction((ArqDatabase db, ref bool rollback) =>
+            if (!DoInTransaction((ArqDatabase db, ref bool rollback) =>
             {
                 using (var rs = db.ExecuteQuery("PRAGMA foreign_keys"))
                 {
@@ -265,7 +265,7 @@ namespace Selrinor
                 foreach (var activity in theActivities)
                 {
                     // Activities are matched by their UUID, not by a numeric database id.
-                    if (!db.ExecuteUpdate("UPDATE activities SET sync_needed = 1 WHERE id = ?", activity.UUID))
+                    if (!db.ExecuteUpdate("UPDATE activities SET sync_needed = 1 WHERE uuid = ?", activity.UUID))
                     {
                         myError = db.LastError();
                         rollback = true;
@@ -293,7 +293,7 @@ namespace Selrinor
         {
             FError myError = null;
             bool ret = false;
-            if (!_db.DoInTransaction((ArqDatabase db, ref bool rollback) =>
+            if (!DoInTransaction((ArqDatabase db, ref bool rollback) =>
             {
                 using (var rs = db.ExecuteQuery("PRAGMA foreign_keys"))
                 {
@@ -337,7 +337,7 @@ namespace Selrinor
         {
             FError myError = null;
             var ret = false;
-            if (!_db.DoInTransaction((ArqDatabase db, ref bool rollback) =>
+            if (!DoInTransaction((ArqDatabase db, ref bool rollback) =>
             {
                 using (var rs = db.ExecuteQuery("PRAGMA foreign_keys"))
                 {
@@ -368,11 +368,20 @@ namespace Selrinor
             return true;
         }
 
+        // Runs theAction in one transaction on the queue's database; false when the transaction
+        // could not begin, commit or roll back.
+        private bool DoInTransaction(ArqDatabaseQueue.TransactionAction theAction)
+        {
+            bool ret = false;
+            _dbq.InDatabase((ArqDatabase db) => { ret = db.DoInTransaction(theAction); });
+            return ret;
+        }
+
         private BackupPlan AddBackupPlan(BackupPlan theBackupPlan, bool setSyncNeeded, ref FError error)
         {
             FError myError = null;
             BackupPlan ret = null;
-            if (!_db.DoInTransaction((ArqDatabase db, ref bool rollback) =>
+            if (!DoInTransaction((ArqDatabase db, ref bool rollback) =>
             {
                 // A failure here sets myError but leaves rollback false, so the transaction is not
                 // asked to roll back. ret stays null, so the caller still receives null and the
@@ -476,9 +485,11 @@ namespace Selrinor
                     // dropped.
                     updateValues.Add((long)Dates.TimeIntervalSince1970(now));
                     updateValues.Add(jsonStr);
+                    updateValues.Add(theBackupPlan.StorageLocationDbId);
+                    updateValues.Add(theBackupPlan.LastBackedUpUtc.HasValue ? (object)Dates.TimeIntervalSince1970(theBackupPlan.LastBackedUpUtc.Value) : null);
                     updateValues.Add(setSyncNeeded ? 1 : 0);
                     updateValues.Add(theBackupPlan.PlanDbId.Value);
-                    if (!db.ExecuteUpdate("UPDATE backup_plans SET active = ?, updated_time = ?, json = ?, sync_needed = ? WHERE id = ?", updateValues))
+                    if (!db.ExecuteUpdate("UPDATE backup_plans SET active = ?, updated_time = ?, json = ?, storage_location_id = ?, last_backed_up = ?, sync_needed = ? WHERE id = ?", updateValues))
                     {
                         myError = db.LastError();
                         rollback = true;
@@ -498,17 +509,163 @@ namespace Selrinor
                 error = myError.CopyWithStackTrace();
                 return null;
             }
-            // Schedules are rechecked after every successful save, new or existing. Only a plan
-            // that already had a PlanDbId triggers BackupPlanWasModified, and it is passed the
-            // rebuilt plan.
-            _agent.CheckBackupSchedules();
-
-            if (theBackupPlan.PlanDbId.HasValue)
-            {
-                _agent.BackupPlanWasModified(ret);
-            }
-            
+            // SaveBackupPlan, the caller, rechecks schedules on the main queue.
             return ret;
+        }
+
+        // Helpers of the ProSync methods (ArqServer.cs) and AgentActivityDidChange. Each runs its
+        // statements on the database it is given (or, for the plan and location writers, on the
+        // queue's database, joining the transaction the caller holds).
+        private delegate T RowReader<T>(ArqResultSet rs, ref FError error);
+
+        private static List<T> ReadRows<T>(ArqDatabase theDB, string theSQL, List<object> theArgs, RowReader<T> theReader, out FError error)
+        {
+            error = null;
+            List<T> ret = new List<T>();
+            using (ArqResultSet rs = theDB.ExecuteQuery(theSQL, theArgs))
+            {
+                if (rs is null)
+                {
+                    error = theDB.LastError();
+                    return null;
+                }
+                while (rs.Next())
+                {
+                    T item = theReader(rs, ref error);
+                    if (item == null)
+                    {
+                        return null;
+                    }
+                    ret.Add(item);
+                }
+            }
+            return ret;
+        }
+
+        private static bool ExecuteUpdate(ArqDatabase theDB, string theSQL, List<object> theArgs, out FError error)
+        {
+            error = null;
+            if (!theDB.ExecuteUpdate(theSQL, theArgs))
+            {
+                error = theDB.LastError();
+                return false;
+            }
+            return true;
+        }
+
+        private List<StorageLocation> AllStorageLocations(ArqDatabase theDB, out FError error)
+        {
+            return ReadRows<StorageLocation>(theDB, "SELECT * FROM storage_locations ORDER BY id", new List<object>(), StorageLocation.New, out error);
+        }
+
+        private List<BackupPlan> AllBackupPlans(ArqDatabase theDB, out FError error)
+        {
+            return ReadRows<BackupPlan>(theDB, "SELECT * FROM backup_plans ORDER BY id", new List<object>(), BackupPlan.New, out error);
+        }
+
+        private List<Activity> AllActivitiesUpdatedTimestampGreaterThan(double theTimestamp, ArqDatabase theDB, out FError error)
+        {
+            List<Activity> ret = ReadRows<Activity>(theDB, "SELECT * FROM activities WHERE updated_time > ? ORDER BY id", new List<object> { theTimestamp }, (ArqResultSet rs, ref FError e) => new Activity(rs), out error);
+            if (ret != null)
+            {
+                FillMaxErrorSeverityForActivities(ret, theDB);
+            }
+            return ret;
+        }
+
+        private bool SetSyncNeededOnAllBackupPlans(ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE backup_plans SET sync_needed = 1", new List<object>(), out error);
+        }
+
+        private bool SetSyncNeededOnAllStorageLocations(ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE storage_locations SET sync_needed = 1", new List<object>(), out error);
+        }
+
+        private bool UnsetSyncNeededForAllBackupPlans(ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE backup_plans SET sync_needed = 0 WHERE sync_needed = 1", new List<object>(), out error);
+        }
+
+        private bool UnsetSyncNeededForAllStorageLocations(ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE storage_locations SET sync_needed = 0 WHERE sync_needed = 1", new List<object>(), out error);
+        }
+
+        private bool UnsetSyncNeededForAllActivities(ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE activities SET sync_needed = 0 WHERE sync_needed = 1", new List<object>(), out error);
+        }
+
+        /// <summary>
+        /// Writes a plan as it is (json, active, storage location, last backup) into its row;
+        /// sync_needed is set to theSyncNeeded. theNotify tells the delegate.
+        /// </summary>
+        private bool UpdateBackupPlan(BackupPlan thePlan, bool theSyncNeeded, bool theNotify, out FError error)
+        {
+            FError myError = null;
+            string json = JSONSerialization.StringWithObject(thePlan.ToJSON(), ref myError);
+            bool ret = json != null;
+            if (ret)
+            {
+                _dbq.InDatabase((ArqDatabase db) => {
+                    ret = ExecuteUpdate(db, "UPDATE backup_plans SET active = ?, updated_time = ?, json = ?, storage_location_id = ?, last_backed_up = ?, sync_needed = ? WHERE id = ?", new List<object> {
+                        thePlan.Active ? 1 : 0, Dates.TimeIntervalSince1970(thePlan.UpdatedDateUtc), json, thePlan.StorageLocationDbId,
+                        thePlan.LastBackedUpUtc.HasValue ? (object)Dates.TimeIntervalSince1970(thePlan.LastBackedUpUtc.Value) : null,
+                        theSyncNeeded ? 1 : 0, thePlan.PlanDbId.Value }, out myError);
+                });
+            }
+            error = myError;
+            if (ret && theNotify && Delegate != null)
+            {
+                Delegate.ArqServerBackupPlanWasModified(thePlan);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Writes a storage location as it is (json, active) into its row; sync_needed is set to
+        /// theSyncNeeded. theNotify tells the delegate.
+        /// </summary>
+        private bool UpdateStorageLocation(StorageLocation theStorageLocation, bool theSyncNeeded, bool theNotify, out FError error)
+        {
+            FError myError = null;
+            string json = JSONSerialization.StringWithObject(theStorageLocation.ToJSON(), ref myError);
+            bool ret = json != null;
+            if (ret)
+            {
+                _dbq.InDatabase((ArqDatabase db) => {
+                    ret = ExecuteUpdate(db, "UPDATE storage_locations SET active = ?, updated_time = ?, json = ?, sync_needed = ? WHERE id = ?", new List<object> {
+                        theStorageLocation.Active ? 1 : 0, Dates.TimeIntervalSince1970(DateTime.UtcNow), json, theSyncNeeded ? 1 : 0, theStorageLocation.DbId.Value }, out myError);
+                });
+            }
+            error = myError;
+            if (ret && theNotify && Delegate != null)
+            {
+                Delegate.ArqServerStorageLocationWasModified(theStorageLocation);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Writes an activity's state into its row (the columns InsertActivity writes and Activity
+        /// reads), found by UUID; sync_needed is set to theSyncNeeded.
+        /// </summary>
+        private bool UpdateActivityInDB(Activity theActivity, bool theSyncNeeded, ArqDatabase theDB, out FError error)
+        {
+            return ExecuteUpdate(theDB, "UPDATE activities SET updated_time = ?, data_version = ?, type = ?, sub_type = ?, message = ?, processed_bytes = ?, total_bytes = ?, processed_files = ?, total_files = ?," +
+                " uploaded_bytes = ?, uploaded_files_count = ?, current_file = ?, finished_time = ?, snapshot_path = ?, aborted = ?, abort_reason = ?, plan_uuid = ?, backup_plan_id = ?, storage_location_id = ?," +
+                " activity_log_path = ?, remote_activity_log_dir = ?, error_count = ?, selected_keys = ?, restore_option = ?, restore_destination = ?, restore_from_date = ?, pause_reason = ?, sync_needed = ? WHERE uuid = ?",
+                new List<object> {
+                    Dates.TimeIntervalSince1970(theActivity.UpdatedDateUTC), theActivity.DataVersion, theActivity.Type, theActivity.SubType, theActivity.Message,
+                    theActivity.CountOfBytes, theActivity.TotalBytes, theActivity.CountOfFiles, theActivity.TotalFiles, theActivity.CountOfBytesUploaded, theActivity.CountOfFilesUploaded,
+                    theActivity.CurrentFile, theActivity.FinishedDateUTC.HasValue ? (object)Dates.TimeIntervalSince1970(theActivity.FinishedDateUTC.Value) : null,
+                    theActivity.SnapshotPath, theActivity.Aborted, theActivity.AbortReason, theActivity.BackupSetUUID, theActivity.BackupPlanDbId, theActivity.StorageLocationDbId,
+                    theActivity.ActivityLogPath, theActivity.RemoteActivityLogDir, theActivity.ErrorCount,
+                    theActivity.SelectedKeys != null ? String.Join("\n", theActivity.SelectedKeys) : null, theActivity.RestoreOption, theActivity.RestoreDestination,
+                    theActivity.RestoreFromDate.HasValue ? (object)Dates.TimeIntervalSince1970(theActivity.RestoreFromDate.Value) : null,
+                    theActivity.PauseReason, theSyncNeeded ? 1 : 0, theActivity.UUID }, out error);
         }
     }
 }

@@ -366,12 +366,12 @@ namespace Selrinor
 
         /// <summary>
         /// Only the web socket and request managers are shut down here. Both exist only after
-        /// FinishInit has run.
+        /// FinishInit has run, so a start that stopped earlier has nothing to shut down.
         /// </summary>
         public void WindowsServiceWillShutDown()
         {
-            this._webSocketManager.ShutDown();
-            this._requestManager.ShutDown();
+            this._webSocketManager?.ShutDown();
+            this._requestManager?.ShutDown();
         }
 
         public List<FError> InitializationErrors {

@@ -68,7 +68,7 @@ namespace Selrinor {
                 } else {
                     // Code -2 means the bucket is not reachable with this key, as opposed to -1
                     // for a malformed path.
-                    error.SetError(GetErrorDomain(), -2, "The B2 application key is restricted to bucket(s) " + string.Join(", ", allowedBucketIdsByName.Keys) + "; it does not have access to bucket '" + theBucketName + "'");
+                    error = new FError(GetErrorDomain(), -2, "The B2 application key is restricted to bucket(s) " + string.Join(", ", allowedBucketIdsByName.Keys) + "; it does not have access to bucket '" + theBucketName + "'");
                     return null;
                 }
             } else {
@@ -88,7 +88,7 @@ namespace Selrinor {
                 // When the bucket is missing, error is set but the null bucketId is still returned
                 // through the normal path.
                 if (bucketId == null) {
-                    error.SetError(GetErrorDomain(), -2, "bucket '" + theBucketName + "' not found");
+                    error = new FError(GetErrorDomain(), -2, "bucket '" + theBucketName + "' not found");
                 }
                 return bucketId;
             }
@@ -132,7 +132,7 @@ namespace Selrinor {
                 bucketName = match2.Groups[1].Value;
                 path = "/";
             } else {
-                error.SetError(GetErrorDomain(), -1, "invalid path -- must be of the format /bucket or /bucket/path");
+                error = new FError(GetErrorDomain(), -1, "invalid path -- must be of the format /bucket or /bucket/path");
                 return null;
             }
             
@@ -149,7 +149,7 @@ namespace Selrinor {
             // slash.
             System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(theFullPath, "^/([^/]+)/(.+)");
             if (!match.Success) {
-                error.SetError(GetErrorDomain(), -1, "invalid file path: must begin with bucket name");
+                error = new FError(GetErrorDomain(), -1, "invalid file path: must begin with bucket name");
                 return null;
             }
             string bucketName = match.Groups[1].Value;
@@ -171,7 +171,7 @@ namespace Selrinor {
         public bool RemoveFileAtPath(string theFullPath, string theFileId, OpDelegate theOD, ref FError error) {
             System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(theFullPath, "^/([^/]+)/(.+)");
             if (!match.Success) {
-                error.SetError(GetErrorDomain(), -1, "invalid file path: must begin with bucket name");
+                error = new FError(GetErrorDomain(), -1, "invalid file path: must begin with bucket name");
                 return false;
             }
             string objectPath = match.Groups[2].Value;

@@ -28,7 +28,7 @@ namespace Selrinor {
 				}
 				return ret;
 			} catch(Exception ex) {
-				error.SetError(B2.GetErrorDomain(), -1, "error parsing list-buckets JSON: " + ex.ToString());
+				error = new FError(B2.GetErrorDomain(), -1, "error parsing list-buckets JSON: " + ex.ToString());
 				return null;
 			}
 		}

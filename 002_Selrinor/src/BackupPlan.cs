@@ -114,9 +114,9 @@ namespace Selrinor
 
                 var theDbid = rs.GetLongForColumn("id");
                 // Any nonzero integer in sync_needed counts as true.
-                var theSyncNeeded = rs.GetIntForColumn("sync_needed") != 0;
+                var theSyncNeeded = rs.ContainsColumn("sync_needed") && rs.GetIntForColumn("sync_needed") != 0;
                 DateTime? theLastBackedUpUtc = null;
-                if (!rs.ColumnIsNull("last_backed_up"))
+                if (rs.ContainsColumn("last_backed_up") && !rs.ColumnIsNull("last_backed_up"))
                 {
                     // last_backed_up holds seconds since the Unix epoch as a double, so fractional
                     // seconds are kept.

@@ -10,6 +10,8 @@ namespace Selrinor
     /// </summary>
     public class BackupRecordList
     {
+        private List<BackupRecord> _reverseChronoBackupRecords;
+
         public BackupRecordList(List<BackupRecord> theReverseChronoBackupRecords)
         {
             _reverseChronoBackupRecords = new List<BackupRecord>();

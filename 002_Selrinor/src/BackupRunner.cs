@@ -828,7 +828,7 @@ namespace Selrinor
                     Stop(theError.Description);
                 }
 
-                if (theError.IsErrorWithDomainAndCode(ArqPremiumStorageConstants.ErrorDomain, 500))
+                if (theError.IsErrorWithDomainAndCode(SelrinorPremiumStorageConstants.ErrorDomain, 500))
                 {
                     Stop(theError.Description);
                 }
@@ -2267,7 +2267,7 @@ namespace Selrinor
             if (_originalBackupPlan.NeedsArq5Buckets)
             {
                 log.Debug("adding Arq 5 buckets to plan");
-                BackupPlan newBackupPlan = _arqServer.AddArq5BucketsToBackupPlanWithDbId(_originalBackupPlan.PlanDbId.Value, ref error);
+                BackupPlan newBackupPlan = _arqServer.AddSelrinor5BucketsToBackupPlanWithDbId(_originalBackupPlan.PlanDbId.Value, ref error);
                 if (newBackupPlan == null)
                 {
                     return false;
@@ -4427,7 +4427,7 @@ namespace Selrinor
                     latestBackupRecords.Add(latestBackupRecord);
                 }
 
-                if (!_arqServer.UploadArqPremiumStats(_originalBackupPlan.PlanUUID, _originalBackupPlan.Name, (ulong)totalStoredBytes.Value, latestBackupRecords, this, ref internalError))
+                if (!_arqServer.UploadSelrinorPremiumStats(_originalBackupPlan.PlanUUID, _originalBackupPlan.Name, (ulong)totalStoredBytes.Value, latestBackupRecords, this, ref internalError))
                 {
                     log.Error("error uploading Arq Premium info: " + internalError.Description);
                     if (internalError.Code == 401)
@@ -4576,7 +4576,7 @@ namespace Selrinor
                 json["deepArchiveBytes"] = deepArchiveBytes;
                 json["deepArchiveFiles"] = deepArchiveFiles;
 
-                ArqProService service = new ArqProService();
+                SelrinorProService service = new SelrinorProService();
                 if (!service.SaveBackupPlanStats(json, ref error))
                 {
                     return false;

@@ -17,6 +17,9 @@ namespace Selrinor {
         public FError(string domain, int code, string description) : this(domain, code, description, null) {
         }
 
+        public FError(string domain, long code, string description) : this(domain, (int)code, description, null) {
+        }
+
         public FError(string domain, int code, string description, UserInfo userInfo) {
             Domain = domain;
             Code = code;

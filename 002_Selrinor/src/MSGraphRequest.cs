@@ -208,7 +208,7 @@ namespace Selrinor
             // Needs an empty stream at position 0. Execute resets it before each attempt.
             if (theResponseBody.Length > 0 || theResponseBody.Position > 0)
             {
-                error = new FError(Dropbox.GetErrorDomain(), -1, "MSGraphRequest response stream length must be 0");
+                error = new FError(MSGraphConstants.ErrorDomain, -1, "MSGraphRequest response stream length must be 0");
                 return false;
             }
 
@@ -309,7 +309,7 @@ namespace Selrinor
         {
             string f = Strings.WWWFormURLEncodedString(new Dictionary<string, string>
             {
-                {"client_id", Strings.ArqDecodedString(OneDriveConstants.ClientId)},
+                {"client_id", Strings.ArqDecodedString(MSGraphConstants.ClientId)},
                 {"client_secret", Strings.ArqDecodedString(EncodedSecrets.MSGraphClientSecret)},
                 {"redirect_uri", "https://store.vendor.example/oauth"},
                 {"refresh_token", this._refreshToken},

@@ -75,6 +75,9 @@ namespace Selrinor {
                 sec.SetAccessRule(new FileSystemAccessRule(systemIdentity, FileSystemRights.FullControl, AccessControlType.Allow));
                 File.SetAccessControl(winPath, sec);
             }
+            catch(PlatformNotSupportedException e) {
+                log.Warn("file permissions are not supported here; " + winPath + " keeps its default permissions: " + e.Message);
+            }
             catch(Exception e) {
                 error = new FError(GetErrorDomain(), -1, "error setting permissions on " + winPath + ": " + e.Message);
                 return false;

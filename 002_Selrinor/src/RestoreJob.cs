@@ -213,6 +213,8 @@ namespace Selrinor
 		/// each worker can pop exactly one and stop.
 		/// </summary>
 		public void TreeWasProcessed() {
+			// Only when the last selected item is done: other selected items may still be queued.
+			if (Interlocked.Decrement(ref _remainingSelectedItems) > 0) return;
 			// Push a sentinel for each thread to tell them we're done with the tree.
 			for (int i = 0; i < _threadCount; i++) {
 				PushRestoreItem(new SentinelRestoreItem());
@@ -728,6 +730,7 @@ namespace Selrinor
 			_totalFiles = 0;
 			using (BufferSet bufferSet = new BufferSet()) {
 				string commonRelDir = CommonRelativeDir();
+				_remainingSelectedItems = _selectedRelativePaths.Count;
 				foreach (string selectedRelativePath in _selectedRelativePaths) {
 					Node node = null;
 					if (_snapshot != null) {
@@ -1011,6 +1014,7 @@ namespace Selrinor
 		
 		private long _totalBytes;
 		private long _totalFiles;
+		private int _remainingSelectedItems;
 		
 		private StorageLocationFS _slfs;
 

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace Selrinor {
     public class SelrinorProService {
-        private static readonly log4net.ILog log;
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private static readonly string SHARED_SECRET = "<SHARED_SECRET>";
 
         public static string GetErrorDomain() {

@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using LitJson;
 using log4net;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -17,7 +16,7 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 
 namespace Selrinor {
-    public partial class SelrinorServer : AgentDelegate, FenneDorConfigDelegate {
+    public partial class ArqServer : AgentDelegate, FenneDorConfigDelegate {
         #region Interface
         public Activity StartSelrinor5RestoreJob(JObject theParams, ref FError error) {
             try {
@@ -54,11 +53,11 @@ namespace Selrinor {
                 // Only whether the bucket opens with this password matters; the object is
                 // discarded. The check runs before any activity row is written, so a wrong
                 // password leaves no activity behind.
-                if (Selrinor5Bucket.New(storageLocationFS, planUuid, bucketUuid, encryptionPassword, null, ref error) == null) {
+                if (Arq5Bucket.New(storageLocationFS, planUuid, bucketUuid, encryptionPassword, null, ref error) == null) {
                     return null;
                 }
 
-                var selrinor5Repo = CachedSelrinor5Repo(planUuid, storageLocationId, encryptionPassword, bucketUuid, ref error);
+                var selrinor5Repo = CachedArq5Repo(planUuid, storageLocationId, encryptionPassword, bucketUuid, ref error);
                 if (selrinor5Repo == null) {
                     return null;
                 }
@@ -90,7 +89,7 @@ namespace Selrinor {
                 // The job is handed to the main queue synchronously, so by the time the activity
                 // is returned the agent has already accepted it.
                 DispatchQueue.GetMainQueue().ProcessSync(delegate() {
-                    _agent.StartSelrinor5RestoreJob(activity, activityLogger, storageLocation, planUuid, bucketUuid, rootTreeBlobKey,
+                    _agent.StartArq5RestoreJob(activity, activityLogger, storageLocation, planUuid, bucketUuid, rootTreeBlobKey,
                         encryptionPassword, selectedRelativePath, destinationParams.ToObject<Dictionary<string, object>>(), overwriteExistingFiles);
                 });
                 return activity;
@@ -142,16 +141,16 @@ namespace Selrinor {
         }
 
         public bool UploadSelrinorPremiumStats(string thePlanUUID, string thePlanName, ulong theTotalStoredSize, List<BackupRecord> theBackupRecords, OpDelegate theOD, ref FError error) {
-            var license = SelrinorLicense.NewFromLocalFile(ref error);
+            var license = ArqLicense.NewFromLocalFile(ref error);
             if (license == null) {
                 return false;
             }
-            var selrinorPremiumStorageLocation = SelrinorPremiumStorageLocation(ref error);
+            var selrinorPremiumStorageLocation = ArqPremiumStorageLocation(ref error);
             if (selrinorPremiumStorageLocation == null) {
                 return false;
             }
 
-            SelrinorService selrinorService = new SelrinorService();
+            ArqService selrinorService = new ArqService();
 
             // Retries go on with no upper limit as long as each failure is transient and the op
             // delegate agrees to continue. There is one second between attempts, and the password
@@ -163,7 +162,7 @@ namespace Selrinor {
                 }
                 var passphrase = secret.StringValue;
                 FError selrinorServiceError = null;
-                if (selrinorService.UploadSelrinorPremiumStats(passphrase, license.ComputerSerial,
+                if (selrinorService.UploadArqPremiumStats(passphrase, license.ComputerSerial,
                     thePlanUUID, thePlanName, theTotalStoredSize, theBackupRecords,
                     ref selrinorServiceError)) {
                     break;
@@ -360,14 +359,14 @@ namespace Selrinor {
                 return null;
             }
             var encryptionPassword = secret.StringValue;
-            var buckets = Selrinor5Bucket.Buckets(storageLocationFS, backupPlan.PlanUUID, encryptionPassword, null, ref error);
+            var buckets = Arq5Bucket.Buckets(storageLocationFS, backupPlan.PlanUUID, encryptionPassword, null, ref error);
             if (buckets == null) {
                 return null;
             }
             var glacierFound = false;
             var backupFolderPlansByUUID = new Dictionary<string, BackupFolderPlan>();
             foreach (var bucket in buckets) {
-                if (bucket.StorageType == Selrinor5StorageType.Glacier) {
+                if (bucket.StorageType == Arq5StorageType.Glacier) {
                     // Any Glacier bucket marks the whole backup config as using Glacier.
                     glacierFound = true;
                 }
@@ -409,8 +408,8 @@ namespace Selrinor {
                 backupFolderPlan.ExcludedDrives = new List<Dictionary<string, string>>();
                 // S3 buckets map to STANDARD, or to STANDARD_IA when the plan asks for S3 IA;
                 // every other storage type maps to GLACIER.
-                backupFolderPlan.BlobStorageClass = bucket.StorageType == Selrinor5StorageType.S3 ? "STANDARD" : "GLACIER";
-                if (bucket.StorageType == Selrinor5StorageType.S3 && backupPlan.Selrinor5UseS3IA) {
+                backupFolderPlan.BlobStorageClass = bucket.StorageType == Arq5StorageType.S3 ? "STANDARD" : "GLACIER";
+                if (bucket.StorageType == Arq5StorageType.S3 && backupPlan.Arq5UseS3IA) {
                     backupFolderPlan.BlobStorageClass = "STANDARD_IA";
                 }
                 backupFolderPlan.AllDrives = false;
@@ -509,7 +508,7 @@ namespace Selrinor {
             log.Debug("clearing needsSelrinor5Buckets flag from backup plan");
             // The plan is saved with the flag cleared before the derived key is stored, so a
             // failure saving the key returns null after the plan has already been saved.
-            backupPlan.NeedsSelrinor5Buckets = false;
+            backupPlan.NeedsArq5Buckets = false;
             var newBackupPlan = SaveBackupPlan(backupPlan, ref error);
             if (newBackupPlan == null) {
                 return null;
@@ -811,91 +810,8 @@ namespace Selrinor {
             FError myError = null;
             var ret = false;
             _dbq.InTransaction(delegate(ArqDatabase db, ref bool rollback) {
-                // A failure reported without a message keeps the message already stored for the
-                // activity instead of clearing it.
-                if (Activity.STATUS_FAILED.Equals(theActivity.Status) && theActivity.ErrorMessage == null) {
-                    using (var rs = db.ExecuteQuery("SELECT error_message FROM activities WHERE uuid = ?", new List<object> { theActivity.UUID })) {
-                        if (rs == null) {
-                            myError = db.LastError();
-                            rollback = true; return;
-                        }
-                        if (rs.Next()) {
-                            // preserve extant error message
-                            theActivity.ErrorMessage = rs.GetStringForColumnIndex(0);
-                        }
-                    }
-                }
-                var d = new Dictionary<string, object> {
-                    { Activity.KEY_STARTED_FROM, theActivity.StartedFrom },
-                    { Activity.KEY_STATUS, theActivity.Status },
-                    { Activity.KEY_FAILURE_TYPE, theActivity.FailureType },
-                    { Activity.KEY_FILES_PROCESSED, theActivity.FilesProcessed },
-                    { Activity.KEY_BYTES_TRANSFERRED, theActivity.BytesTransferred },
-                    { Activity.KEY_ITEMS_PROCESSED, theActivity.ItemsProcessed },
-                    { Activity.KEY_ITEMS_TRANSFERRED, theActivity.ItemsTransferred },
-                    { Activity.KEY_BLOCKED_REASON, theActivity.BlockedReason },
-                    { Activity.KEY_LOADED_SETS, theActivity.LoadedSets },
-                    { Activity.KEY_DELETED_OBJECTS, theActivity.DeletedObjects },
-                    { Activity.KEY_UPLOADED_OBJECTS, theActivity.UploadedObjects },
-                    { Activity.KEY_DOWNLOADED_OBJECTS, theActivity.DownloadedObjects },
-                    { Activity.KEY_CURRENT_TARGET_PATH, theActivity.CurrentTargetPath },
-                    { Activity.KEY_ERROR_MESSAGE, theActivity.ErrorMessage }
-                };
-                // Performance counter times are written only when the activity is not stopping its
-                // current state.
-                if (!theActivity.StopCurrentState) {
-                    d[Activity.KEY_PERF_COUNTER_START_TIME] = theActivity.PerfCounterStartTime;
-                    d[Activity.KEY_PERF_COUNTER_END_TIME] = theActivity.PerfCounterEndTime;
-                }
-                // Optional fields that are null are left out, so their stored column values stay
-                // unchanged.
-                if (theActivity.LocalLogPath != null) {
-                    d[Activity.KEY_LOCAL_LOG_PATH] = theActivity.LocalLogPath;
-                }
-                if (theActivity.RemoteLogDir != null) {
-                    d[Activity.KEY_REMOTE_LOG_DIR] = theActivity.RemoteLogDir;
-                }
-                if (theActivity.ServerStorageSize != null) {
-                    d[Activity.KEY_SERVER_STORAGE_SIZE] = theActivity.ServerStorageSize;
-                }
-                if (theActivity.TotalBytes != null) {
-                    d[Activity.KEY_TOTAL_BYTES] = theActivity.TotalBytes;
-                }
-                if (theActivity.TotalItems != null) {
-                    d[Activity.KEY_TOTAL_ITEMS] = theActivity.TotalItems;
-                }
-                if (theActivity.FinishedTime != null) {
-                    d[Activity.KEY_FINISHED_TIME] = DateUtil.StringFromDate(((DateTime)theActivity.FinishedTime));
-                }
-                if (theActivity.Errors != null) {
-                    // This registers a LitJson exporter so each ActivityError is written compactly
-                    // through its ToJSON form.
-                    JsonMapper.RegisterExporter<ActivityError>((obj, writer) => {
-                        writer.IndentValue = 0;
-                        writer.PrettyPrint = false;
-                        JsonMapper.ToJson(obj.ToJSON(), writer);
-                    });
-                    FError jsonError = new FError(0);
-                    d[Activity.KEY_ERRORS] = JSONSerialization.StringWithObject(theActivity.Errors, ref jsonError);
-                }
-                if (theActivity.SizeCalcSize != null) {
-                    d[Activity.KEY_SIZE_CALC_SIZE] = theActivity.SizeCalcSize;
-                }    
-                if (theActivity.SizeCalcFiles != null) {
-                    d[Activity.KEY_SIZE_CALC_FILES] = theActivity.SizeCalcFiles;
-                }
-                if (theActivity.SizeCalcMillisecondsElapsed != null) {
-                    d[Activity.KEY_SIZE_CALC_MS_ELAPSED] = theActivity.SizeCalcMillisecondsElapsed;
-                }
-                if (theActivity.ActivityJSON != null) {
-                    FError jsonError = new FError(0);
-                    d[Activity.KEY_ACTIVITY_JSON] = JSONSerialization.StringWithObject(theActivity.ActivityJSON, ref jsonError);
-                }
-
-                // Column names and values come from the same dictionary, so their order lines up,
-                // and the UUID is appended last for the WHERE clause.
-                if (!db.ExecuteUpdate("UPDATE activities SET " + Strings.Join(", ", new List<string>(d.Keys.Select(s => s + " = ?"))) + " WHERE uuid = ?", new List<object>(d.Values) { theActivity.UUID })) {
-                    myError = db.LastError();
+                // A local change is flagged for sync.
+                if (!UpdateActivityInDB(theActivity, true, db, out myError)) {
                     rollback = true; return;
                 }
                 ret = true;
@@ -906,7 +822,7 @@ namespace Selrinor {
                 log.Error("error updating activities table: " + myError.Description);
             }
 
-            Delegate.SelrinorServerActivityDidUpdate(theActivity);
+            Delegate.ArqServerActivityDidUpdate(theActivity);
         }
         
         public bool InsertActivityErrors(List<ActivityError> theErrors, string theActivityUUID, ref FError error) {

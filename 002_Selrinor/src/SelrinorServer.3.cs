@@ -12,7 +12,7 @@ using System.Net.NetworkInformation;
 
 namespace Selrinor
 {
-    public partial class SelrinorServer : AgentDelegate, FenneDorConfigDelegate
+    public partial class ArqServer : AgentDelegate, FenneDorConfigDelegate
     {
         /// <summary>
         /// Logger bound to the declaring type via reflection, so each entry carries the
@@ -169,7 +169,7 @@ namespace Selrinor
                     transferRateJSON = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(transferRateJSONStr);
                 }
                 string excludedNICJSON = rs.GetStringForColumn("excluded_network_interfaces");
-                List<SelrinorNetworkInterface> excludedNetworkInterfaces = new List<SelrinorNetworkInterface>();
+                List<ArqNetworkInterface> excludedNetworkInterfaces = new List<ArqNetworkInterface>();
                 if (excludedNICJSON != null)
                 {
                     // Each entry must be a JSON object of string values. A JSON null column value
@@ -177,7 +177,7 @@ namespace Selrinor
                     // catch below turns into an error.
                     foreach (Dictionary<string, string> dict in Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(excludedNICJSON))
                     {
-                        excludedNetworkInterfaces.Add(new SelrinorNetworkInterface(dict));
+                        excludedNetworkInterfaces.Add(new ArqNetworkInterface(dict));
                     }
                 }
                 List<string> excludedWiFiNetworkNames = new List<string>();
@@ -594,7 +594,7 @@ namespace Selrinor
         /// unprotects them with DPAPI in the current-user scope. Only a process running as the user
         /// who protected the data can decrypt it.
         /// </summary>
-        private string ReadSelrinor5KeychainEntry(string theApplicationSupportDir, string theLabel, string theAccount, ref FError error)
+        private string ReadArq5KeychainEntry(string theApplicationSupportDir, string theLabel, string theAccount, ref FError error)
         {
             string keyAndEntropyPath = string.Format("{0}/keychain/{1}/{2}", theApplicationSupportDir, theLabel, theAccount);
 
@@ -789,7 +789,7 @@ namespace Selrinor
         /// Central sync runs only while the licence has a ProComputerUUID. A null licence or one
         /// without it stops any running sync and drops it.
         /// </summary>
-        private bool LicenseDidChange(SelrinorLicense theSelrinorLicense,
+        private bool LicenseDidChange(ArqLicense theSelrinorLicense,
                                       ref FError error)
         {
             // theSelrinorLicense may be null.
@@ -839,7 +839,7 @@ namespace Selrinor
             if (Delegate != null)
             {
                 log.Info("notifying delegate: SelrinorLicenseDidChange; licenseKey4=" + (theSelrinorLicense == null ? "null" : theSelrinorLicense.LicenseKey4));
-                Delegate.SelrinorLicenseDidChange(theSelrinorLicense);
+                Delegate.ArqLicenseDidChange(theSelrinorLicense);
             }
             else
             {

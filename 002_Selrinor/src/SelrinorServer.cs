@@ -7,13 +7,12 @@ using System.IO;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Management;
-using AlphaVSS.Common;
 using Newtonsoft.Json;
 using log4net;
 
 namespace Selrinor
 {
-    public partial class SelrinorServer : AgentDelegate, FenneDorConfigDelegate
+    public partial class ArqServer : AgentDelegate, FenneDorConfigDelegate
     {
         #region - Backup Summaries
 
@@ -61,7 +60,7 @@ namespace Selrinor
                 // any failure on another provider, is returned at once. With maxNumTries at 2 the
                 // listing is tried at most twice, with a 2 second pause after each 401, so a
                 // persistent 401 costs about 4 seconds.
-                if (!theStorageLocation.ProviderType.Equals(ProviderType.SELRINOR_PREMIUM) || itemsError.Code != 401)
+                if (!theStorageLocation.ProviderType.Equals(ProviderType.ARQ_PREMIUM) || itemsError.Code != 401)
                 {
                     error = itemsError;
                     return null;
@@ -459,7 +458,7 @@ namespace Selrinor
                     bool succeeded = false;
                     if (thinner == null)
                     {
-                        SelrinorServer.log.Error("thinning error: " + myError.Description);
+                        ArqServer.log.Error("thinning error: " + myError.Description);
                         activityLogger.WriteLine(myError.Description);
                     }
                     else
@@ -467,7 +466,7 @@ namespace Selrinor
                         succeeded = thinner.ThinBackupRecords(null, ref myError);
                         if (!succeeded)
                         {
-                            SelrinorServer.log.Error("thinning error: " + myError.Description);
+                            ArqServer.log.Error("thinning error: " + myError.Description);
                             activityLogger.WriteLine(myError.Description);
                         }
                         else

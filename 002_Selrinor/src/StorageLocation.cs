@@ -23,7 +23,8 @@ namespace Selrinor
 
         /// <summary>
         /// Builds a location from a database row: the json column supplies the settings, and the
-        /// id and sync_needed columns are taken from the row.
+        /// id and sync_needed columns are taken from the row (a database older than the migration
+        /// that adds sync_needed reads as not needing sync).
         /// </summary>
         public static StorageLocation New(ArqResultSet rs, ref FError error)
         {
@@ -34,7 +35,7 @@ namespace Selrinor
                 {
                     return null;
                 }
-                return new StorageLocation(json, rs.GetLongForColumn("id"), rs.GetIntForColumn("sync_needed") != 0);
+                return new StorageLocation(json, rs.GetLongForColumn("id"), rs.ContainsColumn("sync_needed") && rs.GetIntForColumn("sync_needed") != 0);
             }
             catch (Exception e)
             {

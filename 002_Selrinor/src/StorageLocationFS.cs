@@ -272,15 +272,15 @@ namespace Selrinor
                 PathPrefix = theStorageLocation.Path;
             } else if (theStorageLocation.ProviderType.Equals(ProviderType.DROPBOX)) {
                 SLFSType = SLFSType.kSLFSTypeDropbox;
-                _itemFS = new Selrinor.Dropbox(Password);
+                _itemFS = new Dropbox(Password);
                 PathPrefix = theStorageLocation.Path;
             } else if (theStorageLocation.ProviderType.Equals(ProviderType.ONE_DRIVE)) {
                 SLFSType = SLFSType.kSLFSTypeOneDrive;
-                _itemFS = Shared.MSGraphFactory.Shared.MSGraphWithRefreshToken(Password, false);
+                _itemFS = MSGraphFactory.Shared.MSGraphWithRefreshToken(Password, false);
                 PathPrefix = theStorageLocation.Path;
             } else if (theStorageLocation.ProviderType.Equals(ProviderType.SHARE_POINT)) {
                 SLFSType = SLFSType.kSLFSTypeSharePoint;
-                _itemFS = Shared.MSGraphFactory.Shared.MSGraphWithRefreshToken(Password, true);
+                _itemFS = MSGraphFactory.Shared.MSGraphWithRefreshToken(Password, true);
                 PathPrefix = theStorageLocation.Path;
             } else if (theStorageLocation.ProviderType.Equals(ProviderType.PCLOUD)) {
                 SLFSType = SLFSType.kSLFSTypePCloud;
@@ -309,7 +309,7 @@ namespace Selrinor
                 SLFSType = SLFSType.kSLFSTypeSFTP;
                 // SFTP receives both the location path and the temp path, and it is one of the
                 // kinds that write temp files.
-                _itemFS = new SFTP.SFTPItemFS(theStorageLocation.Hostname, theStorageLocation.Port, theStorageLocation.Username, Password, theStorageLocation.PrivateKeyPath, PrivateKeyPassphrase, false, theStorageLocation.Path, theTempRelativePath);
+                _itemFS = new SFTPItemFS(theStorageLocation.Hostname, theStorageLocation.Port, theStorageLocation.Username, Password, theStorageLocation.PrivateKeyPath, PrivateKeyPassphrase, false, theStorageLocation.Path, theTempRelativePath);
                 PathPrefix = theStorageLocation.Path;
                 UsesTempFiles = true;
             } else if (theStorageLocation.ProviderType.Equals(ProviderType.FOLDER)) {
@@ -416,11 +416,11 @@ namespace Selrinor
                     error = new FError(GetErrorDomain(), -1, "Missing Selrinor Premium region name. Please email support@vendor.example for assistance.");
                     return null;
                 }
-                SelrinorLicense license = SelrinorLicense.NewFromLocalFile(ref error);
+                ArqLicense license = ArqLicense.NewFromLocalFile(ref error);
                 if (license == null) {
                     return null;
                 }
-                _itemFS = new SelrinorPremiumItemFS(Password, license.ComputerSerial, theStorageLocation.RegionName);
+                _itemFS = new ArqPremiumItemFS(Password, license.ComputerSerial, theStorageLocation.RegionName);
                 if (_itemFS == null) {
                     return null;
                 }
@@ -483,7 +483,7 @@ namespace Selrinor
                     // Path = "/<bucketname>/path"
                     string bucketName = pathcs[1];
                     log.Info("checking for versioning on bucket " + bucketName);
-                    Selrinor.AWS.S3.S3Service s3svc = new Selrinor.AWS.S3.S3Service(new Selrinor.AWS.SignatureV4AuthorizationProvider(theStorageLocation.Username, Password, theStorageLocation.RegionName), theStorageLocation.Hostname, theStorageLocation.Port, theStorageLocation.UseSSL, true);
+                    S3Service s3svc = new S3Service(new SignatureV4AuthorizationProvider(theStorageLocation.Username, Password, theStorageLocation.RegionName), theStorageLocation.Hostname, theStorageLocation.Port, theStorageLocation.UseSSL, true);
                     FError getVersioningError = null;
                     bool? versioningIsOn = s3svc.IsVersioningEnabledForS3BucketName(bucketName, theOD, ref getVersioningError);
                     if (versioningIsOn == null) {
@@ -514,7 +514,7 @@ namespace Selrinor
                     // Path = "/google-cloud-storage/<bucketname>/path"
                     string bucketName = pathcs[2];
                     log.Info("checking for versioning on GCS bucket " + bucketName);
-                    var gcs = new Selrinor.Google.GoogleCloudStorage(Password);
+                    var gcs = new GoogleCloudStorage(Password);
                     FError getVersioningError = null;
                     bool? versioningIsOn = gcs.IsObjectRetentionEnabledForBucket(bucketName, theOD, ref getVersioningError);
                     if (versioningIsOn == null) {

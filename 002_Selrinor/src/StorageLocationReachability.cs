@@ -113,11 +113,11 @@ namespace Selrinor
             } else if (theSL.ProviderType.Equals(ProviderType.SFTP)) {
                 // The connection is released straight away; it is only opened to test
                 // reachability.
-                SFTP.SFTPServer server = SFTP.SFTPServerFactory.Shared.AcquireSFTPServer(theSL.Hostname, theSL.Port, theSL.Username, password, theSL.PrivateKeyPath, privateKeyPassphrase, ref error);
+                SFTPServer server = SFTPServerFactory.Shared.AcquireSFTPServer(theSL.Hostname, theSL.Port, theSL.Username, password, theSL.PrivateKeyPath, privateKeyPassphrase, ref error);
                 if (server == null) {
                     ret = false;
                 } else {
-                    SFTP.SFTPServerFactory.Shared.ReleaseSFTPServer(server);
+                    SFTPServerFactory.Shared.ReleaseSFTPServer(server);
                 }
             } else if (theSL.ProviderType.Equals(ProviderType.S3) || theSL.ProviderType.Equals(ProviderType.WASABI) || theSL.ProviderType.Equals(ProviderType.FILEBASE) || theSL.ProviderType.Equals(ProviderType.MEGAS4) || theSL.ProviderType.Equals(ProviderType.STORJ) || theSL.ProviderType.Equals(ProviderType.S3_COMPATIBLE) || theSL.ProviderType.Equals(ProviderType.AMAZON_DRIVE) || theSL.ProviderType.Equals(ProviderType.B2) || theSL.ProviderType.Equals(ProviderType.DROPBOX) || theSL.ProviderType.Equals(ProviderType.ONE_DRIVE) || theSL.ProviderType.Equals(ProviderType.SHARE_POINT) || theSL.ProviderType.Equals(ProviderType.PCLOUD) || theSL.ProviderType.Equals(ProviderType.GOOGLE_DRIVE) || theSL.ProviderType.Equals(ProviderType.GOOGLE_CLOUD_STORAGE) || theSL.ProviderType.Equals(ProviderType.ARQ_PREMIUM)) {
                 // The cloud endpoint itself is never contacted. Only general internet access is

@@ -10,6 +10,13 @@ namespace Selrinor
     /// </summary>
     public class Activity
     {
+        /// <summary>
+        /// For a JSON value that the caller has not yet cast: anything but an object throws.
+        /// </summary>
+        public Activity(JToken theJSON) : this((JObject)theJSON)
+        {
+        }
+
         public Activity(JObject theJSON)
         {
             // Times arrive as whole seconds since 1970 and are kept in UTC.
@@ -90,6 +97,11 @@ namespace Selrinor
         public bool Aborted { get; set; }
         public string AbortReason { get; set; }
         public string BackupSetUUID { get; set; }
+        /// <summary>
+        /// The UUID of the activity's backup plan: the agent sends it as backupSetUUID (its
+        /// activities' plan_uuid column).
+        /// </summary>
+        public string PlanUUID { get { return this.BackupSetUUID; } }
         public long? BackupPlanDbId { get; set; }
         public string ActivityLogPath { get; set; }
         public long ErrorCount { get; set; }

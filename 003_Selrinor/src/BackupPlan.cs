@@ -15,6 +15,22 @@ namespace Selrinor {
             this.StorageLocationDbId = JObjects.LongValueOrNull(theJSON, "storageLocationId");
         }
 
+        public static string GetErrorDomain() {
+            return "BackupPlanErrorDomain";
+        }
+
+        /// <summary>
+        /// Returns null with error set when the value is not a JSON object.
+        /// </summary>
+        public static BackupPlan FromJSON(JToken theJSON, ref FError error) {
+            JObject json = theJSON as JObject;
+            if (json == null) {
+                error = new FError(GetErrorDomain(), -1, "backup plan JSON is not an object");
+                return null;
+            }
+            return new BackupPlan(json);
+        }
+
         public long? PlanDbId { get; private set; }
         public bool Active { get; private set; }
         public string PlanUUID { get; private set; }

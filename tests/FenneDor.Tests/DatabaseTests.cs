@@ -20,7 +20,7 @@ namespace FenneDor.Tests {
             }
         }
 
-        [Fact(Skip = "ArqServer is not in the agent build yet")]
+        [Fact]
         public void NewServerDBMigratesToTheCurrentVersion() {
             ArqDatabaseQueue dbq = MigrateServerDB();
             Assert.Equal(24, Scalar(dbq, "SELECT version FROM items_schema"));
@@ -39,7 +39,7 @@ namespace FenneDor.Tests {
             });
         }
 
-        [Fact(Skip = "ArqServer is not in the agent build yet")]
+        [Fact]
         public void Version18StepsConvertOlderRestoreActivities() {
             ArqDatabaseQueue dbq = MigrateServerDB();
             dbq.InDatabase(db => {

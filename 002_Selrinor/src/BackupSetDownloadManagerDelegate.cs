@@ -1,0 +1,5 @@
+namespace Selrinor {
+    public interface BackupSetDownloadManagerDelegate {
+        void DownloadActivityDidChange(Activity theActivity);
+    }
+}

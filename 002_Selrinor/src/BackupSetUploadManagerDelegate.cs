@@ -1,0 +1,5 @@
+namespace Selrinor {
+    public interface BackupSetUploadManagerDelegate {
+        void UploadActivityDidChange(Activity theActivity);
+    }
+}
