@@ -227,19 +227,6 @@ public static ArqDatabase NewArqDatabase(string theDBPath, ref FError error)
         }
 
         /// <summary>
-        /// ExecuteUpdate that hands the failure back in error.
-        /// </summary>
-        public bool Update(string theStmt, List<Object> theArgs, ref FError error)
-        {
-            if (!ExecuteUpdate(theStmt, theArgs))
-            {
-                error = LastError();
-                return false;
-            }
-            return true;
-        }
-
-        /// <summary>
         /// A statement run many times with different values (BindValues, ExecuteStep, Reset).
         /// Failures are recorded on this database, so LastError() reports them.
         /// </summary>

@@ -27,12 +27,6 @@ namespace Selrinor {
             UserInfo = userInfo ?? new UserInfo();
         }
 
-        public void SetError(string domain, int code, string description) {
-            Domain = domain;
-            Code = code;
-            Description = description;
-        }
-
         public bool IsErrorWithDomainAndCode(string domain, int code) {
             return Code == code && string.Equals(Domain, domain);
         }

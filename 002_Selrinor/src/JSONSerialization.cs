@@ -36,10 +36,6 @@ namespace Selrinor {
             }
         }
 
-        public static string JSONStringWithDictionary(Dictionary<string, object> theDictionary, bool thePrettyPrint) {
-            return TokenWithObject(theDictionary).ToString(thePrettyPrint ? Formatting.Indented : Formatting.None);
-        }
-
         public static JObject JObjectWithDictionary(Dictionary<string, object> theDictionary) {
             return theDictionary == null ? null : (JObject)TokenWithObject(theDictionary);
         }

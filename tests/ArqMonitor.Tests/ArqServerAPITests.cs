@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -9,26 +8,11 @@ using Xunit;
 
 namespace Selrinor.Tests {
     public class ArqServerAPITests {
-        /// <summary>
-        /// ArqServerAPI's port is the agent's fixed one (49050), which other test projects may hold
-        /// for a moment: wait for it rather than fail.
-        /// </summary>
         private static HttpListener ListenOnAgentPort() {
-            Stopwatch waited = Stopwatch.StartNew();
-            while (true) {
-                HttpListener listener = new HttpListener();
-                listener.Prefixes.Add("http://localhost:" + FenneDorConstants.Shared.AgentRequestPort + "/");
-                try {
-                    listener.Start();
-                    return listener;
-                } catch (HttpListenerException) {
-                    listener.Close();
-                    if (waited.Elapsed > TimeSpan.FromSeconds(60)) {
-                        throw;
-                    }
-                    Thread.Sleep(500);
-                }
-            }
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + FenneDorConstants.Shared.AgentRequestPort + "/");
+            listener.Start();
+            return listener;
         }
 
         [Fact]

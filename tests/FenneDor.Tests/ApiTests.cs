@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -19,28 +18,9 @@ namespace Selrinor.Tests {
         public ArqServer Server { get; private set; }
 
         public AgentFixture() {
-            // talvinex's tests listen on the request port for a moment; wait until it is free.
-            WaitUntilPortIsFree((int)FenneDorConstants.Shared.AgentRequestPort);
             FError error = null;
             Server = Program.StartServer(false, ref error);
             Assert.True(Server != null, error == null ? "" : error.Description);
-        }
-
-        private static void WaitUntilPortIsFree(int thePort) {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-            while (true) {
-                try {
-                    TcpListener probe = new TcpListener(IPAddress.Loopback, thePort);
-                    probe.Start();
-                    probe.Stop();
-                    return;
-                } catch (SocketException) {
-                    if (DateTime.UtcNow > deadline) {
-                        throw;
-                    }
-                    Thread.Sleep(200);
-                }
-            }
         }
 
         public void Dispose() {
