@@ -55,6 +55,41 @@ namespace Selrinor {
                 { "POST /api/v1/license/deactivate", DeactivateLicense },
                 { "POST /api/v1/apppassword/set", SetAppPassword },
                 { "POST /api/v1/progroup/set", SetProGroup },
+                { "POST /api/v1/backupsets/download", DownloadBackupSet },
+                { "POST /api/v1/backupsets/abortdownload", AbortBackupSetDownload },
+                { "POST /api/v1/backupsets/upload", UploadBackupSet },
+                { "POST /api/v1/backupsets/abortupload", AbortBackupSetUpload },
+                { "GET /api/v1/selrinor5/buckets", Selrinor5Buckets },
+                { "GET /api/v1/selrinor5/commits", Selrinor5Commits },
+                { "POST /api/v1/selrinor5/tree", Selrinor5Tree },
+                { "POST /api/v1/treeindexcaching/start", StartCachingTreeIndexes },
+                { "GET /api/v1/treeindexcaching/status", TreeIndexCachingStatus },
+                { "POST /api/v1/treeindexcaching/cancel", CancelTreeIndexCaching },
+                { "POST /api/v1/selrinor5/addbuckets", AddSelrinor5Buckets },
+                { "POST /api/v1/selrinor5/restore", StartSelrinor5RestoreJob },
+                { "GET /api/v1/selrinor5/importinprogress", Selrinor5ImportInProgress },
+                { "POST /api/v1/selrinor5/loadsettings", LoadSelrinor5Settings },
+                { "POST /api/v1/loglevel/set", SetLogLevel },
+                { "POST /api/v1/autoupdate/set", SetAutoUpdate },
+                { "POST /api/v1/settingsmanagedbygroup/set", SetSettingsManagedByGroup },
+                { "POST /api/v1/suppressallusernotifications/set", SetSuppressAllUserNotifications },
+                { "POST /api/v1/notifyafterexpiration/set", SetNotifyAfterExpiration },
+                { "POST /api/v1/logfile/send", SendLogFile },
+                { "GET /api/v1/initializationerrors/all", InitializationErrors },
+                { "POST /api/v1/initializationerrors/clear", ClearInitializationErrors },
+                { "GET /api/v1/backups/resumedate", ResumeDate },
+                { "POST /api/v1/appupdate/check", CheckForAppUpdate },
+                { "POST /api/v1/appupdate/skip", SkipAppUpdate },
+                { "POST /api/v1/appupdate/install", InstallAppUpdate },
+                { "POST /api/v1/license/activatelegacy", ActivateLegacyLicense },
+                { "POST /api/v1/license/activatepremium", ActivatePremiumLicense },
+                { "POST /api/v1/license/lastincludedversion", LastIncludedVersion },
+                { "POST /api/v1/trial/start", StartTrial },
+                { "POST /api/v1/trial/convertpremium", ConvertToPremiumTrial },
+                { "POST /api/v1/account/setpassword", SetAccountPassword },
+                { "POST /api/v1/account/verifypassword", VerifyAccountPassword },
+                { "POST /api/v1/account/resetpassword", ResetAccountPassword },
+                { "POST /api/v1/account/emailverificationrequired", EmailVerificationRequired },
             };
 
             _listener = new HttpListener();
@@ -335,6 +370,167 @@ namespace Selrinor {
                 return null;
             }
             return EmptyAnswer();
+        }
+
+        // Answers that are model objects (activities, buckets, plans) are written through their
+        // own ToJSON by JSONSerialization; a licence's ToJSON takes an error, so it is called here.
+        private static object LicenseAnswer(ArqLicense theLicense, ref FError error) {
+            return theLicense == null ? null : theLicense.ToJSON(ref error);
+        }
+
+        private object DownloadBackupSet(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.DownloadBackupSet(JObjects.LongValue(theBody, "storageLocationId"), JObjects.StringValue(theBody, "backupSetUUID"), theBody["destinationParams"] as JObject, ref error);
+        }
+
+        private object AbortBackupSetDownload(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.AbortBackupSetDownload(JObjects.StringValue(theBody, "activityUUID"));
+            return EmptyAnswer();
+        }
+
+        private object UploadBackupSet(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.UploadBackupSet(JObjects.LongValue(theBody, "storageLocationId"), JObjects.StringValue(theBody, "localBackupSetPath"), ref error);
+        }
+
+        private object AbortBackupSetUpload(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.AbortBackupSetUpload(JObjects.StringValue(theBody, "activityUUID"));
+            return EmptyAnswer();
+        }
+
+        private object Selrinor5Buckets(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.Arq5BucketsForComputerUUID(theQuery["computerUUID"], Convert.ToInt64(theQuery["storageLocationDbId"]), theQuery["encryptionPassword"], ref error);
+        }
+
+        private object Selrinor5Commits(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.Arq5CommitsJSONForComputerUUID(theQuery["computerUUID"], Convert.ToInt64(theQuery["storageLocationId"]), theQuery["encryptionPassword"], theQuery["bucketUUID"], theQuery["startCommitSHA1"], Convert.ToInt64(theQuery["limit"]), ref error);
+        }
+
+        /// <summary>
+        /// POST: the blob key is a JSON object, and a given password is saved once it opens the tree.
+        /// The tree has no ToJSON; its public members are written.
+        /// </summary>
+        private object Selrinor5Tree(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.Arq5Tree(JObjects.StringValue(theBody, "computerUUID"), JObjects.LongValue(theBody, "storageLocationId"), JObjects.StringValue(theBody, "encryptionPassword"), JObjects.StringValue(theBody, "bucketUUID"), new BlobKey(theBody["blobKey"]), ref error);
+        }
+
+        private object StartCachingTreeIndexes(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.StartCachingTreeIndexes(JObjects.StringValue(theBody, "computerUUID"), JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "bucketUUID"), JObjects.StringValue(theBody, "encryptionPassword"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object TreeIndexCachingStatus(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.TreeIndexCachingStatus(theQuery["computerUUID"], Convert.ToInt64(theQuery["storageLocationDbId"]), theQuery["bucketUUID"], ref error);
+        }
+
+        private object CancelTreeIndexCaching(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.CancelTreeIndexCaching(JObjects.StringValue(theBody, "computerUUID"), JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "bucketUUID"));
+            return EmptyAnswer();
+        }
+
+        private object AddSelrinor5Buckets(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.AddSelrinor5BucketsToBackupPlanWithDbId(JObjects.LongValue(theBody, "dbId"), ref error);
+        }
+
+        private object StartSelrinor5RestoreJob(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.StartSelrinor5RestoreJob(theBody, ref error);
+        }
+
+        private object Selrinor5ImportInProgress(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            bool? inProgress = _arqServer.Selrinor5ImportInProgress(ref error);
+            return inProgress == null ? null : new Dictionary<string, object> { { "inProgress", inProgress.Value } };
+        }
+
+        private object LoadSelrinor5Settings(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.LoadArq5Settings(ref error);
+        }
+
+        private object SetLogLevel(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetLogLevel((HSLogLevel)JObjects.IntValue(theBody, "logLevel"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SetAutoUpdate(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetAutoUpdate(JObjects.BoolValue(theBody, "autoUpdate"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SetSettingsManagedByGroup(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetSettingsManagedByGroup(JObjects.BoolValue(theBody, "settingsManagedByGroup"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SetSuppressAllUserNotifications(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetSuppressAllUserNotifications(JObjects.BoolValue(theBody, "suppressAllUserNotifications"), JObjects.BoolValue(theBody, "syncNeeded"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SetNotifyAfterExpiration(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetNotifyAfterExpiration(JObjects.BoolValue(theBody, "notifyAfterExpiration"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SendLogFile(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SendLogFileWithEmailAddress(JObjects.StringValue(theBody, "emailAddress"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object InitializationErrors(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.InitializationErrors;
+        }
+
+        private object ClearInitializationErrors(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.ClearInitializationErrors();
+            return EmptyAnswer();
+        }
+
+        /// <summary>
+        /// {"resumeTime"} in seconds since 1970, as backups/pause takes it; left out when not paused.
+        /// </summary>
+        private object ResumeDate(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            Dictionary<string, object> ret = EmptyAnswer();
+            Dictionaries.SetDate(ret, "resumeTime", _arqServer.ResumeDateUtc());
+            return ret;
+        }
+
+        private object CheckForAppUpdate(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            bool? updateAvailable = _arqServer.CheckForAppUpdate(ref error);
+            return updateAvailable == null ? null : new Dictionary<string, object> { { "updateAvailable", updateAvailable.Value } };
+        }
+
+        private object SkipAppUpdate(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SkipAppUpdate(JObjects.StringValue(theBody, "updateVersion"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object InstallAppUpdate(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.InstallAppUpdate(ref error) ? EmptyAnswer() : null;
+        }
+
+        private object ActivateLegacyLicense(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return LicenseAnswer(_arqServer.ActivateLegacyLicenseJSON(theBody, ref error), ref error);
+        }
+
+        private object ActivatePremiumLicense(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return LicenseAnswer(_arqServer.ActivateArqPremiumLicenseCode(JObjects.StringValue(theBody, "licenseCode"), JObjects.StringValue(theBody, "premiumPassword"), JObjects.StringValue(theBody, "twoFactorAuthenticationCode"), ref error), ref error);
+        }
+
+        private object LastIncludedVersion(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.LastIncludedVersion(JObjects.StringValue(theBody, "licenseCode"), ref error);
+        }
+
+        private object StartTrial(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return LicenseAnswer(_arqServer.StartArq7Trial(JObjects.StringValue(theBody, "emailAddress"), ref error), ref error);
+        }
+
+        private object ConvertToPremiumTrial(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.ConvertToArqPremiumTrial(JObjects.StringValue(theBody, "premiumAccountPassword"), JObjects.StringValue(theBody, "storageRegionName"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object SetAccountPassword(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.SetAccountPassword(JObjects.StringValue(theBody, "emailAddress"), JObjects.StringValue(theBody, "password"), JObjects.StringValue(theBody, "verificationCode"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object VerifyAccountPassword(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.VerifyAccountPassword(JObjects.StringValue(theBody, "emailAddress"), JObjects.StringValue(theBody, "password"), JObjects.StringValue(theBody, "twoFactorAuthenticationCode"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object ResetAccountPassword(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.ResetAccountPassword(JObjects.StringValue(theBody, "emailAddress"), ref error) ? EmptyAnswer() : null;
+        }
+
+        private object EmailVerificationRequired(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.EmailVerificationRequired(JObjects.StringValue(theBody, "emailAddress"), ref error);
         }
     }
 }
