@@ -53,7 +53,7 @@ namespace Selrinor
             _dbq.InDatabase(delegate (ArqDatabase db) {
                 // The result includes every active activity that is still running, plus those
                 // updated after the given time. Rows are in id order.
-                using (ArqResultSet rs = db.ExecuteQuery("SELECT * FROM activities WHERE active = 1 AND (finished_time IS NULL OR updated_time > ?) ORDER BY id", new List<Object> { theDateUtc }))
+                using (ArqResultSet rs = db.ExecuteQuery("SELECT * FROM activities WHERE active = 1 AND (finished_time IS NULL OR updated_time > ?) ORDER BY id", new List<Object> { Dates.TimeIntervalSince1970(theDateUtc) }))
                 {
                     if (rs == null)
                     {

@@ -39,6 +39,49 @@ namespace Selrinor {
             _handlersByRoute = new Dictionary<string, RouteHandler> {
                 { "GET /api/v1/backups/all", AllBackupPlans },
                 { "GET /api/v1/storagelocations/all", AllStorageLocations },
+                { "POST /api/v1/storagelocations/save", SaveStorageLocation },
+                { "POST /api/v1/storagelocations/update", UpdateStorageLocation },
+                { "POST /api/v1/storagelocations/delete", DeleteStorageLocation },
+                { "GET /api/v1/storagelocations/oauthtokenisvalid", OAuthTokenIsValid },
+                { "POST /api/v1/storagelocations/dualstackhostname", SetDualStackHostname },
+                { "POST /api/v1/storagelocations/backupsets", BackupSummaries },
+                { "GET /api/v1/storagelocations/premium", ArqPremiumStorageLocation },
+                { "GET /api/v1/storagelocations/premiumstoredsize", ArqPremiumStoredSize },
+                { "GET /api/v1/storagelocations/items", ItemsByName },
+                { "POST /api/v1/backupsets/adopt", AdoptOtherBackup },
+                { "POST /api/v1/backupsets/delete", DeleteBackupSet },
+                { "POST /api/v1/backupsets/recover", RecoverDeletedBackupSet },
+                { "GET /api/v1/backupsets/snapshots", Snapshots },
+                { "GET /api/v1/backupsets/backuprecords", BackupRecords },
+                { "GET /api/v1/backupsets/tree", BackupSetTree },
+                { "POST /api/v1/backuprecords/delete", DeleteBackupRecord },
+                { "POST /api/v1/networkvolumes/save", SaveNetworkVolume },
+                { "POST /api/v1/networkvolumes/delete", DeleteNetworkVolume },
+                { "POST /api/v1/networkvolumes/test", TestNetworkVolume },
+                { "GET /api/v1/backups/get", BackupPlanWithDbId },
+                { "GET /api/v1/backups/active", ActiveBackupPlans },
+                { "POST /api/v1/backups/save", SaveBackupPlan },
+                { "POST /api/v1/backups/delete", DeleteBackupPlan },
+                { "POST /api/v1/backups/encryptionpassword", SetEncryptionPassword },
+                { "POST /api/v1/backups/clearcache", ClearCache },
+                { "POST /api/v1/backups/thin", ThinBackupRecords },
+                { "POST /api/v1/backups/testrecords", CreateTestBackupRecords },
+                { "GET /api/v1/activities/all", AllActivities },
+                { "GET /api/v1/activities/forplan", ActivitiesForPlanUUID },
+                { "GET /api/v1/activities/since", ActivitiesUnfinishedOrUpdatedSince },
+                { "GET /api/v1/activities/get", ActivityWithUUID },
+                { "GET /api/v1/activities/errors", ActivityErrors },
+                { "GET /api/v1/activities/errorssummary", ActivityErrorsSummary },
+                { "GET /api/v1/folders/root", RootFolderNodes },
+                { "GET /api/v1/folders/children", FolderNodes },
+                { "POST /api/v1/search/start", StartSearch },
+                { "POST /api/v1/search/cancel", CancelSearch },
+                { "GET /api/v1/search/results", SearchResults },
+                { "POST /api/v1/search/restore", RestoreFromSearchResult },
+                { "POST /api/v1/restores/start", StartRestoreJob },
+                { "POST /api/v1/restores/cancel", CancelRestoreJob },
+                { "GET /api/v1/restores/inprogress", RestoreInProgress },
+                { "POST /api/v1/cacheusagereport/cancel", CancelCacheUsageReport },
                 { "GET /api/v1/stats/get", Stats },
                 { "POST /api/v1/cacheusagereport/start", StartCacheUsageReport },
                 { "POST /api/v1/cacheusagereport/send", SendCacheUsageReport },
@@ -334,6 +377,276 @@ namespace Selrinor {
             if (!proService.SetProGroupForComputerUUID(license.ProComputerUUID, JObjects.StringValue(theBody, "scriptKeyId"), JObjects.StringValue(theBody, "privateKeyPEM"), ref error)) {
                 return null;
             }
+            return EmptyAnswer();
+        }
+
+        /// <summary>
+        /// A GET's query as a JObject of strings, for the JObjects readers.
+        /// </summary>
+        private static JObject QueryJSON(NameValueCollection theQuery) {
+            JObject ret = new JObject();
+            foreach (string key in theQuery.AllKeys) {
+                if (key != null) {
+                    ret[key] = theQuery[key];
+                }
+            }
+            return ret;
+        }
+
+        private static object BoolAnswer(bool theSuccess) {
+            return theSuccess ? EmptyAnswer() : null;
+        }
+
+        private static object ActivityAnswer(Activity theActivity) {
+            return theActivity == null ? null : theActivity.ToJSON();
+        }
+
+        private static object ActivitiesAnswer(List<Activity> theActivities) {
+            return theActivities == null ? null : theActivities.ConvertAll(activity => activity.ToJSON());
+        }
+
+        private static object PlanAnswer(BackupPlan thePlan) {
+            return thePlan == null ? null : thePlan.ToJSON();
+        }
+
+        /// <summary>
+        /// The body is a storage location's JSON. Its "password" and "privateKeyPassphrase" go to
+        /// the location's secrets once it has a DbId, as the server keeps them, never into its JSON.
+        /// </summary>
+        private object SaveStorageLocation(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            StorageLocation storageLocation = new StorageLocation(theBody);
+            string password = JObjects.StringValue(theBody, "password");
+            string passphrase = JObjects.StringValue(theBody, "privateKeyPassphrase");
+            storageLocation.HasPassword |= password != null;
+            storageLocation.HasPrivateKeyPassphrase |= passphrase != null;
+            storageLocation = _arqServer.SaveStorageLocation(storageLocation, ref error);
+            if (storageLocation == null
+                || (password != null && !Secret.NewPasswordForStorageLocationId(password, storageLocation.DbId.Value).Save(ref error))
+                || (passphrase != null && !Secret.NewPrivateKeyPassphraseForStorageLocationId(passphrase, storageLocation.DbId.Value).Save(ref error))) {
+                return null;
+            }
+            return storageLocation.ToJSON();
+        }
+
+        private object UpdateStorageLocation(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.UpdateStorageLocation(JObjects.LongValue(theBody, "slDbId"), JObjects.StringValue(theBody, "username"), JObjects.StringValue(theBody, "password"), JObjects.StringValue(theBody, "privateKeyPath"), JObjects.StringValue(theBody, "privateKeyPassphrase"), JObjects.StringValue(theBody, "hostname"), JObjects.LongValueOrNull(theBody, "port"), JObjects.StringValue(theBody, "path"), ref error));
+        }
+
+        private object DeleteStorageLocation(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.DeleteStorageLocation(JObjects.LongValue(theBody, "id"), ref error));
+        }
+
+        private object OAuthTokenIsValid(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            FError storageLocationError = null;
+            bool? isValid = _arqServer.OAuthTokenIsValidForStorageLocationDbId(JObjects.LongValue(QueryJSON(theQuery), "slDbId"), ref storageLocationError, ref error);
+            if (isValid == null) {
+                return null;
+            }
+            return new Dictionary<string, object> { { "isValid", isValid.Value }, { "storageLocationError", storageLocationError == null ? null : storageLocationError.ToJSON() } };
+        }
+
+        private object SetDualStackHostname(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.SetDualStackHostname(JObjects.LongValue(theBody, "slDbId"), JObjects.BoolValue(theBody, "useDualStack"), ref error));
+        }
+
+        /// <summary>
+        /// The body is the storage location's JSON.
+        /// </summary>
+        private object BackupSummaries(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.BackupSummariesByBackupSetUUIDForStorageLocation(new StorageLocation(theBody), ref error);
+        }
+
+        private object ArqPremiumStorageLocation(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            StorageLocation storageLocation = _arqServer.ArqPremiumStorageLocation(ref error);
+            return storageLocation == null ? null : storageLocation.ToJSON();
+        }
+
+        private object ArqPremiumStoredSize(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.ArqPremiumStoredSize(theQuery["planUUID"], ref error);
+        }
+
+        private object ItemsByName(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.ItemsByNameJSON(JObjects.LongValue(QueryJSON(theQuery), "slDbId"), theQuery["relativePath"], ref error);
+        }
+
+        private object AdoptOtherBackup(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return PlanAnswer(_arqServer.AdoptOtherBackup(JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "backupSetUUID"), JObjects.StringValue(theBody, "encryptionPassword"), JObjects.BoolValue(theBody, "validateEncryptionPassword"), ref error));
+        }
+
+        private object DeleteBackupSet(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivityAnswer(_arqServer.DeleteBackupSet(JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "backupSetUUID"), ref error));
+        }
+
+        private object RecoverDeletedBackupSet(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivityAnswer(_arqServer.RecoverDeletedBackupSet(JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "backupSetUUID"), ref error));
+        }
+
+        private object Snapshots(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            JObject query = QueryJSON(theQuery);
+            return _arqServer.SnapshotJSONData(theQuery["backupSetUUID"], JObjects.LongValue(query, "storageLocationDbId"), theQuery["encryptionPassword"], JObjects.LongValue(query, "limit"), ref error);
+        }
+
+        /// <summary>
+        /// startDate, like the answer's nextStartDate, is seconds since 1970.
+        /// </summary>
+        private object BackupRecords(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            JObject query = QueryJSON(theQuery);
+            double? startDate = JObjects.DoubleValueOrNull(query, "startDate");
+            return _arqServer.BackupRecordsJSON(theQuery["backupSetUUID"], JObjects.LongValue(query, "slDbId"), theQuery["backupFolderUUID"], theQuery["encryptionPassword"], startDate == null ? (DateTime?)null : Dates.UtcDateWithTimeIntervalSince1970(startDate.Value), JObjects.IntValue(query, "limit"), ref error);
+        }
+
+        /// <summary>
+        /// blobLoc is a BlobLoc's JSON. The answer is {"version", "childNodesByName": {name: node}}.
+        /// </summary>
+        private object BackupSetTree(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            JObject blobLocJSON = JSONSerialization.JObjectWithString(theQuery["blobLoc"], ref error);
+            if (blobLocJSON == null) {
+                return null;
+            }
+            Tree tree = _arqServer.Tree(new BlobLoc(blobLocJSON), theQuery["backupSetUUID"], JObjects.LongValue(QueryJSON(theQuery), "storageLocationDbId"), theQuery["encryptionPassword"], ref error);
+            if (tree == null) {
+                return null;
+            }
+            Dictionary<string, object> nodes = new Dictionary<string, object>();
+            foreach (string name in tree.ChildNodeNames) {
+                nodes[name] = tree.ChildNodeWithName(name).ToJSON();
+            }
+            return new Dictionary<string, object> { { "version", tree.Version }, { "childNodesByName", nodes } };
+        }
+
+        private object DeleteBackupRecord(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.DeleteBackupRecord(JObjects.LongValue(theBody, "storageLocationDbId"), JObjects.StringValue(theBody, "backupPlanUUID"), JObjects.StringValue(theBody, "backupFolderUUID"), JObjects.DateValue(theBody, "creationDate").Value, ref error));
+        }
+
+        private object SaveNetworkVolume(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.SaveNetworkVolume(JObjects.StringValue(theBody, "uncPath"), JObjects.StringValue(theBody, "username"), JObjects.StringValue(theBody, "password"), ref error));
+        }
+
+        private object DeleteNetworkVolume(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.DeleteNetworkVolume(JObjects.StringValue(theBody, "uncPath"), ref error));
+        }
+
+        private object TestNetworkVolume(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.TestNetworkVolume(JObjects.StringValue(theBody, "uncPath"), JObjects.StringValue(theBody, "username"), JObjects.StringValue(theBody, "password"), ref error));
+        }
+
+        private object BackupPlanWithDbId(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return PlanAnswer(_arqServer.BackupPlanWithDbId(JObjects.LongValue(QueryJSON(theQuery), "id"), ref error));
+        }
+
+        private object ActiveBackupPlans(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            List<BackupPlan> plans = _arqServer.ActiveBackupPlans(ref error);
+            return plans == null ? null : plans.ConvertAll(plan => plan.ToJSON());
+        }
+
+        /// <summary>
+        /// The body is a plan's JSON. Its "encryptionPassword" is kept as the plan's encryption
+        /// password secret once the plan has a DbId; the first backup builds the key set from it.
+        /// </summary>
+        private object SaveBackupPlan(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            BackupPlan plan = BackupPlan.FromJSON(theBody.ToObject<Dictionary<string, object>>(), ref error);
+            if (plan == null) {
+                return null;
+            }
+            plan = _arqServer.SaveBackupPlan(plan, ref error);
+            string encryptionPassword = JObjects.StringValue(theBody, "encryptionPassword");
+            if (plan == null || (encryptionPassword != null && !Secret.NewDeprecatedEncryptionPasswordForBackupPlanDbId(encryptionPassword, plan.PlanDbId.Value).Save(ref error))) {
+                return null;
+            }
+            return plan.ToJSON();
+        }
+
+        private object DeleteBackupPlan(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.DeleteBackupPlan(JObjects.LongValue(theBody, "id"), ref error));
+        }
+
+        private object SetEncryptionPassword(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.SetEncryptionPasswordForBackupPlanWithId(JObjects.LongValue(theBody, "id"), JObjects.StringValue(theBody, "newPassword"), ref error));
+        }
+
+        private object ClearCache(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.ClearCacheForBackupPlanWithDbId(JObjects.LongValue(theBody, "id"), ref error));
+        }
+
+        private object ThinBackupRecords(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.ThinBackupRecords(JObjects.LongValue(theBody, "backupPlanDbId"), JObjects.LongValue(theBody, "days"), ref error));
+        }
+
+        private object CreateTestBackupRecords(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.CreateTestBackupRecordsForBackupPlanWithDbId(JObjects.LongValue(theBody, "id"), ref error));
+        }
+
+        private object AllActivities(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivitiesAnswer(_arqServer.AllActivitiesWithLimit(JObjects.LongValueOrNull(QueryJSON(theQuery), "limit"), ref error));
+        }
+
+        private object ActivitiesForPlanUUID(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivitiesAnswer(_arqServer.ActivitiesForPlanUUID(theQuery["planUUID"], ref error));
+        }
+
+        /// <summary>
+        /// date is seconds since 1970.
+        /// </summary>
+        private object ActivitiesUnfinishedOrUpdatedSince(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivitiesAnswer(_arqServer.ActivitiesUnfinishedOrUpdatedSince(Dates.UtcDateWithTimeIntervalSince1970(JObjects.DoubleValue(QueryJSON(theQuery), "date")), ref error));
+        }
+
+        private object ActivityWithUUID(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivityAnswer(_arqServer.ActivityWithUUID(theQuery["uuid"], ref error));
+        }
+
+        /// <summary>
+        /// Without limit, all of the activity's errors.
+        /// </summary>
+        private object ActivityErrors(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            List<ActivityError> activityErrors = _arqServer.ActivityErrorsForActivityUUID(theQuery["activityUUID"], JObjects.IntValueOrNull(QueryJSON(theQuery), "limit") ?? -1, ref error);
+            return activityErrors == null ? null : activityErrors.ConvertAll(activityError => activityError.ToJSON());
+        }
+
+        private object ActivityErrorsSummary(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.ActivityErrorsSummaryForActivityUUID(theQuery["activityUUID"], ref error);
+        }
+
+        private object RootFolderNodes(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.RootFolderNodesJSON(ref error);
+        }
+
+        private object FolderNodes(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return _arqServer.FolderNodesJSON(theQuery["diskIdentifier"], theQuery["mountPoint"], theQuery["relativePath"], theQuery["path"], ref error);
+        }
+
+        private object StartSearch(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.StartSearch(JObjects.StringValue(theBody, "searchText"), ref error));
+        }
+
+        private object CancelSearch(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return BoolAnswer(_arqServer.CancelSearch(ref error));
+        }
+
+        private object SearchResults(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            List<SearchResult> results = _arqServer.SearchResults(ref error);
+            return results == null ? null : results.ConvertAll(result => result.ToJSON());
+        }
+
+        private object RestoreFromSearchResult(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivityAnswer(_arqServer.RestoreFromSearchResult(theBody, ref error));
+        }
+
+        private object StartRestoreJob(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return ActivityAnswer(_arqServer.StartRestoreJob(theBody, ref error));
+        }
+
+        private object CancelRestoreJob(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.CancelRestoreJob(JObjects.StringValue(theBody, "activityUUID"));
+            return EmptyAnswer();
+        }
+
+        private object RestoreInProgress(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            return new Dictionary<string, object> { { "restoreInProgress", _arqServer.RestoreInProgress() } };
+        }
+
+        private object CancelCacheUsageReport(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            _arqServer.CancelCacheUsageReport();
             return EmptyAnswer();
         }
     }

@@ -67,15 +67,23 @@ namespace Selrinor.Tests {
         }
 
         /// <summary>
-        /// Sends one request, retrying while the agent's start has not opened the port yet.
+        /// Sends one request (a POST when there is a body), retrying while the agent's start has
+        /// not opened the port yet.
         /// </summary>
-        private static int Get(string thePath, string theCredential, out string theBody) {
+        private static int Get(string thePath, string theCredential, out string theBody, JObject thePostBody = null) {
             DateTime deadline = DateTime.UtcNow.AddSeconds(60);
             while (true) {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://localhost:" + FenneDorConstants.Shared.AgentRequestPort + thePath);
                 request.Proxy = null;
                 request.Headers["Authentication"] = theCredential;
                 try {
+                    if (thePostBody != null) {
+                        request.Method = "POST";
+                        byte[] data = Encoding.UTF8.GetBytes(thePostBody.ToString());
+                        using (Stream stream = request.GetRequestStream()) {
+                            stream.Write(data, 0, data.Length);
+                        }
+                    }
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                         return Read(response, out theBody);
                     }
@@ -94,6 +102,112 @@ namespace Selrinor.Tests {
                 theBody = reader.ReadToEnd();
             }
             return (int)theResponse.StatusCode;
+        }
+
+        /// <summary>
+        /// The answer of a request that must succeed.
+        /// </summary>
+        private JToken Call(string thePath, JObject thePostBody = null) {
+            string body;
+            int status = Get(thePath, Credential(), out body, thePostBody);
+            Assert.True(status == 200, thePath + ": " + body);
+            return JToken.Parse(body);
+        }
+
+        private JObject AddFolderStorageLocation(string thePath) {
+            Directory.CreateDirectory(thePath);
+            return (JObject)Call("/api/v1/storagelocations/save", new JObject {
+                { "uuid", Guid.NewGuid().ToString().ToUpper() }, { "active", true }, { "name", "Folder" }, { "planType", "backup" },
+                { "providerType", ProviderType.FOLDER }, { "path", thePath }, { "password", "location password" } });
+        }
+
+        /// <summary>
+        /// A plan in the JSON form BackupPlan writes, backing up one local folder.
+        /// </summary>
+        private JObject AddPlan(long theStorageLocationId, string theFolder) {
+            BackupPlan plan = BackupPlan.NewWithDefaults();
+            plan.PlanUUID = Guid.NewGuid().ToString().ToUpper();
+            plan.StorageLocationDbId = theStorageLocationId;
+            plan.IsEncrypted = true;
+            foreach (BackupFolderPlan folderPlan in plan.BackupFolderPlansByUUID.Values) {
+                folderPlan.AllDrives = false;
+                folderPlan.LocalPath = theFolder;
+            }
+            JObject planJSON = JObject.FromObject(plan.ToJSON());
+            planJSON["encryptionPassword"] = "plan password";
+            return (JObject)Call("/api/v1/backups/save", planJSON);
+        }
+
+        [Fact]
+        public void StorageLocationsAndPlansAreAddedChangedAndDeletedWithTheirPasswordsKeptAsSecrets() {
+            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
+            JObject location = AddFolderStorageLocation(Path.Combine(dir, "destination"));
+            long locationId = location["id"].Value<long>();
+            Assert.True(location["hasPassword"].Value<bool>());
+            Assert.Null(location["password"]);
+            FError error = null;
+            Assert.Equal("location password", Secret.ExistingPasswordForStorageLocationId(locationId, ref error).StringValue);
+
+            JObject plan = AddPlan(locationId, dir);
+            long planId = plan["id"].Value<long>();
+            Assert.Null(plan["encryptionPassword"]);
+            Assert.Equal("plan password", Secret.ExistingDeprecatedEncryptionPasswordForBackupPlanDbId(planId, ref error).StringValue);
+            Assert.Contains(Call("/api/v1/backups/all"), p => p["planUUID"].Value<string>() == plan["planUUID"].Value<string>());
+
+            // What the API answers is saved back with changes.
+            plan["name"] = "Renamed";
+            plan["scheduleJSON"]["type"] = "Daily";
+            Call("/api/v1/backups/save", plan);
+            JToken saved = Call("/api/v1/backups/get?id=" + planId);
+            Assert.Equal("Renamed", saved["name"].Value<string>());
+            Assert.Equal("Daily", saved["scheduleJSON"]["type"].Value<string>());
+            location["name"] = "Renamed location";
+            Call("/api/v1/storagelocations/save", location);
+            Assert.Contains(Call("/api/v1/storagelocations/all"), l => l["name"].Value<string>() == "Renamed location" && l["id"].Value<long>() == locationId);
+
+            Call("/api/v1/backups/delete", new JObject { { "id", planId } });
+            Assert.DoesNotContain(Call("/api/v1/backups/active"), p => p["id"].Value<long>() == planId);
+            Call("/api/v1/storagelocations/delete", new JObject { { "id", locationId } });
+            Assert.DoesNotContain(Call("/api/v1/storagelocations/all"), l => l["id"].Value<long>() == locationId);
+        }
+
+        [Fact]
+        public void StartingAPlanWithoutALicenceRecordsTheLicenceErrorInItsActivity() {
+            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
+            JObject plan = AddPlan(AddFolderStorageLocation(Path.Combine(dir, "destination"))["id"].Value<long>(), dir);
+            long startTime = (long)Dates.TimeIntervalSince1970(DateTime.UtcNow) - 1;
+            Call("/api/v1/backups/start", new JObject { { "id", plan["id"] } });
+
+            DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+            JToken activity = null;
+            while (activity == null || activity["finishedTime"] == null) {
+                Assert.True(DateTime.UtcNow < deadline, "the backup activity did not finish");
+                Thread.Sleep(200);
+                JArray activities = (JArray)Call("/api/v1/activities/forplan?planUUID=" + plan["planUUID"]);
+                activity = activities.Count == 0 ? null : activities[0];
+            }
+            string uuid = activity["uuid"].Value<string>();
+            JArray errors = (JArray)Call("/api/v1/activities/errors?activityUUID=" + uuid);
+            Assert.Equal("ArqLicenseErrorDomain", errors[0]["errorDomain"].Value<string>());
+            Assert.Contains(errors[0]["errorMessage"].Value<string>(), Call("/api/v1/activities/log?uuid=" + uuid)["log"].Value<string>());
+            Assert.Equal(1, Call("/api/v1/activities/errorssummary?activityUUID=" + uuid)["total"].Value<long>());
+            Assert.Contains(Call("/api/v1/activities/since?date=" + startTime), a => a["uuid"].Value<string>() == uuid);
+            Assert.Equal(uuid, Call("/api/v1/activities/get?uuid=" + uuid)["uuid"].Value<string>());
+        }
+
+        [Fact]
+        public void TheFolderBrowserListsThisMachinesFolders() {
+            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
+            Directory.CreateDirectory(Path.Combine(dir, "child"));
+            JToken root = null;
+            foreach (JToken node in Call("/api/v1/folders/root")) {
+                if (node["mountPoint"].Value<string>() == "/") {
+                    root = node;
+                }
+            }
+            Assert.NotNull(root);
+            JToken children = Call("/api/v1/folders/children?diskIdentifier=" + root["diskIdentifier"] + "&relativePath=" + Uri.EscapeDataString(dir.Substring(1)));
+            Assert.Contains(children, c => c["title"].Value<string>() == "child" && c["isDirectory"].Value<bool>() && c["path"].Value<string>() == Path.Combine(dir, "child"));
         }
 
         [Fact]
