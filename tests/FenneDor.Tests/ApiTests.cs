@@ -52,11 +52,19 @@ namespace Selrinor.Tests {
     /// In the "Agent" collection (defined beside BackupRestoreTests), which shares one AgentFixture.
     /// </summary>
     [Collection("Agent")]
-    public class ApiTests {
+    public class ApiTests : IDisposable {
         private readonly AgentFixture _agent;
+        // The local folders a test backs up, stores to or browses.
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
 
         public ApiTests(AgentFixture theAgent) {
             _agent = theAgent;
+        }
+
+        public void Dispose() {
+            if (Directory.Exists(_dir)) {
+                Directory.Delete(_dir, true);
+            }
         }
 
         private string Credential() {
@@ -140,15 +148,14 @@ namespace Selrinor.Tests {
 
         [Fact]
         public void StorageLocationsAndPlansAreAddedChangedAndDeletedWithTheirPasswordsKeptAsSecrets() {
-            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
-            JObject location = AddFolderStorageLocation(Path.Combine(dir, "destination"));
+            JObject location = AddFolderStorageLocation(Path.Combine(_dir, "destination"));
             long locationId = location["id"].Value<long>();
             Assert.True(location["hasPassword"].Value<bool>());
             Assert.Null(location["password"]);
             FError error = null;
             Assert.Equal("location password", Secret.ExistingPasswordForStorageLocationId(locationId, ref error).StringValue);
 
-            JObject plan = AddPlan(locationId, dir);
+            JObject plan = AddPlan(locationId, _dir);
             long planId = plan["id"].Value<long>();
             Assert.Null(plan["encryptionPassword"]);
             Assert.Equal("plan password", Secret.ExistingDeprecatedEncryptionPasswordForBackupPlanDbId(planId, ref error).StringValue);
@@ -173,8 +180,7 @@ namespace Selrinor.Tests {
 
         [Fact]
         public void StartingAPlanWithoutALicenceRecordsTheLicenceErrorInItsActivity() {
-            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
-            JObject plan = AddPlan(AddFolderStorageLocation(Path.Combine(dir, "destination"))["id"].Value<long>(), dir);
+            JObject plan = AddPlan(AddFolderStorageLocation(Path.Combine(_dir, "destination"))["id"].Value<long>(), _dir);
             long startTime = (long)Dates.TimeIntervalSince1970(DateTime.UtcNow) - 1;
             Call("/api/v1/backups/start", new JObject { { "id", plan["id"] } });
 
@@ -197,8 +203,7 @@ namespace Selrinor.Tests {
 
         [Fact]
         public void TheFolderBrowserListsThisMachinesFolders() {
-            string dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid());
-            Directory.CreateDirectory(Path.Combine(dir, "child"));
+            Directory.CreateDirectory(Path.Combine(_dir, "child"));
             JToken root = null;
             foreach (JToken node in Call("/api/v1/folders/root")) {
                 if (node["mountPoint"].Value<string>() == "/") {
@@ -206,8 +211,8 @@ namespace Selrinor.Tests {
                 }
             }
             Assert.NotNull(root);
-            JToken children = Call("/api/v1/folders/children?diskIdentifier=" + root["diskIdentifier"] + "&relativePath=" + Uri.EscapeDataString(dir.Substring(1)));
-            Assert.Contains(children, c => c["title"].Value<string>() == "child" && c["isDirectory"].Value<bool>() && c["path"].Value<string>() == Path.Combine(dir, "child"));
+            JToken children = Call("/api/v1/folders/children?diskIdentifier=" + root["diskIdentifier"] + "&relativePath=" + Uri.EscapeDataString(_dir.Substring(1)));
+            Assert.Contains(children, c => c["title"].Value<string>() == "child" && c["isDirectory"].Value<bool>() && c["path"].Value<string>() == Path.Combine(_dir, "child"));
         }
 
         [Fact]
