@@ -18,8 +18,8 @@ namespace Selrinor
 		}
 		~PooledSFTPServerImpl()
 		{
-			// The finalizer calls Dispose(false), and the connection is disposed even on that
-			// path.
+			// Not meant to be reached: SFTPServerFactory disposes every connection it drops, and
+			// SSH.NET throws when it disconnects on the finalizer thread.
 			Dispose(false);
 		}
 

@@ -72,9 +72,10 @@ namespace Selrinor
 				if (server != null)
 				{
 					server.InUse = false;
-					// Only removed from the pool, not disposed here; disposal is left to the
-					// caller or the finalizer.
+					// Removed from the pool and closed here, by its owner, as the cleanup thread
+					// closes idle ones: SSH.NET cannot disconnect on the finalizer thread.
 					_pool.Remove(server);
+					server.Dispose();
 					log.Debug("total pooled sftp connectors now: " + _pool.Count);
 				}
 			}
