@@ -584,7 +584,7 @@ namespace Selrinor
         /// new complete backup record. Either way it decrements the outstanding-item count, and
         /// when that reaches zero it wakes every backup worker.
         /// </summary>
-        public void SetBackupNode(Node theNode, BackupRunnerFolder theBackupRunnerFolder)
+        public void SetBackupNode(Node theNode, BackupRunnerFolder theBackupRunnerFolder, MemoryStream theWorkBuffer, DataTransferDelegate theDTD)
         {
             _backupItemsQueue.ProcessSync(new Action(() =>
             {
@@ -669,7 +669,7 @@ namespace Selrinor
                         backupRecord.DiskIdentifier = theBackupRunnerFolder.BackupFolderPlan.DiskIdentifier;
                         backupRecord.StorageClass = theBackupRunnerFolder.BlobStorageClass;
                         backupRecord.Node = theNode;
-                        if (!_backupSetWriter.PutBackupRecord(backupRecord, _objectLockDays, _objectLockUpdateIntervalDays, null, null, this, ref error))
+                        if (!_backupSetWriter.PutBackupRecord(backupRecord, _objectLockDays, _objectLockUpdateIntervalDays, theWorkBuffer, theDTD, this, ref error))
                         {
                             ErrorOccurred(error, null, theBackupRunnerFolder);
                         }
@@ -1498,7 +1498,7 @@ namespace Selrinor
             }
             else
             {
-                SetBackupNode(theUpdatedNode, theBRF);
+                SetBackupNode(theUpdatedNode, theBRF, theWorkBuffer, theDTD);
             }
         }
 
@@ -2250,11 +2250,14 @@ namespace Selrinor
             }
             BackupSetInitializer bsi = new BackupSetInitializer(_originalBackupPlan, _slfs, minimumObjectLockRetainUntilUtc);
 
-            // Managed plans, and console-created plans that have not been set up yet, are
-            // initialized before mount points and keys are handled. Other plans are initialized
-            // later in this method.
+            // Managed plans, and console-created or new plans (nothing at the storage location yet)
+            // that have not been set up yet, are initialized before mount points and keys are
+            // handled, so a new set has its key set before it is read. Other plans, such as those
+            // adopting an existing set that still needs migrating, are initialized later in this
+            // method.
             if (_originalBackupPlan.Managed
-                || (_originalBackupPlan.CreatedAtProConsole && !_originalBackupPlan.BackupSetIsInitialized))
+                || (!_originalBackupPlan.BackupSetIsInitialized
+                    && (_originalBackupPlan.CreatedAtProConsole || _slfs.ItemsByName("/" + _originalBackupPlan.PlanUUID, this, ref internalError)?.Count == 0)))
             {
                 BackupPlan newBackupPlan = bsi.InitializeBackupSet(this, _arqServer, ref error);
                 if (newBackupPlan == null)

@@ -98,12 +98,13 @@ namespace Selrinor {
         }
 
         /// <summary>
-        /// A nested object as a Dictionary whose values are plain .NET values: string, long,
-        /// double, bool, null, Dictionary&lt;string, object&gt; and List&lt;object&gt;.
+        /// A nested object as a Dictionary as Json.NET converts it: integers as long, floats as
+        /// double, strings, bools, and nested arrays and objects as JArray and JObject, which is
+        /// what the plan's readers and BackupPlan.Equals take.
         /// </summary>
         public static Dictionary<string, object> DictionaryValue(JObject theJSON, string theKey) {
             JObject obj = ValueToken(theJSON, theKey) as JObject;
-            return obj == null ? null : DictionaryWithJObject(obj);
+            return obj == null ? null : obj.ToObject<Dictionary<string, object>>();
         }
 
         public static List<string> StringListValue(JObject theJSON, string theKey) {
@@ -116,29 +117,6 @@ namespace Selrinor {
                 ret.Add(item.Type == JTokenType.Null ? null : item.Value<string>());
             }
             return ret;
-        }
-
-        private static Dictionary<string, object> DictionaryWithJObject(JObject theJSON) {
-            Dictionary<string, object> ret = new Dictionary<string, object>();
-            foreach (JProperty property in theJSON.Properties()) {
-                ret[property.Name] = PlainValue(property.Value);
-            }
-            return ret;
-        }
-
-        private static object PlainValue(JToken theToken) {
-            if (theToken is JObject obj) {
-                return DictionaryWithJObject(obj);
-            }
-            if (theToken is JArray array) {
-                List<object> list = new List<object>();
-                foreach (JToken item in array) {
-                    list.Add(PlainValue(item));
-                }
-                return list;
-            }
-            JValue value = theToken as JValue;
-            return value == null ? null : value.Value;
         }
     }
 }

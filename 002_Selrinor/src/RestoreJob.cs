@@ -275,16 +275,15 @@ namespace Selrinor
 		
 		public void RestoreItemWorkerDidUpdateStatus(int theWorkerId, RestoreItemWorkerStatus theRIWS) {
 			DispatchQueue.GetMainQueue().ProcessSync(() => {
+				// Remove then Add replaces the entry; Add alone would throw on a worker id that
+				// already has a status.
+				_restoreItemWorkerStatusesByWorkerId.Remove(theWorkerId);
+				_restoreItemWorkerStatusesByWorkerId.Add(theWorkerId, theRIWS);
 				// Don't update too many times in a second.
 				DateTime utcNow = DateTime.UtcNow;
-				// Updates closer than 0.2 seconds apart are dropped along with their status. The
-				// periodic loop in Start still reports totals every 3 seconds from the last stored
-				// statuses.
+				// Reports closer than 0.2 seconds apart are dropped. The periodic loop in Start
+				// still reports totals every 3 seconds from the stored statuses.
 				if (Dates.TimeIntervalSince1970(utcNow) > _lastStatusUpdateSentTime + 0.2) {
-					// Remove then Add replaces the entry; Add alone would throw on a worker id
-					// that already has a status.
-					_restoreItemWorkerStatusesByWorkerId.Remove(theWorkerId);
-					_restoreItemWorkerStatusesByWorkerId.Add(theWorkerId, theRIWS);
 					Activity activity = Activity();
 					_restoreJobManager.RestoreActivityDidChange(activity);
 					_lastStatusUpdateSentTime = Dates.TimeIntervalSince1970(utcNow);

@@ -349,6 +349,8 @@ namespace Selrinor {
                 }
                 fileSecurity.AddAccessRule(new FileSystemAccessRule("SYSTEM", FileSystemRights.FullControl, AccessControlType.Allow));
                 File.SetAccessControl(windowsPath, fileSecurity);
+            } catch (PlatformNotSupportedException ex) {
+                log.Warn("file permissions are not supported here; " + thePath + " keeps its default permissions: " + ex.Message);
             } catch (Exception ex) {
                 error = new FError(Secret.GetErrorDomain(), -1, "Failed to set file permissions: " + ex.Message);
                 return false;

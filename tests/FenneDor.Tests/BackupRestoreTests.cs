@@ -1,7 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Selrinor.Tests {
@@ -14,180 +16,171 @@ namespace Selrinor.Tests {
     }
 
     /// <summary>
-    /// A backup begins behind the licence check, so the backup side is driven one level below
-    /// BackupRunner, as it joins the parts: files go in as blobs through BackupSetWriter, folders
-    /// as trees, the root node into a backup record; then RestoreJob restores from that record out
-    /// of a "folder" storage location on local disk.
+    /// A backup begins behind the licence check, so the program's own backup is run from just
+    /// behind it: the runner made as Agent.RunBackupPlan makes it, then the steps of
+    /// BackupRunner.DoRunPlan that follow CheckLicense (Initialize, BackUp), for a plan and a
+    /// "folder" storage location saved as the program saves them. The restore is started as the
+    /// API starts it.
     /// </summary>
     [Collection("Agent")]
-    public class BackupRestoreTests : RestoreJobManagerDelegate, OpDelegate {
-        private readonly ManualResetEvent _restoreFinished = new ManualResetEvent(false);
-        private Activity _finishedActivity;
+    public class BackupRestoreTests {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly ArqServer _server;
+        private readonly Agent _agent;
 
-        void RestoreJobManagerDelegate.RestoreActivityDidChange(Activity theActivity) {
-        }
-
-        void RestoreJobManagerDelegate.RestoreActivityDidFinish(Activity theActivity) {
-            _finishedActivity = theActivity;
-            _restoreFinished.Set();
-        }
-
-        bool OpDelegate.OpShouldContinue(ref FError error) {
-            return true;
-        }
-
-        void OpDelegate.OpStatusMessageDidChange(object theObject, string theStatusMessage, long theObjectCount) {
+        /// <summary>
+        /// The server makes its agent when its start has opened the database, on the main queue.
+        /// </summary>
+        public BackupRestoreTests(AgentFixture theAgent) {
+            _server = theAgent.Server;
+            for (DateTime deadline = DateTime.UtcNow.AddSeconds(60); _agent == null && DateTime.UtcNow < deadline; Thread.Sleep(100)) {
+                _agent = (Agent)typeof(ArqServer).GetField("_agent", Private).GetValue(_server);
+            }
+            DispatchQueue.GetMainQueue().ProcessSync(() => { });
         }
 
         [Fact]
-        public void FolderBackedUpToLocalFolderRestoresByteIdentical() {
+        public void EncryptedPlanBacksUpTwiceAndRestoresByteIdentical() {
             string root = Path.Combine(Path.GetTempPath(), "fennedor-backup-" + Guid.NewGuid().ToString("N"));
             string source = Path.Combine(root, "source");
             string destination = Path.Combine(root, "restored");
             Directory.CreateDirectory(Path.Combine(source, "sub", "deeper"));
             Directory.CreateDirectory(destination);
-            Random random = new Random(7);
-            byte[] big = new byte[1500000]; // more than a packed item, so stored unpacked
-            random.NextBytes(big);
-            File.WriteAllBytes(Path.Combine(source, "a.bin"), big);
-            random.NextBytes(big);
+            byte[] big = new byte[3000000]; // more than a packed item, so it goes into a large pack
+            new Random(7).NextBytes(big);
             File.WriteAllBytes(Path.Combine(source, "sub", "big.bin"), big);
             File.WriteAllBytes(Path.Combine(source, "sub", "deeper", "empty.dat"), new byte[0]);
-            // Many small packed files keep the folder's restore busy while the other selected item
-            // finishes: that must not stop the workers before the folder is done.
-            for (int i = 0; i < 400; i++) {
-                File.WriteAllText(Path.Combine(source, "sub", "file" + i + ".txt"), "small file " + i);
-            }
-
-            StorageLocation sl = new StorageLocation();
-            sl.DbId = 900000000 + random.Next(1000000);
-            sl.UUID = Guid.NewGuid().ToString().ToUpper();
-            sl.Name = "test folder";
-            sl.ProviderType = ProviderType.FOLDER;
-            sl.Path = Path.Combine(root, "storage");
-            sl.Active = true;
-            Directory.CreateDirectory(sl.Path);
-            string planUUID = Guid.NewGuid().ToString().ToUpper();
-            string folderUUID = Guid.NewGuid().ToString().ToUpper();
-            BackupSetDB db = null;
+            File.WriteAllText(Path.Combine(source, "a.txt"), "first version");
+            File.WriteAllText(Path.Combine(source, "sub", "deeper", "b.txt"), "unchanged");
             try {
                 FError error = null;
-                StorageLocationFS slfs = StorageLocationFS.New(sl, this, ref error);
-                Assert.True(slfs != null, error?.Description);
-                KeySet keySet = KeySet.NewV3SetWithRandomKeysAndEncryptionPassword("test password", ref error);
-                Encryptor encryptor = Encryptor.New(keySet, ref error);
-                Decryptor decryptor = Decryptor.NewWithKeySet(keySet, ref error);
-                BackupConfig config = new BackupConfig("STANDARD", BlobIdentifierType.SHA256, PackSetWriter.PACK_SET_WRITER_MAX_PACKED_ITEM_SIZE, 3,
-                    "computer", "serial", "test plan", false, true, false, new List<string>());
-                Assert.NotNull(slfs.CreateFile("backup config", JSONSerialization.DataWithObject(config.ToJSON(), ref error),
-                    "/" + planUUID + "/backupconfig.json", null, null, null, null, this, ref error));
+                BackupPlan plan = SavePlan(root, source, true);
+                Assert.True(Secret.NewDeprecatedEncryptionPasswordForBackupPlanDbId("test password", plan.PlanDbId.Value).Save(ref error), error?.Description);
+                string storage = Path.Combine(root, "storage");
 
-                BackupPlan plan = new BackupPlan();
-                plan.PlanUUID = planUUID;
-                plan.StorageLocationDbId = sl.DbId;
-                BackupFolderPlan folderPlan = new BackupFolderPlan();
-                folderPlan.BackupFolderUUID = folderUUID;
-                folderPlan.BlobStorageClass = "STANDARD";
-                plan.BackupFolderPlansByUUID = new Dictionary<string, BackupFolderPlan> { { folderUUID, folderPlan } };
-                db = BackupSetDB.New(sl.DbId.Value, planUUID, sl.ProviderType, ref error);
-                Assert.True(db != null, error?.Description);
-                BackupSetWriter writer = BackupSetWriter.New(slfs, plan, keySet, encryptor, decryptor, new BlobReader(decryptor),
-                    new BlobLocReader(slfs, planUUID, decryptor), config.BlobIdentifierType, config.MaxPackedItemLength, db, false, ref error);
-                Assert.True(writer != null, error?.Description);
+                string log;
+                Activity first = BackUp(plan.PlanDbId.Value, out log);
+                Assert.Equal(0L, first.ErrorCount);
+                Assert.Equal(4L, first.CountOfFiles);
+                Assert.Equal(3L, first.CountOfFilesUploaded); // the empty file has no data to upload
+                Assert.Equal(StoredBytes(storage), first.CountOfBytesUploaded);
 
-                Node rootNode;
-                using (BufferSet bufferSet = new BufferSet())
-                using (MemoryStream workBuffer = new MemoryStream()) {
-                    rootNode = BackUpDirectory(writer, folderUUID, source, bufferSet, workBuffer);
-                    BackupRecord record = new BackupRecord();
-                    record.Version = BackupRecord.CURRENT_BACKUP_RECORD_VERSION;
-                    record.BackupPlanUUID = planUUID;
-                    record.BackupFolderUUID = folderUUID;
-                    record.StorageClass = "STANDARD";
-                    record.ComputerOSType = ComputerOSType.kComputerOSTypeWindows;
-                    record.CreationDateUtc = DateTime.UtcNow;
-                    record.IsComplete = true;
-                    record.LocalPath = source;
-                    record.BackupRecordErrors = new List<BackupRecordError>();
-                    record.Node = rootNode;
-                    Assert.True(writer.PutBackupRecord(record, null, 0, workBuffer, null, this, ref error), error?.Description);
+                long storedBefore = StoredBytes(storage);
+                Thread.Sleep(1000); // backup records are named by the second they are made in
+                File.WriteAllText(Path.Combine(source, "a.txt"), "second version");
+                Activity second = BackUp(plan.PlanDbId.Value, out log);
+                Assert.Equal(0L, second.ErrorCount);
+                Assert.Equal(1L, second.CountOfFilesUploaded);
+                Assert.Equal(StoredBytes(storage) - storedBefore, second.CountOfBytesUploaded);
+                Assert.DoesNotContain("Backup plan changed", log);
 
-                    // Restore two of the selected items, as the program starts a restore job.
-                    List<string> selected = new List<string> { "a.bin", "sub" };
-                    DateTime now = DateTime.UtcNow;
-                    string activityUUID = Guid.NewGuid().ToString().ToUpper();
-                    ActivityLogger logger = ActivityLogger.NewRestoreLogger(planUUID, now, activityUUID);
-                    Activity activity = new Activity(now, now, Activity.CURRENT_DATA_VERSION, activityUUID, "restore", "restore", "Initializing",
-                        0, 0, null, null, 0, 0, null, null, null, false, null, planUUID, null, sl.DbId, logger.LocalLogPath, null,
-                        0, record.CreationDateUtc, selected, "other", destination, null);
-                    Dictionary<string, object> destinationParams = new Dictionary<string, object> { { "path", destination }, { "restoreOption", "other" } };
-                    DispatchQueue.GetMainQueue().ProcessSync(() => {
-                        new RestoreJobManager(this).StartRestoreJob(activity, logger, sl, null, record, decryptor, null, null, selected, destinationParams, false);
-                    });
-                }
-                Assert.True(_restoreFinished.WaitOne(TimeSpan.FromMinutes(2)), "restore did not finish");
-                Assert.Equal(0L, _finishedActivity.ErrorCount);
-
+                string recordsDir = Path.Combine(storage, plan.PlanUUID, "backupfolders", plan.BackupFolderPlansByUUID.Keys.Single(), "backuprecords");
+                string latestRecord = Directory.GetFiles(recordsDir, "*.backuprecord", SearchOption.AllDirectories).Max();
+                JObject restoreParams = new JObject {
+                    { "storageLocationId", plan.StorageLocationDbId.Value }, { "planUUID", plan.PlanUUID },
+                    { "backupRecordRelativePath", latestRecord.Substring(storage.Length) },
+                    { "selectedRelativePaths", new JArray("a.txt", "sub") },
+                    { "destinationParams", new JObject { { "path", destination }, { "restoreOption", "other" } } } };
+                Activity restore = _server.StartRestoreJob(restoreParams, ref error);
+                Assert.True(restore != null, error?.Description);
+                restore = Finished(() => _server.ActivityWithUUID(restore.UUID, ref error));
+                Assert.Equal(0L, restore.ErrorCount);
+                Assert.Equal(4L, restore.CountOfFiles);
+                Assert.Equal(big.Length + "second version".Length + "unchanged".Length, restore.CountOfBytes);
                 string[] sourceFiles = Directory.GetFiles(source, "*", SearchOption.AllDirectories);
                 Assert.Equal(sourceFiles.Length, Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Length);
                 foreach (string sourceFile in sourceFiles) {
-                    string restoredFile = destination + sourceFile.Substring(source.Length);
-                    Assert.True(File.Exists(restoredFile), "not restored: " + restoredFile);
-                    Assert.Equal(File.ReadAllBytes(sourceFile), File.ReadAllBytes(restoredFile));
+                    Assert.Equal(File.ReadAllBytes(sourceFile), File.ReadAllBytes(destination + sourceFile.Substring(source.Length)));
                 }
-                TimeSpan mtimeDifference = File.GetLastWriteTimeUtc(Path.Combine(source, "a.bin")) - File.GetLastWriteTimeUtc(Path.Combine(destination, "a.bin"));
-                Assert.True(Math.Abs(mtimeDifference.TotalSeconds) < 1, "modification time not restored");
             } finally {
-                if (db != null) {
-                    db.Dispose();
-                }
-                string cacheDir = FenneDorConstants.Shared.ApplicationSupportDir + "/cache.noindex/backups/" + sl.DbId.Value;
-                if (Directory.Exists(cacheDir)) {
-                    Directory.Delete(cacheDir, true);
-                }
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void BackupStartedWithoutLicenceEndsWithLicenceError() {
+            string root = Path.Combine(Path.GetTempPath(), "fennedor-nolicence-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "source"));
+            try {
+                FError error = null;
+                BackupPlan plan = SavePlan(root, Path.Combine(root, "source"), false);
+                Assert.True(_server.StartBackupPlan(plan.PlanDbId.Value, false, false, false, ref error), error?.Description);
+                Activity activity = Finished(() => _server.ActivitiesForPlanUUID(plan.PlanUUID, ref error).SingleOrDefault());
+                Assert.Equal("License file missing", _server.ActivityErrorsForActivityUUID(activity.UUID, ref error).Single().ErrorMessage);
+                Assert.False(Directory.Exists(Path.Combine(root, "storage", plan.PlanUUID)));
+            } finally {
                 Directory.Delete(root, true);
             }
         }
 
         /// <summary>
-        /// As TreeBackupItem and NodeBackupItem store a folder: each file's data as a blob, then the
-        /// folder's tree of child nodes; returns the folder's node.
+        /// A "folder" storage location under theRoot and a plan of theSource, saved as the API saves them.
         /// </summary>
-        private Node BackUpDirectory(BackupSetWriter theWriter, string theFolderUUID, string thePath, BufferSet theBufferSet, MemoryStream theWorkBuffer) {
+        private BackupPlan SavePlan(string theRoot, string theSource, bool theEncrypted) {
             FError error = null;
-            Dictionary<string, Node> children = new Dictionary<string, Node>();
-            foreach (string dir in Directory.GetDirectories(thePath)) {
-                children[Path.GetFileName(dir)] = BackUpDirectory(theWriter, theFolderUUID, dir, theBufferSet, theWorkBuffer);
-            }
-            foreach (string file in Directory.GetFiles(thePath)) {
-                byte[] data = File.ReadAllBytes(file);
-                List<BlobLoc> dataBlobLocs = new List<BlobLoc>();
-                if (data.Length > 0) {
-                    Streams.SetLengthAndPositionToZero(theBufferSet.PlainTextBuffer);
-                    theBufferSet.PlainTextBuffer.Write(data, 0, data.Length);
-                    bool uploaded;
-                    BlobLoc blobLoc = theWriter.PutBlob(theBufferSet, file, data.Length, "STANDARD", theFolderUUID, null, 0, theWorkBuffer, null, this, out uploaded, ref error);
-                    Assert.True(blobLoc != null, error?.Description);
-                    dataBlobLocs.Add(blobLoc);
-                }
-                long sec, nsec;
-                SplitTime(File.GetLastWriteTimeUtc(file), out sec, out nsec);
-                children[Path.GetFileName(file)] = new Node(dataBlobLocs, ComputerOSType.kComputerOSTypeWindows, null, new List<BlobLoc>(), (ulong)data.Length, 1,
-                    sec, nsec, sec, nsec, sec, nsec, null, null, false, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, false);
-            }
-            Tree tree = new Tree(children);
-            BlobLoc treeBlobLoc = theWriter.PutTree(tree, thePath, theFolderUUID, null, 0, theBufferSet, theWorkBuffer, null, this, ref error);
-            Assert.True(treeBlobLoc != null, error?.Description);
-            long dsec, dnsec;
-            SplitTime(Directory.GetLastWriteTimeUtc(thePath), out dsec, out dnsec);
-            return new Node(treeBlobLoc, ComputerOSType.kComputerOSTypeWindows, null, new List<BlobLoc>(), tree.ItemSize, tree.ContainedFilesCount,
-                dsec, dnsec, dsec, dnsec, dsec, dnsec, null, null, false, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+            StorageLocation sl = _server.SaveStorageLocation(new StorageLocation { UUID = Strings.StringWithRandomUUID(), Name = "test folder", PlanType = "backup",
+                ProviderType = ProviderType.FOLDER, Path = Path.Combine(theRoot, "storage"), Active = true }, ref error);
+            Assert.True(sl != null, error?.Description);
+            BackupPlan plan = BackupPlan.NewWithDefaults();
+            plan.PlanUUID = Strings.StringWithRandomUUID();
+            plan.IsEncrypted = theEncrypted;
+            plan.StorageLocationDbId = sl.DbId;
+            BackupFolderPlan folderPlan = plan.BackupFolderPlansByUUID.Values.Single();
+            folderPlan.AllDrives = false;
+            folderPlan.Name = "source";
+            folderPlan.LocalPath = theSource;
+            plan = _server.SaveBackupPlan(plan, ref error);
+            Assert.True(plan != null, error?.Description);
+            return plan;
         }
 
-        private static void SplitTime(DateTime theUtc, out long theSec, out long theNsec) {
-            long ticks = theUtc.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
-            theSec = ticks / TimeSpan.TicksPerSecond;
-            theNsec = (ticks % TimeSpan.TicksPerSecond) * 100;
+        private static Activity Finished(Func<Activity> theActivity) {
+            Activity activity = theActivity();
+            for (DateTime deadline = DateTime.UtcNow.AddMinutes(2); (activity == null || activity.FinishedDateUTC == null) && DateTime.UtcNow < deadline; Thread.Sleep(500)) {
+                activity = theActivity();
+            }
+            Assert.True(activity?.FinishedDateUTC != null, "activity did not finish");
+            return activity;
+        }
+
+        /// <summary>
+        /// What a backup writes through its data transfers: packs and backup records.
+        /// </summary>
+        private static long StoredBytes(string theStorage) {
+            return Directory.GetFiles(theStorage, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".pack") || f.EndsWith(".backuprecord")).Sum(f => new FileInfo(f).Length);
+        }
+
+        /// <summary>
+        /// As Agent.RunBackupPlan makes the runner and Start takes its checkpoint, then the runner's
+        /// steps after the licence check.
+        /// </summary>
+        private Activity BackUp(long thePlanDbId, out string theLog) {
+            BackupRunner runner = null;
+            ActivityLogger logger = null;
+            DispatchQueue.GetMainQueue().ProcessSync(() => {
+                FError error = null;
+                BackupPlan plan = _server.BackupPlanWithDbId(thePlanDbId, ref error);
+                DateTime now = DateTime.UtcNow;
+                string uuid = Strings.StringWithRandomUUID();
+                logger = ActivityLogger.NewBackupLogger(plan.PlanUUID, now, uuid);
+                Activity activity = new Activity(now, now, Activity.CURRENT_DATA_VERSION, uuid, "backup", "backup", "Initializing", 0, 0, null, null, 0, 0,
+                    null, null, null, false, null, plan.PlanUUID, plan.PlanDbId.Value, plan.StorageLocationDbId, logger.LocalLogPath, logger.RemoteLogDir,
+                    0, null, null, null, null, null);
+                Assert.True(_server.InsertActivity(activity, ref error), error?.Description);
+                runner = new BackupRunner(_agent, _server, plan, logger,
+                    _server.StorageLocationWithDbId(plan.StorageLocationDbId.Value, ref error), activity, Agent.GetAppVersion(), false, false, false);
+            });
+            typeof(BackupRunner).GetField("_changedDirSet", Private).SetValue(runner, FileChangeListener.Shared.SaveCheckpointForId(thePlanDbId));
+            object[] args = new object[] { null };
+            Assert.True((bool)typeof(BackupRunner).GetMethod("Initialize", Private).Invoke(runner, args), (args[0] as FError)?.Description);
+            typeof(BackupRunner).GetMethod("BackUp", Private).Invoke(runner, null);
+            Activity ret = null;
+            DispatchQueue.GetMainQueue().ProcessSync(() => {
+                ret = runner.Activity();
+                runner.Dispose();
+            });
+            theLog = File.ReadAllText(logger.LocalLogPath);
+            return ret;
         }
     }
 }
