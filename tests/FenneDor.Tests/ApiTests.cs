@@ -179,6 +179,7 @@ namespace Selrinor.Tests {
             Assert.Equal(1, Call("/api/v1/activities/errorssummary?activityUUID=" + uuid)["total"].Value<long>());
             Assert.Contains(Call("/api/v1/activities/since?date=" + startTime), a => a["uuid"].Value<string>() == uuid);
             Assert.Equal(uuid, Call("/api/v1/activities/get?uuid=" + uuid)["uuid"].Value<string>());
+            Assert.False(Directory.Exists(Path.Combine(_dir, "destination", plan["planUUID"].Value<string>())));
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace Selrinor.Tests {
             File.WriteAllText(Path.Combine(source, "sub", "deeper", "b.txt"), "unchanged");
             try {
                 FError error = null;
-                BackupPlan plan = SavePlan(root, source, true);
+                BackupPlan plan = SavePlan(root, source);
                 Assert.True(Secret.NewDeprecatedEncryptionPasswordForBackupPlanDbId("test password", plan.PlanDbId.Value).Save(ref error), error?.Description);
                 string storage = Path.Combine(root, "storage");
 
@@ -97,33 +97,17 @@ namespace Selrinor.Tests {
             }
         }
 
-        [Fact]
-        public void BackupStartedWithoutLicenceEndsWithLicenceError() {
-            string root = Path.Combine(Path.GetTempPath(), "fennedor-nolicence-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "source"));
-            try {
-                FError error = null;
-                BackupPlan plan = SavePlan(root, Path.Combine(root, "source"), false);
-                Assert.True(_server.StartBackupPlan(plan.PlanDbId.Value, false, false, false, ref error), error?.Description);
-                Activity activity = Finished(() => _server.ActivitiesForPlanUUID(plan.PlanUUID, ref error).SingleOrDefault());
-                Assert.Equal("License file missing", _server.ActivityErrorsForActivityUUID(activity.UUID, ref error).Single().ErrorMessage);
-                Assert.False(Directory.Exists(Path.Combine(root, "storage", plan.PlanUUID)));
-            } finally {
-                Directory.Delete(root, true);
-            }
-        }
-
         /// <summary>
-        /// A "folder" storage location under theRoot and a plan of theSource, saved as the API saves them.
+        /// A "folder" storage location under theRoot and an encrypted plan of theSource, saved as the API saves them.
         /// </summary>
-        private BackupPlan SavePlan(string theRoot, string theSource, bool theEncrypted) {
+        private BackupPlan SavePlan(string theRoot, string theSource) {
             FError error = null;
             StorageLocation sl = _server.SaveStorageLocation(new StorageLocation { UUID = Strings.StringWithRandomUUID(), Name = "test folder", PlanType = "backup",
                 ProviderType = ProviderType.FOLDER, Path = Path.Combine(theRoot, "storage"), Active = true }, ref error);
             Assert.True(sl != null, error?.Description);
             BackupPlan plan = BackupPlan.NewWithDefaults();
             plan.PlanUUID = Strings.StringWithRandomUUID();
-            plan.IsEncrypted = theEncrypted;
+            plan.IsEncrypted = true;
             plan.StorageLocationDbId = sl.DbId;
             BackupFolderPlan folderPlan = plan.BackupFolderPlansByUUID.Values.Single();
             folderPlan.AllDrives = false;
