@@ -811,6 +811,10 @@ namespace Selrinor {
         }
 
         private object ActivateLegacyLicense(JObject theBody, NameValueCollection theQuery, ref FError error) {
+            if (!ArqLicense.VerifyLegacyLicense(JObjects.StringValue(theBody, "productCode"), JObjects.StringValue(theBody, "licenseUser"), JObjects.StringValue(theBody, "licenseKey"))) {
+                error = new FError(GetErrorDomain(), -1, "invalid legacy license key");
+                return null;
+            }
             return LicenseAnswer(_arqServer.ActivateLegacyLicenseJSON(theBody, ref error), ref error);
         }
 

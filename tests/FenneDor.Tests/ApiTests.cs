@@ -183,6 +183,15 @@ namespace Selrinor.Tests {
         }
 
         [Fact]
+        public void AMadeUpLegacyLicenceIsRefusedAndNotSaved() {
+            string body;
+            int status = Get("/api/v1/license/activatelegacy", Credential(), out body, new JObject {
+                { "productCode", "arq5" }, { "licenseUser", "nobody" }, { "licenseKey", "not a key" } });
+            Assert.Equal(500, status);
+            Assert.False(File.Exists(Path.Combine(FenneDorConstants.Shared.ApplicationSupportDir, "license.json")));
+        }
+
+        [Fact]
         public void TheFolderBrowserListsThisMachinesFolders() {
             Directory.CreateDirectory(Path.Combine(_dir, "child"));
             JToken root = null;
