@@ -94,6 +94,12 @@ namespace Selrinor{
             if(!rs.ColumnIsNull("total_files")){
                 TotalFiles = rs.GetLongForColumn("total_files");
             }
+            if(!rs.ColumnIsNull("uploaded_bytes")){
+                CountOfBytesUploaded = rs.GetLongForColumn("uploaded_bytes");
+            }
+            if(!rs.ColumnIsNull("uploaded_files_count")){
+                CountOfFilesUploaded = rs.GetLongForColumn("uploaded_files_count");
+            }
             if(!rs.ColumnIsNull("current_file")){
                 CurrentFile = rs.GetStringForColumn("current_file");
             }
@@ -136,6 +142,9 @@ namespace Selrinor{
             }
             if(!rs.ColumnIsNull("restore_destination")) {
                 RestoreDestination = rs.GetStringForColumn("restore_destination");
+            }
+            if(!rs.ColumnIsNull("restore_from_date")) {
+                RestoreFromDate = Dates.UtcDateWithTimeIntervalSince1970(rs.GetDoubleForColumn("restore_from_date"));
             }
             if(!rs.ColumnIsNull("pause_reason")) {
                 PauseReason = rs.GetStringForColumn("pause_reason");

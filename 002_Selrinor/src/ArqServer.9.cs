@@ -625,6 +625,21 @@ namespace Selrinor
         }
 
         /// <summary>
+        /// Sets a plan's last_backed_up, as the schema-22 step fills it from PlanLasts, and nothing
+        /// else of the plan.
+        /// </summary>
+        public bool SetLastBackedUpForBackupPlanDbId(long thePlanDbId, DateTime theDateUtc, ref FError error)
+        {
+            FError myError = null;
+            bool ret = false;
+            _dbq.InDatabase((ArqDatabase db) => {
+                ret = ExecuteUpdate(db, "UPDATE backup_plans SET last_backed_up = ? WHERE id = ?", new List<object> { Dates.TimeIntervalSince1970(theDateUtc), thePlanDbId }, out myError);
+            });
+            error = myError;
+            return ret;
+        }
+
+        /// <summary>
         /// Writes a storage location as it is (json, active) into its row; sync_needed is set to
         /// theSyncNeeded. theNotify tells the delegate.
         /// </summary>

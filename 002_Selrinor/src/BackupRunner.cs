@@ -4659,6 +4659,10 @@ namespace Selrinor
                     log.Error("failed to save lasts: " + error.Description);
                     return;
                 }
+                if (!_arqServer.SetLastBackedUpForBackupPlanDbId((long)(_originalBackupPlan.PlanDbId), lastCompleteSnapshotCreationDate, ref error))
+                {
+                    log.Error("failed to save last backed-up date: " + error.Description);
+                }
             }
         }
 
@@ -4704,6 +4708,10 @@ namespace Selrinor
             {
                 log.Error("failed to save lasts: " + error.Description);
                 return;
+            }
+            if (!_arqServer.SetLastBackedUpForBackupPlanDbId((long)(_originalBackupPlan.PlanDbId), theSnapshot.CreationDateUtc, ref error))
+            {
+                log.Error("failed to save last backed-up date: " + error.Description);
             }
         }
 

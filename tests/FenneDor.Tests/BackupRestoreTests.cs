@@ -64,6 +64,7 @@ namespace Selrinor.Tests {
                 Assert.Equal(4L, first.CountOfFiles);
                 Assert.Equal(3L, first.CountOfFilesUploaded); // the empty file has no data to upload
                 Assert.Equal(StoredBytes(storage), first.CountOfBytesUploaded);
+                Assert.NotNull(_server.BackupPlanWithDbId(plan.PlanDbId.Value, ref error).LastBackedUpUtc);
 
                 long storedBefore = StoredBytes(storage);
                 Thread.Sleep(1000); // backup records are named by the second they are made in

@@ -10,6 +10,8 @@ namespace FenneDor.Tests {
     public class DatabaseTests : IDisposable {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "FenneDorDatabaseTests-" + Guid.NewGuid().ToString("N"));
         private readonly List<ArqDatabaseQueue> _queues = new List<ArqDatabaseQueue>();
+        // The bare server whose database MigrateServerDB opened last.
+        private ArqServer _server;
 
         public void Dispose() {
             foreach (ArqDatabaseQueue dbq in _queues) {
@@ -68,6 +70,21 @@ namespace FenneDor.Tests {
         }
 
         [Fact]
+        public void AnActivityReadBackKeepsItsUploadedCountsAndRestoreDate() {
+            MigrateServerDB();
+            DateTime restoreFromDate = Dates.UtcDateWithTimeIntervalSince1970(1700000000);
+            Activity activity = new Activity(DateTime.UtcNow, DateTime.UtcNow, Activity.CURRENT_DATA_VERSION, "A2", "restore", "restore", "Done", 3477992, 6, null, null, 3477992, 6,
+                null, null, null, false, null, "P1", null, null, null, null, 0, restoreFromDate, null, null, null, null);
+            FError error = null;
+            Assert.True(_server.InsertActivity(activity, ref error), error?.Description);
+            Activity read = _server.ActivityWithUUID("A2", ref error);
+            Assert.True(read != null, error?.Description);
+            Assert.Equal(3477992L, read.CountOfBytesUploaded);
+            Assert.Equal(6L, read.CountOfFilesUploaded);
+            Assert.Equal(restoreFromDate, read.RestoreFromDate);
+        }
+
+        [Fact]
         public void TransactionThatSetsRollbackLeavesNoChange() {
             FError error = null;
             ArqDatabaseQueue dbq = ArqDatabaseQueue.NewArqDatabaseQueue(Path.Combine(_dir, "t.db"), ref error);
@@ -93,6 +110,7 @@ namespace FenneDor.Tests {
         private ArqDatabaseQueue MigrateServerDB() {
             Type serverType = typeof(ArqDatabase).Assembly.GetType("Selrinor.ArqServer", true);
             object server = FormatterServices.GetUninitializedObject(serverType);
+            _server = (ArqServer)server;
             BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
             serverType.GetField("_dbPath", flags).SetValue(server, Path.Combine(_dir, "server.db"));
             object[] args = { null };
