@@ -18,8 +18,8 @@ namespace Selrinor
 		}
 		~PooledSFTPServerImpl()
 		{
-			// Not meant to be reached: SFTPServerFactory disposes every connection it drops, and
-			// SSH.NET throws when it disconnects on the finalizer thread.
+			// Reached for connections still pooled when the process ends; Dispose(false) leaves
+			// the connection alone, as SSH.NET throws when it disconnects on the finalizer thread.
 			Dispose(false);
 		}
 
@@ -92,8 +92,8 @@ namespace Selrinor
 		protected virtual void Dispose(bool disposing)
 		{
 			// Clearing _server makes repeated Dispose calls harmless; any forwarded call after
-			// disposal would hit a null reference.
-			if (_server != null)
+			// disposal would hit a null reference. Only Dispose() closes the connection.
+			if (disposing && _server != null)
 			{
 				_server.Dispose();
 				_server = null;

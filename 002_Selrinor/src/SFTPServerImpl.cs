@@ -697,7 +697,9 @@ namespace Selrinor
 
         protected virtual void Dispose(bool disposing)
         {
-            if (_sftpClient != null)
+            // Only Dispose() closes the connection: SSH.NET throws when it disconnects on the
+            // finalizer thread.
+            if (disposing && _sftpClient != null)
             {
                 if (_sftpClient.IsConnected)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -18,13 +19,43 @@ namespace Selrinor.Tests {
     }
 
     public class SFTPTests {
+        private static readonly long Port = long.Parse(Environment.GetEnvironmentVariable("FENNEDOR_SFTP_PORT") ?? "22");
+
+        /// <summary>
+        /// This process's established connections to the sshd.
+        /// </summary>
+        private static int OpenConnections() {
+            string port = ":" + Port.ToString("X4");
+            return File.ReadAllLines("/proc/net/tcp").Concat(File.ReadAllLines("/proc/net/tcp6"))
+                .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Count(f => f[2].EndsWith(port) && f[3] == "01");
+        }
+
+        /// <summary>
+        /// The collector finalizes connections still pooled when the process ends, and SSH.NET throws
+        /// when it disconnects on the finalizer thread: only Dispose() closes a connection.
+        /// </summary>
+        [SFTPFact]
+        public void TheFinalizerPathLeavesTheConnectionForDisposeToClose() {
+            FError error = null;
+            int before = OpenConnections();
+            PooledSFTPServerImpl pooled = PooledSFTPServerImpl.New("localhost", Port, Environment.UserName, null, Environment.GetEnvironmentVariable("FENNEDOR_SFTP_KEY"), null, ref error);
+            Assert.True(pooled != null, error?.Description);
+            object server = typeof(PooledSFTPServerImpl).GetField("_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pooled);
+            foreach (object disposable in new[] { server, pooled }) {
+                disposable.GetType().GetMethod("Dispose", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(disposable, new object[] { false });
+                Assert.Equal(before + 1, OpenConnections());
+            }
+            pooled.Dispose();
+            Assert.Equal(before, OpenConnections());
+        }
+
         [SFTPFact]
         public void SFTPStorageWritesListsReadsAndClosesADroppedConnectionItself() {
             StorageLocation sl = new StorageLocation();
             sl.DbId = 900000000 + new Random().Next(1000000);
             sl.ProviderType = ProviderType.SFTP;
             sl.Hostname = "localhost";
-            sl.Port = long.Parse(Environment.GetEnvironmentVariable("FENNEDOR_SFTP_PORT"));
+            sl.Port = Port;
             sl.Username = Environment.UserName;
             sl.PrivateKeyPath = Environment.GetEnvironmentVariable("FENNEDOR_SFTP_KEY");
             sl.Path = Path.Combine(Path.GetTempPath(), "fennedor-sftp-" + Guid.NewGuid().ToString("N"));
@@ -39,9 +70,7 @@ namespace Selrinor.Tests {
                 // The backup's free-space check drops its connection from the pool: the pool closes
                 // it then, or the finalizer thread would, and SSH.NET throwing there ends the process.
                 Assert.NotNull(slfs.FreeBytesAtRelativePath("/", ref error));
-                string port = ":" + sl.Port.Value.ToString("X4");
-                Assert.Empty(File.ReadAllLines("/proc/net/tcp").Concat(File.ReadAllLines("/proc/net/tcp6"))
-                    .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(f => f[2].EndsWith(port) && f[3] == "01"));
+                Assert.Equal(0, OpenConnections());
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
             } finally {
