@@ -7,7 +7,7 @@ namespace Selrinor
 	public class BackupRecordThinnerInitializer
 	{
 		/// <summary>
-		/// Returns null on any failure, with error set where the failing call supplied one.
+		/// Returns null on any failure, with error set.
 		/// </summary>
 		public BackupRecordThinner CreateBackupRecordThinner( BackupPlan theBackupPlan, ArqServer theArqServer, Activity theActivity, ActivityLogger theActivityLogger, ref FError error )
 		{
@@ -35,12 +35,14 @@ namespace Selrinor
 			}
 			
 			KeySet keyset = null;
+			Encryptor encryptor = null;
 			Decryptor decryptor = null;
 			if ( theBackupPlan.IsEncrypted ) {
 				String encryptedKeySetPath = "/" + theBackupPlan.PlanUUID + "/encryptedkeyset.dat";
 				FError internalError = null;
 				byte[] encryptedKeySetData = slFS.ContentsOfFileAtRelativePath( encryptedKeySetPath, (DataTransferDelegate)null, (OpDelegate)null, ref internalError );
 				if ( encryptedKeySetData == null ) {
+					error = internalError;
 					return null;
 				}
 				
@@ -72,9 +74,8 @@ namespace Selrinor
 					}
 				}
 				
-				// Building the encryptor checks that the keyset is usable; the encryptor itself is
-				// not kept.
-				if ( Encryptor.New( keyset, ref error ) == null ) {
+				encryptor = Encryptor.New( keyset, ref error );
+				if ( encryptor == null ) {
 					return null;
 				}
 				decryptor = Decryptor.NewWithKeySet( keyset, ref error );
@@ -87,7 +88,23 @@ namespace Selrinor
 			BlobReader blobReader = new BlobReader( decryptor );
 			BlobLocReader blobLocReader = new BlobLocReader( slFS, theBackupPlan.PlanUUID, decryptor );
 			
-			return null;
+			byte[] backupConfigData = CachedFile.ContentsOfFileAtRelativePath( "/" + theBackupPlan.PlanUUID + "/backupconfig.json", slFS, theBackupPlan.PlanUUID, true, null, ref error );
+			if ( backupConfigData == null ) {
+				return null;
+			}
+			BackupConfig backupConfig = BackupConfig.New( backupConfigData, ref error );
+			if ( backupConfig == null ) {
+				return null;
+			}
+			BackupSetDB backupSetDB = BackupSetDB.New( sl.DbId.Value, theBackupPlan.PlanUUID, sl.ProviderType, ref error );
+			if ( backupSetDB == null ) {
+				return null;
+			}
+			BackupSetWriter backupSetWriter = BackupSetWriter.New( slFS, theBackupPlan, keyset, encryptor, decryptor, blobReader, blobLocReader, backupConfig.BlobIdentifierType, backupConfig.MaxPackedItemLength, backupSetDB, false, ref error );
+			if ( backupSetWriter == null ) {
+				return null;
+			}
+			return new BackupRecordThinner( theBackupPlan, storedBackupFolderUUIDs, sl.DbId.Value, backupRecordReader, backupSetWriter, backupSetDB, theActivityLogger, theArqServer );
 		}
 	}
 }

@@ -7,8 +7,8 @@ namespace Selrinor {
     /// <summary>
     /// For testing thinning only: for each backup folder of a plan, stores copies of its latest
     /// backup record dated one hour apart going back TEST_RECORD_HOURS hours, written the way
-    /// BackupSetWriter.PutBackupRecord writes records (LZ4, then encrypted when the plan is).
-    /// The plan's database is marked for a rebuild so it picks the new records up.
+    /// BackupSetWriter.PutBackupRecord writes records (LZ4, then encrypted when the plan is), and
+    /// added to the plan's database as it adds them, so thinning sees them.
     /// </summary>
     public class TestBackupRecordCreator {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -57,30 +57,35 @@ namespace Selrinor {
                 return false;
             }
             BackupRecordReader reader = new BackupRecordReader(slFS, _plan.PlanUUID, decryptor);
-            int created = 0;
-            foreach (string backupFolderUUID in itemsByName.Keys) {
-                BackupRecord latest = reader.LatestBackupRecordForBackupFolderUUID(backupFolderUUID, null, ref error);
-                if (latest == null) {
-                    if (error != null) {
-                        return false;
-                    }
-                    continue;
-                }
-                for (int hours = 1; hours <= TEST_RECORD_HOURS; hours++) {
-                    BackupRecord copy = latest.Copy();
-                    copy.CreationDateUtc = latest.CreationDateUtc.AddHours(-hours);
-                    if (!PutBackupRecord(copy, slFS, encryptor, ref error)) {
-                        return false;
-                    }
-                    created++;
-                }
+            BackupSetDB backupSetDB = BackupSetDB.New(_storageLocation.DbId.Value, _plan.PlanUUID, _storageLocation.ProviderType, ref error);
+            if (backupSetDB == null) {
+                return false;
             }
-            PlanLasts.SetPendingDBRebuildReason("testBackupRecords", _plan.PlanDbId.Value);
-            log.Info("created " + created + " test backup records for plan " + _plan.PlanUUID);
-            return true;
+            using (backupSetDB) {
+                int created = 0;
+                foreach (string backupFolderUUID in itemsByName.Keys) {
+                    BackupRecord latest = reader.LatestBackupRecordForBackupFolderUUID(backupFolderUUID, null, ref error);
+                    if (latest == null) {
+                        if (error != null) {
+                            return false;
+                        }
+                        continue;
+                    }
+                    for (int hours = 1; hours <= TEST_RECORD_HOURS; hours++) {
+                        BackupRecord copy = latest.Copy();
+                        copy.CreationDateUtc = latest.CreationDateUtc.AddHours(-hours);
+                        if (!PutBackupRecord(copy, slFS, encryptor, backupSetDB, ref error)) {
+                            return false;
+                        }
+                        created++;
+                    }
+                }
+                log.Info("created " + created + " test backup records for plan " + _plan.PlanUUID);
+                return true;
+            }
         }
 
-        private static bool PutBackupRecord(BackupRecord theRecord, StorageLocationFS theSLFS, Encryptor theEncryptor, ref FError error) {
+        private static bool PutBackupRecord(BackupRecord theRecord, StorageLocationFS theSLFS, Encryptor theEncryptor, BackupSetDB theBackupSetDB, ref FError error) {
             byte[] data = JSONSerialization.DataWithObject(theRecord.ToJSON(), ref error);
             if (data == null) {
                 return false;
@@ -97,7 +102,8 @@ namespace Selrinor {
                     }
                     stored = bufferSet.EncryptedCompressedBuffer;
                 }
-                return theSLFS.CreateFile("test backup record", stored.ToArray(), theRecord.RelativePath(), null, null, null, null, null, ref error) != null;
+                Item item = theSLFS.CreateFile("test backup record", stored.ToArray(), theRecord.RelativePath(), null, null, null, null, null, ref error);
+                return item != null && theBackupSetDB.InsertBackupRecord(theRecord, item.Checksum, ref error) != null;
             }
         }
     }

@@ -98,6 +98,37 @@ namespace Selrinor.Tests {
             }
         }
 
+        [Fact]
+        public void ThinningDeletesTheRecordsThatRetentionDoesNotKeep() {
+            string root = Path.Combine(Path.GetTempPath(), "fennedor-thin-" + Guid.NewGuid().ToString("N"));
+            string source = Path.Combine(root, "source");
+            Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "a.txt"), "contents");
+            try {
+                FError error = null;
+                BackupPlan plan = SavePlan(root, source);
+                Assert.True(Secret.NewDeprecatedEncryptionPasswordForBackupPlanDbId("test password", plan.PlanDbId.Value).Save(ref error), error?.Description);
+                string log;
+                Assert.Equal(0L, BackUp(plan.PlanDbId.Value, out log).ErrorCount);
+                Assert.True(_server.CreateTestBackupRecordsForBackupPlanWithDbId(plan.PlanDbId.Value, ref error), error?.Description);
+                string storage = Path.Combine(root, "storage", plan.PlanUUID);
+                Func<int> records = () => Directory.GetFiles(storage, "*.backuprecord", SearchOption.AllDirectories).Length;
+                int before = records();
+
+                Assert.True(_server.ThinBackupRecords(plan.PlanDbId.Value, 1, ref error), error?.Description);
+                Activity thinning = _server.ActivitiesForPlanUUID(plan.PlanUUID, ref error).First(); // the newest
+                // One day is 24 passes.
+                string[] lines = new string[0];
+                for (DateTime deadline = DateTime.UtcNow.AddMinutes(2); lines.Count(l => l.EndsWith("Thinning operation completed.")) < 24 && DateTime.UtcNow < deadline; Thread.Sleep(500)) {
+                    lines = File.Exists(thinning.ActivityLogPath) ? File.ReadAllLines(thinning.ActivityLogPath) : lines;
+                }
+                Assert.Equal(24, lines.Count(l => l.EndsWith("Thinning operation completed.")));
+                Assert.InRange(records(), 2, before - 1);
+            } finally {
+                Directory.Delete(root, true);
+            }
+        }
+
         /// <summary>
         /// A "folder" storage location under theRoot and an encrypted plan of theSource, saved as the API saves them.
         /// </summary>
