@@ -15,7 +15,15 @@ namespace Selrinor.Tests {
         }
     }
 
+    /// <summary>
+    /// In the "Agent" collection: secrets are encrypted with the PasswordCryptor that the agent's
+    /// start initializes, once for the process.
+    /// </summary>
+    [Collection("Agent")]
     public class SMBTests {
+        public SMBTests(AgentFixture theAgent) {
+        }
+
         [SMBFact]
         public void ShareStorageWritesListsReadsARangeAndDeletes() {
             string share = Environment.GetEnvironmentVariable("FENNEDOR_SMB_SHARE");
@@ -26,7 +34,6 @@ namespace Selrinor.Tests {
             FError error = null;
             try {
                 // Stored as SaveNetworkVolume stores a share: the volume, its password a secret.
-                Assert.True(PasswordCryptor.Shared.Initialize(ref error), error?.Description);
                 Assert.True(new NetworkVolume(share, "smb", Environment.GetEnvironmentVariable("FENNEDOR_SMB_USER"), true).Save(ref error), error?.Description);
                 Assert.True(Secret.NewPasswordForUNCPath(Environment.GetEnvironmentVariable("FENNEDOR_SMB_PASSWORD"), share).Save(ref error), error?.Description);
                 StorageLocationFS slfs = StorageLocationFS.New(sl, null, ref error);
