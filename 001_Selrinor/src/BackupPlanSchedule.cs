@@ -168,8 +168,8 @@ namespace Selrinor
                     else if (daysOfWeek.Count < 7)
                     {
                         log.Debug("hourly: filtering by days of week");
-                        // Days are checked on the UTC date, not the local one.
-                        while (!daysOfWeek.Contains(retval2.Value.DayOfWeek))
+                        // Days are checked on the local date, as the days are chosen.
+                        while (!daysOfWeek.Contains(retval2.Value.ToLocalTime().DayOfWeek))
                         {
                             retval2 = retval2.Value.AddSeconds(hourSeconds);
                             log.Debug("hourly: skipping day-of-week; added " + hourSeconds.ToString() + " seconds; next backup time " + retval2.Value.ToString() + " UTC");
@@ -218,7 +218,7 @@ namespace Selrinor
                     if (daysOfWeek.Count > 0 && daysOfWeek.Count < 7)
                     {
                         log.Debug("daily: filtering by days of week");
-                        while (!daysOfWeek.Contains(configuredUTC.DayOfWeek))
+                        while (!daysOfWeek.Contains(configuredUTC.ToLocalTime().DayOfWeek))
                         {
                             configuredUTC = configuredUTC.AddDays(1);
                             log.Debug("daily: skipping day-of-week; added 1 day; next backup time is " + configuredUTC.ToString() + " UTC");
@@ -259,9 +259,9 @@ namespace Selrinor
                     }
                     DateTime utcNow = DateTime.UtcNow;
                     DateTime now = utcNow.ToLocalTime();
-                    // The current day is taken from the UTC date while the time comparison below
-                    // uses local time.
-                    int thisDayNumber = _dayNumberByDayOfWeek[utcNow.DayOfWeek];
+                    // The current day is taken from the local date, matching the local time
+                    // comparison below.
+                    int thisDayNumber = _dayNumberByDayOfWeek[now.DayOfWeek];
                     int theDayNumber = _dayNumberByDayOfWeek[theDayOfWeek];
                     // Example: today Friday (6), plan Wednesday (4) gives 2, which becomes -5.
                     // Today Monday (2), plan Wednesday (4) gives -2.
@@ -287,9 +287,9 @@ namespace Selrinor
                     int everyWeeks = 1;
                     if (theScheduleJSON.ContainsKey("everyWeeks"))
                     {
-                        // Only a long value is accepted here. Any other type throws and the whole
-                        // result becomes null.
-                        everyWeeks = (int)(long)theScheduleJSON["everyWeeks"];
+                        // Any value convertible to an integer is accepted here. Anything else throws
+                        // and the whole result becomes null.
+                        everyWeeks = Convert.ToInt32(theScheduleJSON["everyWeeks"]);
                     }
                     long everyXWeeksSeconds = 7 * 24 * 60 * 60 * everyWeeks;
 
