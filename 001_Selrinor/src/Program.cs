@@ -301,6 +301,7 @@ namespace Selrinor {
 				string arqMonitorExePath = MasterExePath;
 				Console.WriteLine("arqMonitorExePath: " + arqMonitorExePath);
 				if (File.Exists(arqMonitorExePath)) {
+					_noticedUninstalledTimeUtc = null;
 					FileInfo myInfo = new FileInfo(myExePath);
 					FileInfo arqMonitorInfo = new FileInfo(arqMonitorExePath);
 					// A newer master triggers the swap. The running image is moved aside rather
