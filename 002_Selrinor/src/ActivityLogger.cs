@@ -115,6 +115,7 @@ namespace Selrinor {
             Encryptor theEncryptor,
             DataTransferDelegate theDTD,
             ref FError error) {
+            FileStream inputStream = null;
             try {
                 Dictionary<string, Item> itemsByName = theSLFS.ItemsByName(RemoteLogDir, null, ref error);
                 if (itemsByName == null) {
@@ -156,7 +157,7 @@ namespace Selrinor {
                     return false;
                 }
 
-                FileStream inputStream =
+                inputStream =
                     FileManager.SharedFileManager.CreateFileInputStream(LocalLogPath, ref error) as FileStream;
                 if (inputStream == null) {
                     return false;
@@ -266,6 +267,11 @@ namespace Selrinor {
                 log.Debug("error writing activity log to storage location: " + e.ToString());
                 error = new FError(GetErrorDomain(), -1, "Error writing activity log to storage location: " + e.Message);
                 return false;
+            }
+            finally {
+                if (inputStream != null) {
+                    inputStream.Dispose();
+                }
             }
 
             return true;
