@@ -192,8 +192,7 @@ namespace Selrinor {
 
             FError error = null;
 
-            // Low space on C: arms the retry timer but does not return, so the later timer, if
-            // armed, replaces the reference to this one without stopping it.
+            // Low space on C: arms the retry timer and returns without starting any backups.
             ulong? freeBytes = LocalFileManagerImpl.FreeBytesAtPath("/C", ref error);
             if (freeBytes == null) {
                 log.Error("checking free space on C:\\: " + error.Description);
@@ -206,6 +205,7 @@ namespace Selrinor {
                     });
                 };
                 _backupScheduleTimer.Start();
+                return;
             }
 
             int backupsStarted = 0;
