@@ -261,21 +261,23 @@ namespace Selrinor {
 
             string lastPathComponent = Strings.GetLastPathComponent(thePath);
             bool didReplaceExisting = false;
-            // The upload itself runs outside the lock. The cache updates that follow are also
-            // unlocked in this method.
+            // The upload itself runs outside the lock. The cache updates that follow take the
+            // lock again.
             Item item = _amazonDrive.CreateFile(theStream, streamDescription, offset, length, lastPathComponent, parentItemId, theWorkBuffer, ref didReplaceExisting, theDTD, theOD, ref error);
             if (item == null) {
                 return null;
             }
             
-            if (didReplaceExisting) {
-                if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error)) {
-                    return null;
-                }
-            } else {
-                item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
-                if (item.ItemId == null) {
-                    return null;
+            lock (_itemIdCache) {
+                if (didReplaceExisting) {
+                    if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error)) {
+                        return null;
+                    }
+                } else {
+                    item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
+                    if (item.ItemId == null) {
+                        return null;
+                    }
                 }
             }
 
