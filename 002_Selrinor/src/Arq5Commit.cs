@@ -136,17 +136,6 @@ namespace Selrinor
 	        if (!StringIO.Read(ref location, theStream, ref error)) {
 		        return null;
 	        }
-            // The decoded host is discarded and any exception is only logged, so this block never
-            // changes the result.
-            try {
-		        Match match2 = Regex.Match(location, "^file://([^/]+)/");
-		        if (match2.Success) {
-			        HttpUtility.UrlDecode(match2.Groups[1].Value);
-		        }
-	        } catch (Exception e) {
-		        log.Error("failed to read Commit location: " + e.Message);
-	        }
-
 	        // Versions below 8 carry an obsolete mount path, plus a stretch flag from version 4
 	        // on. These must be consumed to reach the creation date.
 	        if (theCommitVersion < 8) {
@@ -223,6 +212,18 @@ namespace Selrinor
 	    	return "Arq5CommitErrorDomain";
 		}
 
+		private static String ComputerFromLocation(String theLocation) {
+	        try {
+		        Match m = Regex.Match(theLocation, "^file://([^/]+)/");
+		        if (m.Success) {
+			        return HttpUtility.UrlDecode(m.Groups[1].Value);
+		        }
+	        } catch (Exception e) {
+		        log.Error("failed to read Commit location: " + e.Message);
+	        }
+	        return null;
+		}
+
 		/// <summary>
 		/// Copies the other commit except for the parent key. _commitVersion and _arqVersion are
 		/// not copied and keep their defaults of 0 and null. The failed-file list and XML bytes are
@@ -245,7 +246,7 @@ namespace Selrinor
 
 		/// <summary>
 		/// _commitVersion is always set to CURRENT_COMMIT_VERSION, whatever version the data came
-		/// from. _computer is assigned from theComment.
+		/// from. _computer is the host decoded from theLocation, or null if it names none.
 		/// </summary>
 		public Arq5Commit(String theAuthor, String theComment, BlobKey theParentCommitBlobKey, BlobKey theTreeBlobKey, String theLocation, DateTime theCreationDateUtc, List<CommitFailedFile> theCommitFailedFiles, bool theHasMissingNodes, bool theIsComplete, byte[] theBucketXMLData, String theArqVersion) {
 	        _commitVersion = CURRENT_COMMIT_VERSION;
@@ -254,7 +255,7 @@ namespace Selrinor
 	        _parentCommitBlobKey = theParentCommitBlobKey;
 	        _treeBlobKey = theTreeBlobKey;
 	        _location = theLocation;
-	        _computer = theComment;
+	        _computer = ComputerFromLocation(theLocation);
 	        _creationDateUtc = theCreationDateUtc;
 	        _commitFailedFiles = theCommitFailedFiles;
 	        _hasMissingNodes = theHasMissingNodes;
@@ -387,7 +388,7 @@ namespace Selrinor
 	        d.Add("isComplete", _isComplete);
 	        // The bucket XML bytes are written as UTF-8 text, and the JSON constructor encodes
 	        // them back.
-	        d.Add("bucketXML", System.Text.Encoding.UTF8.GetString(_bucketXMLData));
+	        d.Add("bucketXML", _bucketXMLData != null ? System.Text.Encoding.UTF8.GetString(_bucketXMLData) : "");
 	        if (_arqVersion != null) {
 		        d.Add("arqVersion", _arqVersion);
 	        }
