@@ -270,7 +270,7 @@ namespace Selrinor {
 
                     // If the pack file row does not exist yet, it is created using the archive
                     // size fetched from the repo.
-                    long? packSize = _repo.SizeOfGlacierPackWithArchiveId(theBlobKey.ArchiveId, ref error);
+                    long? packSize = _repo.SizeOfGlacierPackWithArchiveId(gpie.ArchiveId, ref error);
                     if(packSize == null) {
                         return false;
                     }
