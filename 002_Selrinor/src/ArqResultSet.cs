@@ -278,8 +278,12 @@ namespace Selrinor
             {
                 return 0;
             }
-            // An integer-affinity value, such as a whole number stored as INTEGER, arrives as
-            // Int64 and fails this unboxing.
+            else if (value is System.Int64)
+            {
+                // An integer-affinity value, such as a whole number stored as INTEGER, arrives as
+                // Int64 and is converted here.
+                return (double)(System.Int64)value;
+            }
             return (double)value;
         }
 
@@ -394,7 +398,7 @@ namespace Selrinor
 
         /// <summary>
         /// A stored number is read as seconds since 1970 UTC, so 0.0 becomes 1970-01-01 00:00:00
-        /// UTC. An Int64 value fails the double unboxing.
+        /// UTC. An Int64 value is read as whole seconds.
         /// </summary>
         private DateTime? DateValue(Object value)
         {
@@ -408,7 +412,7 @@ namespace Selrinor
             }
             try
             {
-                return Dates.UtcDateWithTimeIntervalSince1970((double)value);
+                return Dates.UtcDateWithTimeIntervalSince1970(value is System.Int64 ? (double)(System.Int64)value : (double)value);
             }
             catch (Exception exc)
             {
