@@ -488,9 +488,9 @@ namespace Selrinor
             if (arq5Repo == null) {
                 return null;
             }
-            // The head lookup reuses passwordError. After a -2 from the password step it is
-            // non-null, and a null head with code -2 means the bucket has no commits, so an empty
-            // "commits" list is returned.
+            // The head lookup reuses passwordError, which is cleared first. A null head with code
+            // -2 means the bucket has no commits, so an empty "commits" list is returned.
+            passwordError = null;
             BlobKey headBlobKey = arq5Repo.HeadBlobKey(null, ref passwordError);
             if (headBlobKey == null) {
                 if (passwordError.Code != -2) {
@@ -524,8 +524,8 @@ namespace Selrinor
                 commitBlobKey = commit.ParentCommitBlobKey;
             }
             
-            // Because passwordError is shared, a -2 left over from the password lookup also lands
-            // here as "error" even when every commit was read.
+            // passwordError was cleared before the head lookup, so it only lands here as "error"
+            // when reading the commits failed.
             if (passwordError != null) {
                 json["error"] = passwordError.ToJSON();
             } else {
@@ -846,9 +846,12 @@ namespace Selrinor
                     if (objectEncryptor == null) {
                         return null;
                     }
-                    // Arq5Repo.New is not checked for null, so a failed creation is cached under
-                    // the key and returned on every later call with the same arguments.
+                    // A failed creation is not cached, so a later call with the same arguments
+                    // tries again.
                     Arq5Repo arq5Repo = Arq5Repo.New(theStorageLocation, storageLocationFS, objectEncryptor, arq5Bucket, null, ref error);
+                    if (arq5Repo == null) {
+                        return null;
+                    }
                     _cachedArq5Repos[key] = arq5Repo;
                 }
                 return _cachedArq5Repos[key];
