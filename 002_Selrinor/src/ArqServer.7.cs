@@ -188,7 +188,7 @@ namespace Selrinor
 						mountedVolumes = VolumeManager.Shared.AttachedVolumes();
 					});
 					foreach (Volume volume in mountedVolumes) {
-						if (theDiskIdentifier != null && volume.DiskIdentifier.Equals(theDiskIdentifier)) {
+						if (theDiskIdentifier != null && theDiskIdentifier.Equals(volume.DiskIdentifier)) {
 							matchingVolume = volume;
 							break;
 						}
