@@ -115,9 +115,8 @@ namespace Selrinor
                     } else if (daysOfWeek.Count < 7)
                     {
                         log.Debug("hourly: filtering by days of week");
-                        // Day-of-week matching uses the UTC date, so near midnight the day can
-                        // differ from the local day.
-                        while (!daysOfWeek.Contains(nextScheduledDateUtc.Value.DayOfWeek))
+                        // Day-of-week matching uses the local date, as the days are chosen.
+                        while (!daysOfWeek.Contains(nextScheduledDateUtc.Value.ToLocalTime().DayOfWeek))
                         {
                             nextScheduledDateUtc = nextScheduledDateUtc.Value.AddSeconds(timeInterval);
                             log.Debug("hourly: skipping day-of-week; added " + timeInterval.ToString() + " seconds; next backup time " + nextScheduledDateUtc.Value.ToString() + " UTC");
@@ -166,7 +165,7 @@ namespace Selrinor
                         log.Debug("daily: filtering by days of week");
                         // This loop ends because every day of the week turns up within seven steps
                         // whenever the set is non-empty.
-                        while (!daysOfWeek.Contains(nextScheduledDateUtc.DayOfWeek))
+                        while (!daysOfWeek.Contains(nextScheduledDateUtc.ToLocalTime().DayOfWeek))
                         {
                             nextScheduledDateUtc = nextScheduledDateUtc.AddDays(1);
                             log.Debug("daily: skipping day-of-week; added 1 day; next backup time is " + nextScheduledDateUtc.ToString() + " UTC");
@@ -190,9 +189,9 @@ namespace Selrinor
 
                     DateTime utcNow = System.DateTime.UtcNow;
                     DateTime now = utcNow.ToLocalTime();
-                    // The weekday comes from UTC but the clock time comes from local time, so the
-                    // two can belong to different days near midnight.
-                    int dayNumber = _dayNumberByDayOfWeek[utcNow.DayOfWeek];
+                    // The weekday and the clock time both come from local time, so the two
+                    // belong to the same day.
+                    int dayNumber = _dayNumberByDayOfWeek[now.DayOfWeek];
                     int requestedDayNumber = _dayNumberByDayOfWeek[dayOfWeek];
                     int dayDifference = dayNumber - requestedDayNumber;
                     // Keeps the difference at zero or below, meaning the requested day this week
@@ -216,9 +215,9 @@ namespace Selrinor
                     int everyWeeks = 1;
                     if (theScheduleJSON.ContainsKey("everyWeeks"))
                     {
-                        // A direct unboxing cast: the value must be a boxed long, and an int or
-                        // string throws here and gives a null result.
-                        everyWeeks = (int)(long)theScheduleJSON["everyWeeks"];
+                        // Any value convertible to an integer is accepted here, a boxed int or
+                        // long alike; anything else throws and gives a null result.
+                        everyWeeks = Convert.ToInt32(theScheduleJSON["everyWeeks"]);
                     }
                     long interval = 7*24*60*60 * everyWeeks;
                     // This start point may lie in the past; the loop below moves it forward in

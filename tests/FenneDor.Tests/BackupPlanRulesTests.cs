@@ -29,7 +29,7 @@ namespace FenneDor.Tests {
             DayOfWeek onlyDay = DateTime.UtcNow.AddDays(3).DayOfWeek;
             var schedule = new Dictionary<string, object> { { "type", "Daily" }, { "timeOfDay", "04:30" }, { "daysOfWeek", new JArray(onlyDay.ToString().Substring(0, 3)) } };
             DateTime next = BackupPlanSchedule.NextScheduledBackupDateUtcForScheduleJSON(schedule, DateTime.UtcNow).Value;
-            Assert.Equal(onlyDay, next.DayOfWeek);
+            Assert.Equal(onlyDay, next.ToLocalTime().DayOfWeek);
             Assert.Equal(new TimeSpan(4, 30, 0), next.ToLocalTime().TimeOfDay);
             Assert.True(next > DateTime.UtcNow && next < DateTime.UtcNow.AddDays(8));
         }
