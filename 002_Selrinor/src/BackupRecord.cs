@@ -99,7 +99,7 @@ namespace Selrinor
             ret.IsComplete = this.IsComplete;
             ret.BackupPlanJSON = this.BackupPlanJSON;
             ret.Selrinor5BucketXML = this.Selrinor5BucketXML;
-            ret.BackupRecordErrors = new List<BackupRecordError>(this.BackupRecordErrors);
+            ret.BackupRecordErrors = this.BackupRecordErrors != null ? new List<BackupRecordError>(this.BackupRecordErrors) : null;
             ret.LocalPath = this.LocalPath;
             ret.LocalMountPoint = this.LocalMountPoint;
             ret.DiskIdentifier = this.DiskIdentifier;
