@@ -3697,7 +3697,7 @@ namespace Selrinor
             foreach (Volume volume in mountedVolumes)
             {
                 bool isExcluded = false;
-                foreach (Dictionary<string, string> excludedDrive in theAllDrivesBFP.ExcludedDrives)
+                foreach (Dictionary<string, string> excludedDrive in theAllDrivesBFP.ExcludedDrives ?? new List<Dictionary<string, string>>())
                 {
                     if (excludedDrive.ContainsKey("diskIdentifier") && excludedDrive["diskIdentifier"].Equals(volume.DiskIdentifier))
                     {
