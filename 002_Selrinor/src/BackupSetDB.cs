@@ -550,6 +550,7 @@ namespace Selrinor {
                     outCompressionType = (CompressionType)rs.GetIntForColumnIndex(4);
                     outItemChecksum = rs.GetStringForColumnIndex(5);
                     outUnpackedBlobDbId = rs.GetLongForColumnIndex(6);
+                    outLockedUntil = rs.GetDateForColumnIndex(7);
                 }
                 else {
                     error = new FError(GetErrorDomain(), -2, "unpacked blob " + theBlobIdentifier + " (" + theStorageClass + ") not found in backup set db");
@@ -709,7 +710,7 @@ namespace Selrinor {
                 // inserted". Other constraint failures, such as NOT NULL, return null.
                 if (myError.Code == (int)SQLiteConstants.SQLITE_CONSTRAINT && myError.Description.StartsWith("UNIQUE")) {
                     log.Debug("pack file " + theRelativePath + " already inserted");
-                    return DbIdForPackFileWithRelativePath(theRelativePath, ref error);
+                    return SelectDbIdForPackFileWithRelativePath(theRelativePath, db, ref error);
                 }
                 return null;
             }
