@@ -61,9 +61,9 @@ namespace Selrinor
 			// Workaround for mono bug. When year < 1981, correct dates are: 1960, 1969
 			// See https://bugzilla.xamarin.com/show_bug.cgi?id=798
 			if (date.Year < 1981) {
-				// This is seconds times 10^8, which is ten times the 10^7 ticks per second, so the
-				// resulting offset is ten times larger than in the first computation.
-				nanoseconds = (long)(theSeconds * 100000 * 1000);
+				// This is seconds times 10^7, the number of ticks per second, so the resulting
+				// offset matches the first computation without the millisecond flooring.
+				nanoseconds = (long)(theSeconds * 10000 * 1000);
 				timeSpan = new TimeSpan(nanoseconds);
 				try {
 					date = Get1970DateUtc() + timeSpan;
