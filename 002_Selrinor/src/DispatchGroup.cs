@@ -60,29 +60,37 @@ namespace Selrinor
 				return;
 			}
 			double end = (DateTime.UtcNow).TimeIntervalSince1970() + theSeconds;
+			List<Thread> pending;
 			lock (_threads) {
-				foreach (Thread thread in _threads) {
-					double now = DateTime.UtcNow.TimeIntervalSince1970();
-					double delta = end - now;
-					if (delta <= 0) {
-						log.Debug("Wait: time elapsed");
-						return;
-					}
-					// The remaining time is truncated to whole seconds, so a remainder under one
-					// second produces a zero-length join.
-					thread.Join(((int)delta) * 1000);
+				pending = new List<Thread>(_threads);
+			}
+			foreach (Thread thread in pending) {
+				double now = DateTime.UtcNow.TimeIntervalSince1970();
+				double delta = end - now;
+				if (delta <= 0) {
+					log.Debug("Wait: time elapsed");
+					return;
 				}
+				// The remaining time is truncated to whole seconds, so a remainder under one
+				// second produces a zero-length join.
+				thread.Join(((int)delta) * 1000);
 			}
 		}
 
 		/// <summary>Waits all pending operations to complete.</summary>
 		public void Wait()
 		{
+			List<Thread> pending;
 			lock (_threads) {
-				foreach (Thread thread in _threads) {
-					thread.Join();
+				pending = new List<Thread>(_threads);
+			}
+			foreach (Thread thread in pending) {
+				thread.Join();
+			}
+			lock (_threads) {
+				foreach (Thread thread in pending) {
+					_threads.Remove(thread);
 				}
-				_threads.Clear();
 			}
 		}
 	}
