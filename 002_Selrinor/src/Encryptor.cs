@@ -30,7 +30,7 @@ namespace Selrinor
         {
             get
             {
-                return 117;
+                return 4 + ArqConstants.SHA256_DIGEST_LEN + ArqConstants.AES_256_IV_LENGTH + ArqConstants.ENCRYPTED_DATA_IV_AND_SYMMETRIC_KEY_LEN;
             }
         }
         /// <summary>
