@@ -143,7 +143,8 @@ namespace Selrinor {
         }
 
         private string WildcardStringToRegexString ( string theWildcardString ) {
-            return Regex.Escape ( theWildcardString ).Replace("\\*", ".*").Replace("\\?", ".").Replace("\\\\", "\\\\").Replace ( "/", "\\\\" );
+            string anyChar = _containsSlash ? "." : "[^\\\\/]";
+            return "(?:^|[\\\\/])" + Regex.Escape ( theWildcardString ).Replace("\\\\", "\\\\").Replace ( "/", "\\\\" ).Replace("\\*", anyChar + "*").Replace("\\?", anyChar) + "$";
         }
 
         private ExcludeExpression InitWithRegex ( string theString, ref FError error ) {
