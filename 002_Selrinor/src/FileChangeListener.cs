@@ -125,6 +125,7 @@ namespace Selrinor
 
                 postCheckpointChangedDirSet.RemoveAllChangedDirs();
                 ChangedDirSet retval = checkpointChangedDirSet.Copy();
+                checkpointChangedDirSet.RemoveAllChangedDirs();
                 // Unwatched paths are added to the returned copy only. They are reported on every
                 // checkpoint and never stored.
                 foreach (string p in _unwatchedPaths)
