@@ -49,9 +49,11 @@ namespace Selrinor
 					break;
 				}
 				foreach (Item item in items) {
-					// Add throws on a duplicate name, for example a folder prefix and an object
-					// that share a last path component.
-					ret.Add(item.Name, item);
+					// On a duplicate name, for example a folder prefix and an object that share
+					// a last path component, the first item is kept.
+					if (!ret.ContainsKey(item.Name)) {
+						ret.Add(item.Name, item);
+					}
 				}
 			}
 			return ret;
@@ -64,13 +66,13 @@ namespace Selrinor
 			StringBuilder queryString = new StringBuilder();
 			if (objectName.Length > 0) {
 				// With no prefix the query starts with "&delimiter=", which leaves a leading "&".
-				queryString.Append("prefix=" + Uri.EscapeUriString(objectName));
+				queryString.Append("prefix=" + Uri.EscapeDataString(objectName));
 			}
 			queryString.Append("&delimiter=");
-			queryString.Append(Uri.EscapeUriString("/"));
+			queryString.Append(Uri.EscapeDataString("/"));
 			if (_pageToken != null) {
 				queryString.Append("&pageToken=");
-				queryString.Append(Uri.EscapeUriString(_pageToken));
+				queryString.Append(Uri.EscapeDataString(_pageToken));
 			}
 			queryString.Append("&maxResults=2000");
 			
