@@ -79,13 +79,13 @@ namespace Selrinor
 			StringBuilder queryString = new StringBuilder();
 			queryString.Append("versions=true");
 			if (objectName.Length > 0) {
-				queryString.Append("&prefix=" + Uri.EscapeUriString(objectName));
+				queryString.Append("&prefix=" + Uri.EscapeDataString(objectName));
 			}
 			queryString.Append("&delimiter=");
 			queryString.Append(Uri.EscapeUriString("/"));
 			if (_pageToken != null) {
 				queryString.Append("&pageToken=");
-				queryString.Append(Uri.EscapeUriString(_pageToken));
+				queryString.Append(Uri.EscapeDataString(_pageToken));
 			}
 			queryString.Append("&maxResults=2000");
 			
