@@ -181,7 +181,7 @@ namespace Selrinor
                     if(item.Name.Equals(name)) {
                         if(oldestItem == null) {
                             oldestItem = item;
-                        } else if(oldestItem.CreatedDateUtc < item.CreatedDateUtc) {
+                        } else if(item.CreatedDateUtc < oldestItem.CreatedDateUtc) {
                             oldestItem = item;
                         }
                         duplicateItems.Add(item);
