@@ -400,19 +400,22 @@ namespace Selrinor
 
             // An updated item keeps its path, so only its id is refreshed in the cache. A new item
             // is inserted, and InsertItem's returned id replaces the one from the upload.
-            if (itemIdToUpdate != null)
+            lock (_itemIdCache)
             {
-                if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error))
+                if (itemIdToUpdate != null)
                 {
-                    return null;
+                    if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error))
+                    {
+                        return null;
+                    }
                 }
-            }
-            else
-            {
-                item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
-                if (item.ItemId == null)
+                else
                 {
-                    return null;
+                    item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
+                    if (item.ItemId == null)
+                    {
+                        return null;
+                    }
                 }
             }
 
