@@ -22,18 +22,18 @@ namespace Selrinor
 			_dbq = null;
 
 			if (FileManager.SharedFileManager.ItemExistsAtPath(_dbPath) && !FileManager.SharedFileManager.RemoveItemAtPath(_dbPath, ref error)) {
-				return false;
+				return ReopenAfterFailedReset();
 			}
 
 			// With WAL journaling, SQLite keeps "-shm" and "-wal" files beside the database, and
 			// these must go too or stale pages could come back.
 			string wal = _dbPath + "-shm";
 			if (FileManager.SharedFileManager.ItemExistsAtPath(wal) && !FileManager.SharedFileManager.RemoveItemAtPath(wal, ref error)) {
-				return false;
+				return ReopenAfterFailedReset();
 			}
 			wal = _dbPath + "-wal";
 			if (FileManager.SharedFileManager.ItemExistsAtPath(wal) && !FileManager.SharedFileManager.RemoveItemAtPath(wal, ref error)) {
-				return false;
+				return ReopenAfterFailedReset();
 			}
 
 			// The cache stays usable after a reset, because the queue and schema are recreated
@@ -272,6 +272,17 @@ namespace Selrinor
 					error = db.LastError();
 					return false;
 				}
+				if (existingItemsByName[itemNameToRemove].IsDirectory) {
+					string pathLike = (itemPath.EndsWith("/") ? itemPath : itemPath + "/") + "%";
+					if (!db.ExecuteUpdate("DELETE FROM items WHERE path LIKE ?", new List<object>(new object[] { pathLike }))) {
+						error = db.LastError();
+						return false;
+					}
+					if (!db.ExecuteUpdate("DELETE FROM loaded_directories WHERE path = ? OR path LIKE ?", new List<object>(new object[] { itemPath, pathLike }))) {
+						error = db.LastError();
+						return false;
+					}
+				}
 			}
 			
 			// The directory is marked loaded last, only after its children have been fully synced.
@@ -356,6 +367,12 @@ namespace Selrinor
 		
 		private string GetErrorDomain() {
 			return "ItemIdCacheErrorDomain";
+		}
+
+		private bool ReopenAfterFailedReset() {
+			FError reopenError = null;
+			InitDatabaseQueue(ref reopenError);
+			return false;
 		}
 		
 		/// <summary>
