@@ -351,8 +351,8 @@ namespace Selrinor {
 						log.Info("available bytes in MSGraph account: " + remaining);
 					}
 
-					// A negative remaining would wrap to a huge ulong in this cast.
-					return (ulong)remaining;
+					// A negative remaining (over quota) is reported as no free space.
+					return (ulong)Math.Max(remaining, 0L);
 				}
 				catch (Exception exc) {
 					log.Debug(exc.ToString());
