@@ -34,7 +34,7 @@ namespace Selrinor
             {
                 p = (this._isSharePoint ? "" : "/me") + "/drive/root/children";
             }
-            string encodedPath = System.Uri.EscapeUriString(p);
+            string encodedPath = System.Uri.EscapeUriString(p).Replace("#", "%23").Replace("?", "%3F");
             // Asks for up to 1000 entries per page. Later pages come only from the nextLink in
             // each response.
             string uriString = "https://graph.microsoft.com/v1.0" + encodedPath + "?top=1000";

@@ -172,7 +172,7 @@ namespace Selrinor
 
         private MSGraphRequest Init(string theMethod, string theRootURLString, string thePath, string theQueryString, string theRefreshToken, bool theAddAccessTokenToQueryString, ref FError error)
         {
-            string path = System.Uri.EscapeUriString(thePath);
+            string path = System.Uri.EscapeUriString(thePath).Replace("#", "%23").Replace("?", "%3F");
             if (theQueryString != null)
             {
                 if (theQueryString.StartsWith("?"))
@@ -256,7 +256,7 @@ namespace Selrinor
 
             if(theRequestBody != null)
             {
-                conn.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+                conn.SetRequestHeader("Content-Length", length.ToString());
             }
 
             foreach (string name in this._extraRequestHeaders.Keys)
