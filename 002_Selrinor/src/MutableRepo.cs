@@ -440,6 +440,7 @@ namespace Selrinor
             MemoryStream b = theBufferSet.CompressedBuffer;
             if (_encryptor != null)
             {
+                theBufferSet.EncryptedCompressedBuffer.SetLength(0);
                 if (!_encryptor.Encrypt(theBufferSet.CompressedBuffer, 0, theBufferSet.CompressedBuffer.Length, theBufferSet.EncryptedCompressedBuffer, ref error))
                 {
                     return false;
