@@ -544,7 +544,7 @@ namespace Selrinor {
         /// A name is removed only when none of the three ref tables uses it.
         /// </summary>
         public bool DeleteUnreferencedNames(ref FError error) {
-            int changes = 0;
+            bool ret = false;
             FError myError = null;
             this._dbq.InDatabase((db) => {
                 if (!db.ExecuteUpdate("PRAGMA foreign_keys")) {
@@ -558,11 +558,12 @@ namespace Selrinor {
                     myError = db.LastError();
                     return;
                 }
+                ret = true;
             });
-            if (changes == 0) {
+            if (!ret) {
                 error = myError;
             }
-            return (changes != 0);
+            return ret;
         }
 
         public bool IsInitialized() {
