@@ -302,9 +302,9 @@ namespace Selrinor
                     return item;
                 }
 
-                // Only non-transient retries, which here means corruption, count toward
-                // MAX_FILE_OVERWRITE_TRIES. Transient errors are bounded only by time.
-                if (!attemptError.IsTransientError())
+                // Non-transient retries, which here means corruption, and -138 retries count toward
+                // MAX_FILE_OVERWRITE_TRIES. Other transient errors are bounded only by time.
+                if (!attemptError.IsTransientError() || attemptError.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138))
                 {
                     ++numExceptType1Tries;
                 }
@@ -745,8 +745,9 @@ namespace Selrinor
             try
             {
                 // Parsing uses the invariant culture, so the machine's locale does not change how
-                // dates are read. The date kind follows DateTime.Parse's rules.
-                return DateTime.Parse(theString, System.Globalization.CultureInfo.InvariantCulture);
+                // dates are read. The result is adjusted to UTC.
+                return DateTime.Parse(theString, System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
             }
             catch (Exception exc)
             {
