@@ -356,19 +356,22 @@ namespace Selrinor
                 return null;
             }
             // Update the cache
-            if (curItemId != null)
+            lock (_itemIdCache)
             {
-                if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error))
+                if (curItemId != null)
                 {
-                    return null;
+                    if (!_itemIdCache.UpdateItemIdForPath(item.ItemId, thePath, ref error))
+                    {
+                        return null;
+                    }
                 }
-            }
-            else
-            {
-                item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
-                if (item.ItemId == null)
+                else
                 {
-                    return null;
+                    item.ItemId = _itemIdCache.InsertItem(item, parentItemId, thePath, ref error);
+                    if (item.ItemId == null)
+                    {
+                        return null;
+                    }
                 }
             }
             return item;
