@@ -61,8 +61,10 @@ namespace Selrinor
 			
 			// Loop through pack entries, adding to a dictionary so we can remove duplicates later.
 			Dictionary<string, ulong> lengthsBySHA1 = new Dictionary<string, ulong>();
+			Dictionary<string, ulong> offsetsBySHA1 = new Dictionary<string, ulong>();
 			for ( ulong i = 0; i < entryCount; i++ ) {				
 				// At the start of every pack entry is a string object MIME type, and optionally a filename.
+				ulong entryOffset = (ulong)packDataStream.Position;
 				string mimeType = null;
 				string filePath = null;
 				if ( !StringIO.Read( ref mimeType, packDataStream, ref error )
@@ -128,9 +130,10 @@ namespace Selrinor
 					}
 				}
 				
-				// A duplicate SHA1 overwrites the earlier length, so each key appears once in the
-				// index with the length of its last occurrence.
+				// A duplicate SHA1 overwrites the earlier length and offset, so each key appears once in the
+				// index with the length and offset of its last occurrence.
 				lengthsBySHA1[objectSHA1] = objectLen;
+				offsetsBySHA1[objectSHA1] = entryOffset;
 			}
 			
 			// Sort SHA1s.
@@ -176,6 +179,7 @@ namespace Selrinor
 				// The pack entry for this SHA1.
 				string objectSHA1 = sorted[i];
 				ulong objectLen = lengthsBySHA1[objectSHA1];
+				packDataOffset = offsetsBySHA1[objectSHA1];
 				
 				// < offset in pack file >, 8 bytes
 				if ( !IntegerIO.WriteUInt64( packDataOffset, indexDataStream, ref error ) ) {
@@ -196,9 +200,8 @@ namespace Selrinor
 					return false;
 				}
 				
-				// Offsets advance in sorted key order, not pack order, and assume each entry
-				// header is 1+1+8 bytes, i.e. both strings take one byte each. An entry of length
-				// 100 at offset 16 moves the next offset to 126.
+				// Each record's offset is taken from where its entry began in the pack; this
+				// running total is replaced at the top of the next record.
 				packDataOffset += 1 + 1 + 8 + objectLen;
 			}
 			
