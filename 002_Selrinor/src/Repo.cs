@@ -281,6 +281,7 @@ namespace Selrinor {
 
 				MemoryStream decryptBuffer = theBufferSet.EncryptedCompressedBuffer;
 				if (_decryptor != null) {
+					theBufferSet.CompressedBuffer.SetLength(0);
 					if (!_decryptor.Decrypt(theBufferSet.EncryptedCompressedBuffer, 0, theBufferSet.EncryptedCompressedBuffer.Length,
 							theBlobLoc.StretchEncryptionKey,
 							theBufferSet.CompressedBuffer, ref error)) {
@@ -293,6 +294,7 @@ namespace Selrinor {
 					decryptBuffer = theBufferSet.CompressedBuffer;
 				}
 
+				theBufferSet.PlainTextBuffer.SetLength(0);
 				if (!Streams.LZ4Inflate(decryptBuffer, theBufferSet.PlainTextBuffer, ref error)) {
 					return null;
 				}
@@ -343,7 +345,8 @@ namespace Selrinor {
 			if (_opDelegateRef == null) {
 				return true;
 			}
-			return (_opDelegateRef.Target as OpDelegate).OpShouldContinue(ref error);
+			OpDelegate theOD = _opDelegateRef.Target as OpDelegate;
+			return theOD == null || theOD.OpShouldContinue(ref error);
 		}
 		public void OpStatusMessageDidChange(Object theObject, string theStatusMessage, long theObjectCount) {
 		}
