@@ -111,7 +111,7 @@ namespace Selrinor
                 else
                 {
                     myError = new FError(S3Service.GetErrorDomain(), -51002, "S3 error " + theHTTPStatusCode);
-                    myError.UserInfo.Put("HTTPStatusCode", 503);
+                    myError.UserInfo.Put("HTTPStatusCode", theHTTPStatusCode);
                     myError.UserInfo.Put("AmazonCode", "ServiceUnavailable");
                 }
             }
