@@ -188,7 +188,7 @@ namespace Selrinor
 
             if (theRequestBody != null)
             {
-                httpConn.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+                httpConn.SetRequestHeader("Content-Length", length.ToString());
             }
 
             foreach (string name in _extraRequestHeaders.Keys)

@@ -329,11 +329,11 @@ namespace Selrinor
             DateTime date = DateTime.UtcNow;
             string sha256;
 
-            // The Content-Length header uses the whole stream length, even when only offset and
-            // length are sent.
+            // The Content-Length header uses the length of the bytes sent, which may be only
+            // part of the stream.
             if (theRequestBody != null)
             {
-                conn.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+                conn.SetRequestHeader("Content-Length", length.ToString());
                 // When the whole stream is sent it is hashed directly and rewound afterwards, so
                 // the send starts from byte zero.
                 if (offset == 0 && length == theRequestBody.Length)
