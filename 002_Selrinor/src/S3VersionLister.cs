@@ -31,8 +31,8 @@ namespace Selrinor
 
         /// <summary>
         /// Returns items keyed by last path component, or null with error set if the path is
-        /// malformed or any page fails. A later page overwrites an earlier entry with the same
-        /// name.
+        /// malformed or any page fails. File versions on a later page are merged into an earlier
+        /// file entry with the same name.
         /// </summary>
         public Dictionary<string, Item> GetItemsByName(bool theIncludeDeletedItems, OpDelegate theOD, ref FError error)
         {
@@ -71,12 +71,39 @@ namespace Selrinor
                 }
                 foreach (Item partialItem in partialItems.Values)
                 {
-                    // Deleted items are filtered only here, after merging, so an item whose newest
+                    // Deleted items are filtered only after all pages are merged, so an item whose newest
                     // version is a delete marker drops out while older versions stay in the merge.
-                    if (theIncludeDeletedItems || !partialItem.IsDeleted)
+                    // A later page holds older versions, so its version ids go first.
+                    Item existing;
+                    if (items.TryGetValue(partialItem.Name, out existing) && !existing.IsDirectory && !partialItem.IsDirectory)
                     {
-                        items[partialItem.Name] = partialItem;
+                        if (string.IsNullOrEmpty(partialItem.VersionIds))
+                        {
+                            partialItem.VersionIds = existing.VersionIds;
+                        }
+                        else if (!string.IsNullOrEmpty(existing.VersionIds))
+                        {
+                            partialItem.VersionIds = partialItem.VersionIds + " " + existing.VersionIds;
+                        }
+                        partialItem.IsDeleted = existing.IsDeleted;
                     }
+                    items[partialItem.Name] = partialItem;
+                }
+            }
+
+            if (items != null && !theIncludeDeletedItems)
+            {
+                List<string> deletedNames = new List<string>();
+                foreach (Item item in items.Values)
+                {
+                    if (item.IsDeleted)
+                    {
+                        deletedNames.Add(item.Name);
+                    }
+                }
+                foreach (string deletedName in deletedNames)
+                {
+                    items.Remove(deletedName);
                 }
             }
 
@@ -97,6 +124,11 @@ namespace Selrinor
             {
                 qs.Append("&key-marker=");
                 qs.Append(Uri.EscapeDataString(_keyMarker));
+                if (_versionIdMarker != null)
+                {
+                    qs.Append("&version-id-marker=");
+                    qs.Append(Uri.EscapeDataString(_versionIdMarker));
+                }
             }
             // Each request asks for at most 500 keys; the loop in GetItemsByName keeps fetching
             // while IsTruncated is "true".
