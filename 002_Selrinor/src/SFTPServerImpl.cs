@@ -259,7 +259,6 @@ namespace Selrinor
                 return false;
             }
 
-            FError localError = null;
             bool exists = false;
             bool isDir = false;
             ulong dataSize = 0;
@@ -276,7 +275,7 @@ namespace Selrinor
             // Make sure parent path exists:
             string parentPath = Strings.GetStringByDeletingLastPathComponent(thePath);
             bool parentPathExists = false;
-            if (!FileExistsAtPath(ref parentPathExists, parentPath, ref isDir, ref dataSize, ref lastModifiedUtc, ref localError))
+            if (!FileExistsAtPath(ref parentPathExists, parentPath, ref isDir, ref dataSize, ref lastModifiedUtc, ref error))
             {
                 return false;
             }
@@ -482,7 +481,7 @@ namespace Selrinor
                     throttle = theDTD.DataTransferDelegateHTTPThrottle();
                 }
                 byte[] data = stream.ToArray();
-                using (SftpFileStream sftpFileStream = _sftpClient.OpenWrite(theFullPath))
+                using (SftpFileStream sftpFileStream = _sftpClient.Open(theFullPath, FileMode.Create, FileAccess.Write))
                 {
                     long bytesWritten = 0;
                     double lastIterationTime = 0;
@@ -606,6 +605,11 @@ namespace Selrinor
                     log.Debug("RenameFile: " + sshe.ToString());
                     try
                     {
+                        if (sshe is SftpPermissionDeniedException || !_sftpClient.Exists(theFromPath) || !_sftpClient.Exists(theToPath))
+                        {
+                            error = new FError(SFTPServerConstants.ErrorDomain, ArqError.ERROR, "RenameFile(" + theFromPath + "," + theToPath + "): " + sshe.Message);
+                            return false;
+                        }
                         _sftpClient.DeleteFile(theToPath);
                     }
                     catch (SshException sshe2)
