@@ -14,6 +14,7 @@ namespace Selrinor {
 
         internal const int INVALID_HANDLE_VALUE = -1;
         internal const int ERROR_INSUFFICIENT_BUFFER = 122;
+        internal const int ERROR_NOT_ALL_ASSIGNED = 1300;
         internal const int SE_PRIVILEGE_ENABLED = 0x00000002;
         internal const int SE_PRIVILEGE_DISABLED = 0x00000000;
         internal const int TOKEN_QUERY = 0x00000008;
@@ -207,6 +208,14 @@ namespace Selrinor {
                     int errCode = Marshal.GetLastWin32Error();
                     string errMessage = new Win32Exception(errCode).Message;
                     error = new FError(GetErrorDomain(), errCode, "AdjustTokenPrivileges: " + errMessage);
+                    return false;
+                }
+
+                int adjustErr = Marshal.GetLastWin32Error();
+                if (theSeBackupAttribute == SE_PRIVILEGE_ENABLED && adjustErr == ERROR_NOT_ALL_ASSIGNED) {
+                    SeBackupPrivilege.CloseHandle(pToken);
+                    string errMessage = new Win32Exception(adjustErr).Message;
+                    error = new FError(GetErrorDomain(), adjustErr, "AdjustTokenPrivileges: " + errMessage);
                     return false;
                 }
 
