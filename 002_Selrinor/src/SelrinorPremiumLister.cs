@@ -39,6 +39,8 @@ namespace Selrinor
         public Dictionary<string, Item> ItemsByName(OpDelegate theOD, ref FError error)
         {
             Dictionary<string, Item> itemsByName = new Dictionary<string, Item>();
+            _pageToken = null;
+            _isTruncated = true;
 
             while (_isTruncated)
             {
