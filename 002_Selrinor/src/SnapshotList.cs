@@ -55,9 +55,12 @@ namespace Selrinor
             {
                 return null;
             }
-            // A parse failure here is passed straight to the constructor, with no check made on
-            // the result.
+            // A parse failure here returns null with the error from the parser.
             JObject json = JSONSerialization.JObjectWithData(data, ref error);
+            if (json == null)
+            {
+                return null;
+            }
             return new Snapshot(json);
         }
 
