@@ -149,27 +149,27 @@ namespace Selrinor
                         DateTime mostRecentSunday = localMidnightToday;
                         DateTime previousSunday = mostRecentSunday.AddDays(-7);
 
-                        // Sunday falls to default and stays put. Other days step back by their
-                        // distance from Sunday, e.g. Thursday moves back 4 days.
+                        // Sunday falls to default and the first window keeps a full week. Other
+                        // days open the first window at the Sunday before, e.g. Thursday 4 days back.
                         switch (localMidnightToday.DayOfWeek)
                         {
                                 case DayOfWeek.Monday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-1);
+                                        previousSunday = mostRecentSunday.AddDays(-1);
                                         break;
                                 case DayOfWeek.Tuesday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-2);
+                                        previousSunday = mostRecentSunday.AddDays(-2);
                                         break;
                                 case DayOfWeek.Wednesday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-3);
+                                        previousSunday = mostRecentSunday.AddDays(-3);
                                         break;
                                 case DayOfWeek.Thursday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-4);
+                                        previousSunday = mostRecentSunday.AddDays(-4);
                                         break;
                                 case DayOfWeek.Friday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-5);
+                                        previousSunday = mostRecentSunday.AddDays(-5);
                                         break;
                                 case DayOfWeek.Saturday:
-                                        mostRecentSunday = mostRecentSunday.AddDays(-6);
+                                        previousSunday = mostRecentSunday.AddDays(-6);
                                         break;
                                 default:
                                         break;
@@ -201,7 +201,7 @@ namespace Selrinor
                                 previousSunday = mostRecentSunday.AddDays(-7);
                         }
 
-                        // The monthly tier starts at the Sunday where the weekly tier stopped and
+                        // The monthly tier starts at the date where the weekly tier stopped and
                         // steps back one calendar month at a time.
                         DateTime mostRecentMonthDate = mostRecentSunday;
                         DateTime previousMonthDate = mostRecentMonthDate.AddMonths(-1);
