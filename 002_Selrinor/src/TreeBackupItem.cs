@@ -101,7 +101,7 @@ namespace Selrinor
                 latestTree = _backupRunner.TreeWithBlobLoc(_latestNode.TreeBlobLoc, theBufferSet, ref listError);
                 if (latestTree == null)
                 {
-                    log.Error("error loading latest tree: " + listError.Description);
+                    log.Error("error loading latest tree: " + ((listError != null) ? listError.Description : "unknown error"));
                     if (listError == null)
                     {
                         listError = new FError(GetErrorDomain(), -1, "Unable to load latest backup's directory data for " + _relativePath);
@@ -133,7 +133,7 @@ namespace Selrinor
                     latestCompleteTree = _backupRunner.TreeWithBlobLoc(latestCompleteTreeBlobLoc, theBufferSet, ref listError);
                     if (latestCompleteTree == null)
                     {
-                        log.Error("error loading latest complete tree: " + listError.Description);
+                        log.Error("error loading latest complete tree: " + ((listError != null) ? listError.Description : "unknown error"));
                         if (listError == null)
                         {
                             listError = new FError(GetErrorDomain(), -1, "Unable to load latest complete backup's directory data for " + _relativePath);
@@ -313,8 +313,8 @@ namespace Selrinor
                     // Files and non-cloud reparse points become NodeBackupItems, and plain
                     // directories become TreeBackupItems. Because the birth time and mtime checks
                     // come first, a directory with a failed time read falls to the tree branch.
-                    // Note that isReparsePoint.Value throws if the reparse check returned null.
-                    if (itemBirthtime != null && itemMtime != null && !isCloudReparsePointDirectory && (isReparsePoint.Value || !itemStat.IsDirectory()))
+                    // A failed reparse check counts as not a reparse point.
+                    if (itemBirthtime != null && itemMtime != null && !isCloudReparsePointDirectory && (isReparsePoint == true || !itemStat.IsDirectory()))
                     {
                         ulong? itemSize = null;
                         try
@@ -331,7 +331,7 @@ namespace Selrinor
                         {
                             continue;
                         }
-                        childBackupItem = new NodeBackupItem(this, _backupRunner, _backupRunnerFolder, latestChildNode, itemRelativePath, _useVSSVolumeIfAvailable, true, itemMtime.Value, itemMtime.Value, itemBirthtime.Value, isReparsePoint.Value, itemStat.IsDirectory(), itemIsDataless != null && itemIsDataless.Value, itemSize.Value, _validate);
+                        childBackupItem = new NodeBackupItem(this, _backupRunner, _backupRunnerFolder, latestChildNode, itemRelativePath, _useVSSVolumeIfAvailable, true, itemMtime.Value, itemMtime.Value, itemBirthtime.Value, isReparsePoint == true, itemStat.IsDirectory(), itemIsDataless != null && itemIsDataless.Value, itemSize.Value, _validate);
                     }
                     else
                     {
