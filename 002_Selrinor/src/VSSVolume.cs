@@ -132,21 +132,25 @@ namespace Selrinor
 			catch ( UnauthorizedAccessException e ) {
 				log.Debug( e.ToString() );
 				error = new FError( GetErrorDomain(), -12, e.Message );
+				Dispose();
 				return null;
 			}
 			catch ( VssVolumeNotSupportedException e ) {
 				log.Debug( e.ToString() );
 				error = new FError( GetErrorDomain(), -48, e.Message );
+				Dispose();
 				return null;
 			}
 			catch ( VssVolumeNotSupportedByProviderException e ) {
 				log.Debug( e.ToString() );
 				error = new FError( GetErrorDomain(), -48, e.Message );
+				Dispose();
 				return null;
 			}
 			catch ( VssSnapshotSetInProgressException e ) {
 				log.Debug( e.ToString() );
 				error = new FError( GetErrorDomain(), -49, e.Message );
+				Dispose();
 				return null;
 			}
 			catch ( Exception e ) {
