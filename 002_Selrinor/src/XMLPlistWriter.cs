@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Xml;
 namespace Selrinor
@@ -62,10 +63,10 @@ namespace Selrinor
 					WriteString((StringNode)pln, elem, indent);
 					break;
 				default:
-					// An unknown node type sets error but still returns true, so the caller
-					// carries on writing.
+					// An unknown node type sets error and returns false, so the caller
+					// stops writing.
 					error = new FError(GetErrorDomain(), -1, "unknown PListNodeType " + nodeType);
-					break;
+					return false;
 			}
 			return true;
 		}
@@ -140,9 +141,9 @@ namespace Selrinor
 		}
 		private void WriteReal(RealNode realNode, XmlElement elem, string indent) {
 			XmlElement xmlElem = doc.CreateElement("real");
-			// ToString uses the current culture, so the decimal separator can differ from one
-			// machine to another.
-			xmlElem.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString()));
+			// ToString uses the invariant culture, so the decimal separator is the same on every
+			// machine.
+			xmlElem.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString(CultureInfo.InvariantCulture)));
 			AddText(elem, indent);
 			elem.AppendChild(xmlElem);
 			AddNewline(elem);
