@@ -278,6 +278,11 @@ namespace Selrinor
                         return false;
                     }
                 }
+                else
+                {
+                    error = new FError(GetErrorDomain(), -1, "unknown command: " + text);
+                    return false;
+                }
             }
             return true;
         }
