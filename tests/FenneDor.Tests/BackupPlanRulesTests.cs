@@ -41,12 +41,25 @@ namespace FenneDor.Tests {
             DateTime next = BackupPlanSchedule.NextScheduledBackupDateUtcForScheduleJSON(schedule, lastEnd).Value;
             Assert.True(next >= lastEnd && next < lastEnd.AddDays(14));
             Assert.Equal("12:00", next.ToLocalTime().ToString("HH:mm"));
+
+            // Plans made in code (defaults, imported plans) hold the count as an int.
+            schedule["everyWeeks"] = 2;
+            Assert.Equal("12:00", BackupPlanSchedule.NextScheduledBackupDateUtcForScheduleJSON(schedule, lastEnd).Value.ToLocalTime().ToString("HH:mm"));
         }
 
         [Fact]
         public void UnknownOrMissingTypeGivesNoDate() {
             Assert.Null(BackupPlanSchedule.NextScheduledBackupDateUtcForScheduleJSON(new Dictionary<string, object> { { "type", "Monthly" } }, DateTime.UtcNow));
             Assert.Null(BackupPlanSchedule.NextScheduledBackupDateUtcForScheduleJSON(new Dictionary<string, object>(), DateTime.UtcNow));
+        }
+    }
+
+    public class ExcludeExpressionTests {
+        [Fact]
+        public void AWildcardRuleWithoutSlashMatchesWholeFilenamesOnly() {
+            ExcludeExpression rule = ExcludeExpression.NewWithWildcardString("a?c");
+            Assert.True(rule.MatchesUppercaseRealPathUppercaseFilename("/TMP/ABC", "ABC", "/TMP/ABC"));
+            Assert.False(rule.MatchesUppercaseRealPathUppercaseFilename("/TMP/XABCY.TXT", "XABCY.TXT", "/TMP/XABCY.TXT"));
         }
     }
 

@@ -38,6 +38,10 @@ namespace Selrinor.Tests {
             error = null;
             Assert.True(new Talvinex(new[] { "acceptLicenseAgreement" }).Execute(ref error));
             Assert.True(ArqConfig.NewFromFile(ref error).AcceptedLicenseAgreementV5);
+
+            error = null;
+            Assert.False(new Talvinex(new[] { "listBackupPlan" }).Execute(ref error));
+            Assert.Contains("unknown command", error.Description);
         }
 
         [Fact]
