@@ -179,7 +179,7 @@ namespace Selrinor {
 						return null;
 					}
 				} else if (!unpackedStretchEncryptionKey.HasValue || !compressionType.HasValue) {
-					// fix #1136 - recorded length could be wrong if the tail end of a result was missed
+					// the recorded length could be wrong if the tail end of a result was missed
 					log.Debug("found blob " + blobIdentifier + " (" + relativePath + ") with unknown stretchEncryptionKey/compressionType; validating it");
 					// The validation buffer set is created on first need and kept on the caller's
 					// BufferSet, so later blobs reuse it.
@@ -993,7 +993,7 @@ namespace Selrinor {
 				MemoryStream encryptedCompressedBuffer = theValidationBufferSet.EncryptedCompressedBuffer;
 				Streams.SetLengthAndPositionToZero(encryptedCompressedBuffer);
 
-				// fix issue #5 where SFTP's implementation of ReadContentsOfRange didn't work right
+				// SFTP's implementation of ReadContentsOfRange didn't work right
 				long offset = (long)theBlobLoc.Offset;
 				long length = (long)theBlobLoc.Length;
 				// For an unpacked object at offset 0 on a non-folder location, -1/-1 reads the
