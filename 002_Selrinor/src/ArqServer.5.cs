@@ -398,11 +398,11 @@ namespace Selrinor {
                 }
             }
 
-            int? bytesPerSecondThrottle = null;
+            int? maxKBPS = null;
             // Throttle type 2 is the only type that carries a throttleKBPS value. The number is
-            // copied as it is into bytesPerSecondThrottle, with no unit conversion.
+            // copied as it is into maxKBPS, the plan's limit in KBPS.
             if(rootDict.ContainsKey("selectedThrottleType") && (rootDict.IntegerNodeForKey("selectedThrottleType").IntValue() == 2) && rootDict.ContainsKey("throttleKBPS")) {
-                bytesPerSecondThrottle = rootDict.IntegerNodeForKey("throttleKBPS").IntValue();
+                maxKBPS = rootDict.IntegerNodeForKey("throttleKBPS").IntValue();
             }
 
             // Email.
@@ -703,7 +703,7 @@ namespace Selrinor {
                         log.Info("already imported backup plan " + existingBackupPlan.PlanUUID + " for " + sl);
                     }
                     else {
-                        if(!this.LoadArq5BackupPlan(backupPlanUUID,computerUUID,targetDict,sl,encPassword,bytesPerSecondThrottle,thinBackups,useSpecificNetworkInterfaces,networkInterfacesOfInterest,useSpecificWirelessNetworks,wirelessNetworksOfInterest,emailSettings,emailPassword,saveUploadFileLists,ref e2)) {
+                        if(!this.LoadArq5BackupPlan(backupPlanUUID,computerUUID,targetDict,sl,encPassword,maxKBPS,thinBackups,useSpecificNetworkInterfaces,networkInterfacesOfInterest,useSpecificWirelessNetworks,wirelessNetworksOfInterest,emailSettings,emailPassword,saveUploadFileLists,ref e2)) {
                             string description = "Unknown error";
                             // e2 may still hold an earlier error from a keychain lookup, so the
                             // message recorded might not come from this plan.
