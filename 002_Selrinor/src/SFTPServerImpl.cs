@@ -589,7 +589,7 @@ namespace Selrinor
 
         private bool LockedRenameItem(string theFromPath, string theToPath, ref FError error)
         {
-            for (int foo = 0; ; foo++)
+            for (int attempt = 0; ; attempt++)
             {
 				try
 				{
