@@ -308,8 +308,8 @@ namespace Selrinor {
                                string theActivityUUID) {
             // The timestamp is in hundredths of a second, padded to 14 digits. For example,
             // 1700000000.5 s gives 170000000050, written as 00170000000050.
-            ulong ms = (ulong) (Dates.TimeIntervalSince1970(DateTime.UtcNow) * 100);
-            LocalLogPath = theDir + "/" + theActivityName + "-" + ms.ToString("D14") + "-" + theActivityUUID;
+            ulong centiseconds = (ulong) (Dates.TimeIntervalSince1970(DateTime.UtcNow) * 100);
+            LocalLogPath = theDir + "/" + theActivityName + "-" + centiseconds.ToString("D14") + "-" + theActivityUUID;
 
             // Whole seconds are padded to 12 digits and the first 5 are kept, which groups logs
             // into folders spanning 10,000,000 seconds. For example, 1700000000 gives

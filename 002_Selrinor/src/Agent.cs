@@ -354,11 +354,11 @@ namespace Selrinor {
 
             string appVersion = Agent.GetAppVersion();
 
-            // A fresh random UUID is generated on every run and used as both the logger and
-            // activity computer UUID.
-            string computerUUID = Strings.StringWithRandomUUID();
+            // A fresh random UUID is generated on every run and used as the UUID of both the
+            // activity logger and the activity.
+            string activityUUID = Strings.StringWithRandomUUID();
             DateTime now = DateTime.UtcNow;
-            ActivityLogger activityLogger = ActivityLogger.NewBackupLogger(theBackupPlan.PlanUUID, now, computerUUID);
+            ActivityLogger activityLogger = ActivityLogger.NewBackupLogger(theBackupPlan.PlanUUID, now, activityUUID);
             string backupType = "backup";
             // Validate takes precedence over retention-only, which takes precedence over
             // cleanup-only.
@@ -371,7 +371,7 @@ namespace Selrinor {
             else if (theCleanupOnly) {
                 backupType = "cleanup";
             }
-            Activity activity = new Activity(now, now, Activity.CURRENT_DATA_VERSION, computerUUID, "backup", backupType,
+            Activity activity = new Activity(now, now, Activity.CURRENT_DATA_VERSION, activityUUID, "backup", backupType,
                 "Initializing", 0, 0, null, null, 0, 0, null, null, null, false, null, theBackupPlan.PlanUUID,
                 theBackupPlan.PlanDbId.Value, theBackupPlan.StorageLocationDbId, activityLogger.LocalLogPath,
                 activityLogger.RemoteLogDir, 0, null, null, null, null, null);

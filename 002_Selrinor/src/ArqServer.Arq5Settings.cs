@@ -147,15 +147,15 @@ namespace Selrinor {
                         latestSnapshots.Add(snapshot.ToJSON());
                     }
                     else {
-                        List<Dictionary<string,object>> list2 = null;
+                        List<Dictionary<string,object>> bucketSnapshots = null;
                         if(snapshotsByBucketUUID.ContainsKey(arq5BucketUUID)) {
-                            list2 = snapshotsByBucketUUID[arq5BucketUUID];
+                            bucketSnapshots = snapshotsByBucketUUID[arq5BucketUUID];
                         }
                         else {
-                            list2 = new List<Dictionary<string,object>>();
-                            snapshotsByBucketUUID[arq5BucketUUID] = list2;
+                            bucketSnapshots = new List<Dictionary<string,object>>();
+                            snapshotsByBucketUUID[arq5BucketUUID] = bucketSnapshots;
                         }
-                        list2.Add(snapshot.ToJSON());
+                        bucketSnapshots.Add(snapshot.ToJSON());
                     }
                 }
                 // Copies the map into an object-valued dictionary so it matches the return type.

@@ -1355,13 +1355,13 @@ namespace Selrinor
 
             foreach (BackupPlan bp in backupPlans)
             {
-                FError s1 = null;
+                FError lastsError = null;
                 // A plan whose PlanLasts cannot be loaded is logged and skipped, not treated as a
                 // failure. One unreadable plan does not block the upgrade.
-                PlanLasts lasts = PlanLasts.New(bp.PlanDbId.Value, ref s1);
+                PlanLasts lasts = PlanLasts.New(bp.PlanDbId.Value, ref lastsError);
                 if (lasts == null)
                 {
-                    log.Warn("last_backed_up backfill: skipping plan " + bp.PlanUUID + ": " + (s1 != null ? s1.Description : "unknown error"));
+                    log.Warn("last_backed_up backfill: skipping plan " + bp.PlanUUID + ": " + (lastsError != null ? lastsError.Description : "unknown error"));
                     continue;
                 }
                 // Plans with no complete snapshot yet keep last_backed_up as null.

@@ -23,8 +23,8 @@ namespace Selrinor {
 				JToken jsonDecodedBody = JToken.Parse(s);
 				List<B2Bucket> ret = new List<B2Bucket>();
 				foreach (var jsonDecodedBucket in jsonDecodedBody["buckets"].Values<JToken>()) {
-					B2Bucket dfile = new B2Bucket(jsonDecodedBucket);
-					ret.Add(dfile);
+					B2Bucket bucket = new B2Bucket(jsonDecodedBucket);
+					ret.Add(bucket);
 				}
 				return ret;
 			} catch(Exception ex) {

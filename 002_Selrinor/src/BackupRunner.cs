@@ -95,13 +95,13 @@ namespace Selrinor
             }
 
             _iterationsBetweenSleeps = Int32.MaxValue;
-            long progress = _originalBackupPlan.CpuUsage;
-            if (progress < 100)
+            long cpuUsage = _originalBackupPlan.CpuUsage;
+            if (cpuUsage < 100)
             {
                 double factor = (double)(this.CpuUsageFactor);
-                // progress == 0 -> sleep the longest
-                // progress == 99 -> sleep almost never
-                _iterationsBetweenSleeps = (int)((double)progress * factor);
+                // cpuUsage == 0 -> sleep the longest
+                // cpuUsage == 99 -> sleep almost never
+                _iterationsBetweenSleeps = (int)((double)cpuUsage * factor);
                 if (_iterationsBetweenSleeps == 0)
                 {
                     _iterationsBetweenSleeps = 1;

@@ -37,9 +37,9 @@ namespace Selrinor
 		{
 			// The value is floored to milliseconds, so 1.2345 seconds becomes 1234 ms, which is
 			// 12,340,000 ticks.
-			long longSeconds = (long)Math.Floor(theSeconds * 1000);
-			long nanoseconds = TimeSpan.TicksPerMillisecond * longSeconds;
-			TimeSpan timeSpan = new TimeSpan(nanoseconds);
+			long milliseconds = (long)Math.Floor(theSeconds * 1000);
+			long ticks = TimeSpan.TicksPerMillisecond * milliseconds;
+			TimeSpan timeSpan = new TimeSpan(ticks);
 			return GetReferenceDateUtc() + timeSpan;
 		}
 
@@ -53,9 +53,9 @@ namespace Selrinor
 				return DateTime.MaxValue.ToUniversalTime();
 			}
 
-			long longSeconds = (long)Math.Floor(theSeconds * 1000);
-			long nanoseconds = TimeSpan.TicksPerMillisecond * longSeconds;
-			TimeSpan timeSpan = new TimeSpan(nanoseconds);
+			long milliseconds = (long)Math.Floor(theSeconds * 1000);
+			long ticks = TimeSpan.TicksPerMillisecond * milliseconds;
+			TimeSpan timeSpan = new TimeSpan(ticks);
 			var date = Get1970DateUtc() + timeSpan;
 
 			// Workaround for mono bug. When year < 1981, correct dates are: 1960, 1969
@@ -63,8 +63,8 @@ namespace Selrinor
 			if (date.Year < 1981) {
 				// This is seconds times 10^7, the number of ticks per second, so the resulting
 				// offset matches the first computation without the millisecond flooring.
-				nanoseconds = (long)(theSeconds * 10000 * 1000);
-				timeSpan = new TimeSpan(nanoseconds);
+				ticks = (long)(theSeconds * 10000 * 1000);
+				timeSpan = new TimeSpan(ticks);
 				try {
 					date = Get1970DateUtc() + timeSpan;
 				} catch (ArgumentOutOfRangeException) {

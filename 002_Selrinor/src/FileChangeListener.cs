@@ -62,11 +62,11 @@ namespace Selrinor
             {
                 // Check to see if too much time has elapsed since the last full backup.
                 // Check on-disk file_change_lasts.dat, since it stores the last-fs-scan time.
-                FError fileChangeListsError = null;
-                FileChangeLasts fileChangeLasts = FileChangeLasts.New(ref fileChangeListsError);
+                FError fileChangeLastsError = null;
+                FileChangeLasts fileChangeLasts = FileChangeLasts.New(ref fileChangeLastsError);
                 if(fileChangeLasts == null)
                 {
-                    log.Error("error reading file change lasts: " + fileChangeListsError.Description);
+                    log.Error("error reading file change lasts: " + fileChangeLastsError.Description);
                 }
                 else
                 {

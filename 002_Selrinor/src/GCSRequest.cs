@@ -131,8 +131,8 @@ namespace Selrinor
 				;
 				// Errors that are 500, 429 or code -135 are retried even without an OpDelegate.
 				// Other errors need shouldRetry and the delegate's consent.
-				bool isISEorOUR = error.Code == -135;
-				if (!isISE && !isISEorOUR && !retryAfterAuthError) {
+				bool isContentLengthMismatch = error.Code == -135;
+				if (!isISE && !isContentLengthMismatch && !retryAfterAuthError) {
 					if (!shouldRetry || theOD == null || !theOD.OpShouldContinue(ref error)) {
 						log.Error("request failed and no retry requested: " + method + " " + uri + ": " + error);
 						break;
@@ -149,10 +149,10 @@ namespace Selrinor
 					break;
 				}
 				
-				bool isTimeWindowViolation = error.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
+				bool isNetworkError = error.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
 				double timeSinceStart = (DateTime.UtcNow - startDateUTC).TotalSeconds;
 				// A -138 error from the HTTP layer is never stopped by the duration limit.
-				if (!isTimeWindowViolation && timeSinceStart > MAX_RETRY_DURATION_SECONDS) {
+				if (!isNetworkError && timeSinceStart > MAX_RETRY_DURATION_SECONDS) {
 					log.Error("retried for " + timeSinceStart + " seconds; giving up: " + method + " " + uri + ": " + error);
 					break;
 				}

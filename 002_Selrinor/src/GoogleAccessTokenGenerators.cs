@@ -113,12 +113,12 @@ namespace Selrinor
                 bool lServerError = lError.IsErrorWithDomainAndCode(GoogleCloudStorage.GetErrorDomain(), 500)
                     || lError.IsErrorWithDomainAndCode(GoogleCloudStorage.GetErrorDomain(), 429);
 
-                bool lUnauthorized = lError.Code == -135;
+                bool lContentLengthMismatch = lError.Code == -135;
 
                 // Server errors (500, 429) and code -135 are retried even when the error is not
                 // transient and without asking the delegate. Every other error needs a transient
                 // flag, a delegate, and the delegate's consent.
-                if (!lServerError && !lUnauthorized)
+                if (!lServerError && !lContentLengthMismatch)
                 {
                     if (!lShouldRetry || theOD == null || !theOD.OpShouldContinue(ref lError))
                     {

@@ -205,11 +205,11 @@ namespace Selrinor {
                     tryAgain = true;
                     fetchAccessToken = true;
                 }
-                bool isServerErrorOrForbidden = error.IsErrorWithDomainAndCode(GoogleDrive.GetErrorDomain(), 500) || error.IsErrorWithDomainAndCode(GoogleDrive.GetErrorDomain(), 429);
-                bool isServerErrorNoResume = error.Code == -135;
+                bool isServerErrorOrRateLimited = error.IsErrorWithDomainAndCode(GoogleDrive.GetErrorDomain(), 500) || error.IsErrorWithDomainAndCode(GoogleDrive.GetErrorDomain(), 429);
+                bool isContentLengthMismatch = error.Code == -135;
                 // Rate limits, 500, 429, -135 and token refreshes always retry. Any other error
                 // retries only when it is transient and an OpDelegate agrees to continue.
-                if (!slowDown && !isServerErrorOrForbidden && !isServerErrorNoResume && !fetchAccessToken) {
+                if (!slowDown && !isServerErrorOrRateLimited && !isContentLengthMismatch && !fetchAccessToken) {
                     if (!tryAgain || theOD == null || !theOD.OpShouldContinue(ref error)) {
                         log.Error("request failed and no retry requested: " + this.method + " " + this.uri?.ToString() + ": " + error?.ToString());
                         break;
@@ -225,12 +225,12 @@ namespace Selrinor {
                     break;
                 }
 
-                bool abortedByUser = error.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
+                bool isNetworkError = error.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
 
                 double requestingForSeconds = (DateTime.UtcNow - requestStartTime).TotalSeconds;
-                // A user abort skips the 600-second time cap, so it can only end through the
+                // A network error (-138) skips the 600-second time cap, so it can only end through the
                 // checks above.
-                if (!abortedByUser && requestingForSeconds > MAX_RETRY_DURATION_SECONDS) {
+                if (!isNetworkError && requestingForSeconds > MAX_RETRY_DURATION_SECONDS) {
                     log.Error("retried for " + requestingForSeconds.ToString() + " seconds; giving up: " + this.method + " " + this.uri?.ToString() + ": " + error?.ToString());
                     break;
                 }

@@ -198,7 +198,7 @@ namespace Selrinor
             this._method = theMethod;
             this._uri = theUri;
             this._refreshToken = theRefreshToken;
-            this._addAccessToTokenToQueryString = theAddAccessTokenToQueryString;
+            this._addAccessTokenToQueryString = theAddAccessTokenToQueryString;
 
             return this;
         }
@@ -230,7 +230,7 @@ namespace Selrinor
             // The access token goes either in the query string or in the Authorization header,
             // never both. It is URL-encoded and appended with "?" or "&" depending on whether a
             // query already exists.
-            if (this._addAccessToTokenToQueryString && accessToken != null)
+            if (this._addAccessTokenToQueryString && accessToken != null)
             {
                 string accessTokenEncoded = HttpUtility.UrlEncode(accessToken);
                 string s = this._uri.ToString();
@@ -249,7 +249,7 @@ namespace Selrinor
             DateTime dt = DateTime.UtcNow;
             conn.SetRequestDateUtc(dt);
 
-            if (!this._addAccessToTokenToQueryString)
+            if (!this._addAccessTokenToQueryString)
             {
                 conn.SetRequestHeader("Authorization", "Bearer " + accessToken);
             }
@@ -344,8 +344,8 @@ namespace Selrinor
                         {
                             try
                             {
-                                JToken no = JToken.Parse(Encoding.UTF8.GetString(outputStream.ToArray()));
-                                string errString = no["error"].Value<string>();
+                                JToken responseJSON = JToken.Parse(Encoding.UTF8.GetString(outputStream.ToArray()));
+                                string errString = responseJSON["error"].Value<string>();
                                 if (errString.Equals("invalid_grant"))
                                 {
                                     string errDesc = "Arq Access to this Microsoft account was revoked";
@@ -389,7 +389,7 @@ namespace Selrinor
         private Dictionary<string,string> _extraRequestHeaders = new Dictionary<string,string>();
         private Dictionary<string, string> _responseHeaders = new Dictionary<string, string>();
         private string _refreshToken;
-        private bool _addAccessToTokenToQueryString;
+        private bool _addAccessTokenToQueryString;
         private int _responseCode;
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -96,13 +96,13 @@ namespace Selrinor {
                 return false;
             }
 
-            long? theBackupRecordDbId = _backupSetDB.DbIdForBackupRecordWithRelativePath(theBackupRecord.RelativePath(), ref error);
-            if(!theBackupRecordDbId.HasValue) {
+            long? backupRecordDbId = _backupSetDB.DbIdForBackupRecordWithRelativePath(theBackupRecord.RelativePath(), ref error);
+            if(!backupRecordDbId.HasValue) {
                 return false;
             }
             // Only pack files recorded as locked until before _lockUntilUtc come back, so a rerun
             // skips objects already extended.
-            List<string> packFileRelativePaths = _backupSetDB.PackFileRelativePathsForBackupRecordPackedBlobsWithLockedUntilBefore(_lockUntilUtc, theBackupRecordDbId.Value, ref error);
+            List<string> packFileRelativePaths = _backupSetDB.PackFileRelativePathsForBackupRecordPackedBlobsWithLockedUntilBefore(_lockUntilUtc, backupRecordDbId.Value, ref error);
             if(packFileRelativePaths == null) {
                 return false;
             }
@@ -119,7 +119,7 @@ namespace Selrinor {
                 _extendedCount++;
             }
 
-            List<string> loneFileRelativePaths = _backupSetDB.RelativePathsForBackupRecordUnpackedBlobsWithLockedUntilBefore(_lockUntilUtc, theBackupRecordDbId.Value, ref error);
+            List<string> loneFileRelativePaths = _backupSetDB.RelativePathsForBackupRecordUnpackedBlobsWithLockedUntilBefore(_lockUntilUtc, backupRecordDbId.Value, ref error);
             if(loneFileRelativePaths == null) {
                 return false;
             }
@@ -133,7 +133,7 @@ namespace Selrinor {
                 _extendedCount++;
             }
 
-            List<long> treeDbIds = _backupSetDB.DbIdsForBackupRecordTreesWithBackupRecordDbId(theBackupRecordDbId.Value, ref error);
+            List<long> treeDbIds = _backupSetDB.DbIdsForBackupRecordTreesWithBackupRecordDbId(backupRecordDbId.Value, ref error);
             if(treeDbIds == null) {
                 return false;
             }

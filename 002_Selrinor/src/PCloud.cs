@@ -263,7 +263,7 @@ namespace Selrinor
             Item item = null;
             int numExceptType1Tries = 0;
             DateTime startUTC = DateTime.UtcNow;
-            bool bContentLengthWrong;
+            bool bNetworkError;
             double elapsedSeconds;
 
             do
@@ -320,10 +320,10 @@ namespace Selrinor
 
                 // A -138 error from HTTPConnection keeps the loop going even after the time limit.
                 // Only the try counter can end that case.
-                bContentLengthWrong = attemptError.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
+                bNetworkError = attemptError.IsErrorWithDomainAndCode(HTTPConnection.GetErrorDomain(), -138);
                 elapsedSeconds = (DateTime.UtcNow - startUTC).TotalSeconds;
             }
-            while (bContentLengthWrong || elapsedSeconds <= MAX_RETRY_DURATION_SECONDS);
+            while (bNetworkError || elapsedSeconds <= MAX_RETRY_DURATION_SECONDS);
 
             log.Error("retried for " + elapsedSeconds + " seconds; giving up overwriting " + theFullPath + ": " + attemptError);
             error = attemptError;

@@ -392,10 +392,10 @@ namespace Selrinor
                 conn.AddRange(_rangeFrom, _rangeTo);
             }
             conn.SetRequestHeader("User-Agent", "Selrinor/" + Agent.GetAppVersion());
-            string signature = null;
             string stringToSign = null;
+            string canonicalRequest = null;
             // Signing comes after all headers are set, because the signature covers them.
-            if (!_sap.SetAuthorizationOnHTTPConnection(conn, sha256, date, ref signature, ref stringToSign, ref error))
+            if (!_sap.SetAuthorizationOnHTTPConnection(conn, sha256, date, ref stringToSign, ref canonicalRequest, ref error))
             {
                 return false;
             }

@@ -290,19 +290,19 @@ namespace Selrinor
 				_tempDirExists = true;
 			}
 
-			bool exists = false;
+			bool isDirectory = false;
 			FError myError = null;
 			bool targetExists = false;
 			ulong targetSize = 0;
 			DateTime targetDate = DateTime.UtcNow;
-			if (!theServer.FileExistsAtPath (ref targetExists, thePath, ref exists, ref targetSize, ref targetDate, ref myError)) {
+			if (!theServer.FileExistsAtPath (ref targetExists, thePath, ref isDirectory, ref targetSize, ref targetDate, ref myError)) {
 				error = myError;
 				log.Error ("error checking whether " + thePath + " exists: " + myError.Description);
 				return false;
 			}
 			// The flag pair reads as "exists, and is a directory". A file at the target may be
 			// replaced, but a directory is never overwritten.
-			if (targetExists && exists) {
+			if (targetExists && isDirectory) {
 				error = new FError (GetErrorDomain (), -1, thePath + " exists and is a directory");
 				return false;
 			}
@@ -321,12 +321,12 @@ namespace Selrinor
 				return false;
 			}
 
-			exists = false;
+			isDirectory = false;
 			bool tempItemExists = false;
 			ulong size = 0;
 			DateTime date = DateTime.UtcNow;
 			FError tempCheckError = null;
-			if (!theServer.FileExistsAtPath (ref tempItemExists, tempPath, ref exists, ref size, ref date, ref tempCheckError)) {
+			if (!theServer.FileExistsAtPath (ref tempItemExists, tempPath, ref isDirectory, ref size, ref date, ref tempCheckError)) {
 				error = tempCheckError;
 				FError rmErr = null;
 				theServer.RemoveFileAtPath (tempPath, ref rmErr);
@@ -334,7 +334,7 @@ namespace Selrinor
 			}
 			// A failed check removes the temp file before returning. Otherwise a retry would leave
 			// orphaned uploads in the temp directory.
-			if (!tempItemExists || exists) {
+			if (!tempItemExists || isDirectory) {
 				error = new FError (GetErrorDomain (), -1, tempPath + " missing or not a file after creation");
 				FError rmErr = null;
 				theServer.RemoveFileAtPath (tempPath, ref rmErr);
@@ -368,18 +368,18 @@ namespace Selrinor
 				}
 			}
 
-			exists = false;
+			isDirectory = false;
 			bool pathExists = false;
 			size = 0;
 			date = DateTime.UtcNow;
 			FError finalCheckError = null;
 			// The file is checked again after the rename, so a rename the server accepted but did
 			// not apply is still reported as a failure.
-			if (!theServer.FileExistsAtPath (ref pathExists, thePath, ref exists, ref size, ref date, ref finalCheckError)) {
+			if (!theServer.FileExistsAtPath (ref pathExists, thePath, ref isDirectory, ref size, ref date, ref finalCheckError)) {
 				error = finalCheckError;
 				return false;
 			}
-			if (!pathExists || exists) {
+			if (!pathExists || isDirectory) {
 				error = new FError (GetErrorDomain (), -1, thePath + " missing or not a file after rename");
 				return false;
 			}
@@ -401,11 +401,11 @@ namespace Selrinor
 		/// </summary>
 		private bool EnsureDirectoryExists (string theDir, SFTPServer theServer, OpDelegate theOD, ref FError error)
 		{
-			bool exists = false;
+			bool isDirectory = false;
 			bool dirExists = false;
 			ulong size = 0;
 			DateTime date = DateTime.UtcNow;
-			if (!theServer.FileExistsAtPath (ref dirExists, theDir, ref exists, ref size, ref date, ref error)) {
+			if (!theServer.FileExistsAtPath (ref dirExists, theDir, ref isDirectory, ref size, ref date, ref error)) {
 				return false;
 			}
 			if (!dirExists) {

@@ -173,7 +173,7 @@ namespace Selrinor {
             return "SeBackupPrivilegeErrorDomain";
         }
 
-        static bool ModifyPrivilege(string thePrivilegeName, int theSeBackupAttribute, ref FError error) {
+        static bool ModifyPrivilege(string thePrivilegeName, int thePrivilegeAttribute, ref FError error) {
             try {
                 IntPtr pToken = System.IntPtr.Zero;
                 if (!SeBackupPrivilege.OpenProcessToken(SeBackupPrivilege.GetCurrentProcess(), SeBackupPrivilege.TOKEN_ADJUST_PRIVILEGES | SeBackupPrivilege.TOKEN_QUERY, ref pToken)) {
@@ -187,7 +187,7 @@ namespace Selrinor {
                 TokPriv1Luid tp;
                 tp.Count = 1;
                 tp.Luid = 0;
-                tp.Attr = theSeBackupAttribute;
+                tp.Attr = thePrivilegeAttribute;
 
                 /*
                  * Retrieve the LUID of the specified privilege type.
@@ -212,7 +212,7 @@ namespace Selrinor {
                 }
 
                 int adjustErr = Marshal.GetLastWin32Error();
-                if (theSeBackupAttribute == SE_PRIVILEGE_ENABLED && adjustErr == ERROR_NOT_ALL_ASSIGNED) {
+                if (thePrivilegeAttribute == SE_PRIVILEGE_ENABLED && adjustErr == ERROR_NOT_ALL_ASSIGNED) {
                     SeBackupPrivilege.CloseHandle(pToken);
                     string errMessage = new Win32Exception(adjustErr).Message;
                     error = new FError(GetErrorDomain(), adjustErr, "AdjustTokenPrivileges: " + errMessage);

@@ -154,12 +154,12 @@ namespace Selrinor
                 }
                 // A null return means the check itself failed; false means the plan has no local
                 // database yet, and that plan is skipped as a success with no results.
-                bool? aBool = aBackupSetDB.IsInitialized(ref error);
-                if (aBool == null)
+                bool? isInitialized = aBackupSetDB.IsInitialized(ref error);
+                if (isInitialized == null)
                 {
                     return false;
                 }
-                if ((bool)aBool)
+                if ((bool)isInitialized)
                 {
                     StorageLocationFS aStorageLocationFS = StorageLocationFS.New(aStorageLocation, null, ref error);
                     if (aStorageLocationFS == null)

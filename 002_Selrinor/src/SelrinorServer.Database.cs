@@ -156,7 +156,7 @@ namespace Selrinor
                 int retainDays = rs.GetIntForColumn("retain_days");
                 int retainWeeks = rs.GetIntForColumn("retain_weeks");
                 int retainMonths = rs.GetIntForColumn("retain_months");
-                bool useAPFSSnaphots = rs.GetBoolForColumn("use_apfs_snapshots");
+                bool useAPFSSnapshots = rs.GetBoolForColumn("use_apfs_snapshots");
                 bool keepDeletedFiles = rs.GetBoolForColumn("keep_deleted_files");
                 bool wakeForBackup = rs.GetBoolForColumn("wake_for_backup");
                 bool preventSleep = rs.GetBoolForColumn("prevent_sleep");
@@ -253,7 +253,7 @@ namespace Selrinor
                 bp.RetainDays = retainDays;
                 bp.RetainWeeks = retainWeeks;
                 bp.RetainMonths = retainMonths;
-                bp.UseAPFSSnapshots = useAPFSSnaphots;
+                bp.UseAPFSSnapshots = useAPFSSnapshots;
                 bp.KeepDeletedFiles = keepDeletedFiles;
                 bp.WakeForBackup = wakeForBackup;
                 bp.PreventSleep = preventSleep;

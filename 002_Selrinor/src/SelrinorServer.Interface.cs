@@ -587,25 +587,25 @@ namespace Selrinor {
             }  else {
                 version = encryptionDatFile.EncryptionVersion;
                 
-                var uvk = encryptionDatFile.MasterKeys;
+                var masterKeys = encryptionDatFile.MasterKeys;
                 // Master key layout: bytes 0–31 hold password data and 32–63 the IV, so fewer than
                 // 64 bytes cannot be used.
-                if (uvk.Length < 64) {
-                    error = new FError(GetErrorDomain(), -1, "invalid keyset data for backup set " + thePlanUUID + ": only " + uvk.Length.ToString() + " bytes");
+                if (masterKeys.Length < 64) {
+                    error = new FError(GetErrorDomain(), -1, "invalid keyset data for backup set " + thePlanUUID + ": only " + masterKeys.Length.ToString() + " bytes");
                     return null;
                 }
 
                 userPasswordData = new byte[32];
-                Array.Copy(uvk, userPasswordData, 32);
+                Array.Copy(masterKeys, userPasswordData, 32);
                 
                 masterIV = new byte[32];
-                Array.Copy(uvk, 32, masterIV, 0, 32);
+                Array.Copy(masterKeys, 32, masterIV, 0, 32);
 
                 // Only a block of exactly 96 bytes carries its own salt in bytes 64–95. Any other
                 // length of 64 or more uses the UTF-8 plan UUID as the salt.
-                if (uvk.Length == 96) {
+                if (masterKeys.Length == 96) {
                     computerSalt = new byte[32];
-                    Array.Copy(uvk, 64, computerSalt, 0, 32);
+                    Array.Copy(masterKeys, 64, computerSalt, 0, 32);
                 } else {
                     computerSalt = Encoding.UTF8.GetBytes(thePlanUUID);
                 }

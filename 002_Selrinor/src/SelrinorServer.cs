@@ -47,9 +47,7 @@ namespace Selrinor
             Dictionary<string, Item> itemsByName = null;
             FError itemsError = null;
             int maxNumTries = 2;
-            // The counter counts tries made, not tries remaining: it runs 0 and 1 for maxNumTries
-            // = 2.
-            for (int triesRemaining = 0; triesRemaining < maxNumTries; triesRemaining++)
+            for (int tryCount = 0; tryCount < maxNumTries; tryCount++)
             {
                 itemsByName = sl.ItemsByName("/", null, ref itemsError);
                 if (itemsByName != null)
@@ -124,9 +122,9 @@ namespace Selrinor
                 Dictionary<string, Object> summary = null;
                 try
                 {
-                    var backupfoldersJSONData = "/" + backupSetUUID + "/backupfolders.json";
+                    var backupfoldersRelativePath = "/" + backupSetUUID + "/backupfolders.json";
                     JObject backupfoldersJSONObject = null;
-                    byte[] backupfoldersData = sl.ContentsOfFileAtRelativePath(backupfoldersJSONData, null, null, ref itemsError);
+                    byte[] backupfoldersData = sl.ContentsOfFileAtRelativePath(backupfoldersRelativePath, null, null, ref itemsError);
                     // Code -2 means the file is absent, which is normal for older set formats, so
                     // only other read errors abort the whole listing.
                     if (backupfoldersData == null)
@@ -156,9 +154,9 @@ namespace Selrinor
                         }
                     }
 
-                    var backupconfigJSONData = "/" + backupSetUUID + "/backupconfig.json";
+                    var backupconfigRelativePath = "/" + backupSetUUID + "/backupconfig.json";
                     JObject backupconfigJSONObject = null;
-                    byte[] backupconfigData = sl.ContentsOfFileAtRelativePath(backupconfigJSONData, null, null, ref itemsError);
+                    byte[] backupconfigData = sl.ContentsOfFileAtRelativePath(backupconfigRelativePath, null, null, ref itemsError);
                     if (backupconfigData == null)
                     {
                         if (itemsError.Code != -2)

@@ -130,13 +130,13 @@ namespace Selrinor
                     {
                         bucketKey = "latest";
                     }
-                    long bck = 0;
+                    long bucketCount = 0;
                     if (counts.ContainsKey(bucketKey))
                     {
-                        bck = counts[bucketKey];
+                        bucketCount = counts[bucketKey];
                     }
-                    bck++;
-                    counts[bucketKey] = bck;
+                    bucketCount++;
+                    counts[bucketKey] = bucketCount;
                 }
             }
 

@@ -24,7 +24,7 @@ namespace Selrinor
         ///
         public void Process(RestoreJob theRestoreJob, BufferSet theBufferSet, DataTransferDelegate theDTD)
         {
-            TreeApplyRestoreItem my_restoreItem = new TreeApplyRestoreItem(_parentNodeRestoreItem, _node, _destinationPath, _requestGlacierObjectsOnly);
+            TreeApplyRestoreItem applyRestoreItem = new TreeApplyRestoreItem(_parentNodeRestoreItem, _node, _destinationPath, _requestGlacierObjectsOnly);
             List<RestoreItem> children = new List<RestoreItem>();
 
             // Make sure my directory exists.
@@ -55,7 +55,7 @@ namespace Selrinor
                             theRestoreJob.WriteLineToLog("Skipping deleted item " + childPath);
                             continue;
                         }
-                        NodeRestoreItem childRestoreItem = new NodeRestoreItem(my_restoreItem, childNode, childPath, _requestGlacierObjectsOnly);
+                        NodeRestoreItem childRestoreItem = new NodeRestoreItem(applyRestoreItem, childNode, childPath, _requestGlacierObjectsOnly);
                         children.Add(childRestoreItem);
                     }
                 }
@@ -69,7 +69,7 @@ namespace Selrinor
             }
             else
             {
-                theRestoreJob.PushRestoreItem(my_restoreItem);
+                theRestoreJob.PushRestoreItem(applyRestoreItem);
             }
         }
 

@@ -340,11 +340,11 @@ namespace Selrinor
 			}
 
 			// Check file size
-			bool theBool = false;
+			bool isDirectory = false;
 			long theSize = 0;
 			DateTime lastMod = DateTime.UtcNow;
 			FError fileExistsError = null;
-			bool? fileExists = this._uncVolume.FileExistsAtRelativePath(tempPath, ref theBool, ref theSize, ref lastMod, ref fileExistsError);
+			bool? fileExists = this._uncVolume.FileExistsAtRelativePath(tempPath, ref isDirectory, ref theSize, ref lastMod, ref fileExistsError);
 			if (fileExists == null)
 			{
 				// The cleanup error is deliberately discarded so the caller sees why the check
@@ -355,8 +355,7 @@ namespace Selrinor
 				this._uncVolume.RemoveFileAtRelativePath(tempPath, ref cleanupError);
 				return false;
 			}
-			// theBool is the is-directory flag filled in by FileExistsAtRelativePath.
-			if (!fileExists.Value || theBool)
+			if (!fileExists.Value || isDirectory)
 			{
 				error = new FError(this.GetErrorDomain(), -1, tempPath + " missing or not a file after creation");
 				// Attempt to remove it
@@ -437,19 +436,19 @@ namespace Selrinor
 		/// </summary>
 		private bool EnsureDirectoryExistsAtRelativePath(string theRelativePath, OpDelegate theOD, ref FError error)
 		{
-			bool theBool = false;
+			bool isDirectory = false;
 			long theSize = 0;
 			DateTime lastMod = DateTime.UtcNow;
 			// A null result means the existence check itself failed. error is already set by the
 			// volume.
-			bool? fileExists = this._uncVolume.FileExistsAtRelativePath(theRelativePath, ref theBool, ref theSize, ref lastMod, ref error);
+			bool? fileExists = this._uncVolume.FileExistsAtRelativePath(theRelativePath, ref isDirectory, ref theSize, ref lastMod, ref error);
 			if (fileExists == null)
 			{
 				return false;
 			}
 			if (fileExists.Value)
 			{
-				if (!theBool)
+				if (!isDirectory)
 				{
 					error = new FError(this.GetErrorDomain(), -1, theRelativePath + " exists and is not a directory");
 					return false;

@@ -104,9 +104,9 @@ namespace Selrinor
 			} else {
 				conn.SetRequestDateUtc(now);
 			}
-			string authHeaderValue = null;
-			string debugSigningString = null;
-			if (!_sap.SetAuthorizationOnHTTPConnection(conn, bodyHash, now, ref authHeaderValue, ref debugSigningString, ref error)) {
+			string stringToSign = null;
+			string canonicalRequest = null;
+			if (!_sap.SetAuthorizationOnHTTPConnection(conn, bodyHash, now, ref stringToSign, ref canonicalRequest, ref error)) {
 				return null;
 			}
 			Log.Debug("GET " + locQueryURL);
