@@ -71,24 +71,24 @@ namespace Selrinor {
 				}
 				try {
 					JToken token = JToken.Parse(Encoding.UTF8.GetString(responseBodyData.ToArray()));
-					Dictionary<string, Dictionary<string, Activity>> activitiesByRunCommandByPlanUUID = new Dictionary<string, Dictionary<string, Activity>>();
+					Dictionary<string, Dictionary<string, Activity>> activitiesByPlanUUID = new Dictionary<string, Dictionary<string, Activity>>();
 					// A root that is not a JSON object leaves this null, so the foreach throws and
 					// also ends in the catch.
 					JObject objectAsToken = token as JObject;
 					foreach (KeyValuePair<String, JToken> entry in objectAsToken) {
 						string planUUID = entry.Key;
 						JArray arr = entry.Value as JArray;
-						Dictionary<string, Activity> activitiesByRunCommand = new Dictionary<string, Activity>();
+						Dictionary<string, Activity> activitiesOfPlan = new Dictionary<string, Activity>();
 						foreach (JToken item in arr) {
 							Activity activity = new Activity(item);
 							// Keys are each activity's PlanUUID, so two activities with the same
 							// PlanUUID in one array make Add throw; the catch below turns that
 							// into an error and nothing partial is returned.
-							activitiesByRunCommand.Add(activity.PlanUUID, activity);
+							activitiesOfPlan.Add(activity.PlanUUID, activity);
 						}
-						activitiesByRunCommandByPlanUUID.Add(planUUID, activitiesByRunCommand);
+						activitiesByPlanUUID.Add(planUUID, activitiesOfPlan);
 					}
-					return activitiesByRunCommandByPlanUUID;
+					return activitiesByPlanUUID;
 				} catch (Exception ex) {
 					log.Debug(ex);
 					error = new FError(this.GetErrorDomain(), -1, ex.Message);

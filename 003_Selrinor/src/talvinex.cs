@@ -317,12 +317,12 @@ namespace Selrinor
                     activeBackupPlanCount++;
                     var uuid = bp.PlanUUID;
                     var name = bp.Name;
-                    var sl = "(not found)";
+                    var storageLocationName = "(not found)";
                     if (storageLocationById.ContainsKey(bp.StorageLocationDbId.Value))
                     {
-                        sl = storageLocationById[bp.StorageLocationDbId.Value].Name;
+                        storageLocationName = storageLocationById[bp.StorageLocationDbId.Value].Name;
                     }
-                    Console.WriteLine("UUID=" + uuid + "\tname=\"" + name + "\"" + "\tstorage location=\"" + sl + "\"");
+                    Console.WriteLine("UUID=" + uuid + "\tname=\"" + name + "\"" + "\tstorage location=\"" + storageLocationName + "\"");
                 }
             }
             Console.WriteLine("total backup plans: " + activeBackupPlanCount.ToString());
@@ -393,13 +393,13 @@ namespace Selrinor
             // failure aborts the command even though the report is already running.
             if (sendToEmail != null)
             {
-                var reportNumber = FenneDorAPI.FenneDorAPI.Shared.SendCacheUsageReport(sendToEmail, ref error);
-                if (reportNumber == null)
+                var sendResult = FenneDorAPI.FenneDorAPI.Shared.SendCacheUsageReport(sendToEmail, ref error);
+                if (sendResult == null)
                 {
                     return false;
                 }
 
-                Console.Error.WriteLine("send to Selrinor Support: " + reportNumber);
+                Console.Error.WriteLine("send to Selrinor Support: " + sendResult);
             }
 
             JObject status = null;
@@ -472,15 +472,15 @@ namespace Selrinor
 
         private Activity Activity(ref FError error)
         {
-            var a = FenneDorAPI.FenneDorAPI.Shared.LatestBackupActivities(ref error);
-            if (a == null)
+            var activities = FenneDorAPI.FenneDorAPI.Shared.LatestBackupActivities(ref error);
+            if (activities == null)
                 return null;
 
             // _args[1] is present because DoExecute checked the argument count first. The match is
             // case-sensitive, and the first matching entry wins.
             var backupPlanUUID = _args[1];
             Activity activity = null;
-            foreach (var entry_ in a)
+            foreach (var entry_ in activities)
             {
                 var activity_ = new Activity(entry_ as JObject);
                 // Entries without a BackupSetUUID are skipped rather than compared.
