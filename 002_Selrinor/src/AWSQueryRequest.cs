@@ -113,8 +113,7 @@ namespace Selrinor
                 if (responseCode >= 200 && responseCode <= 299)
                 {
                     log.Debug("HTTP " + responseCode + "; returning response length=" + responseBody.Length);
-                    AWSQueryResponse ret = new AWSQueryResponse(responseCode, httpConn.ResponseHeaders, responseBody);
-                    return ret;
+                    return new AWSQueryResponse(responseCode, httpConn.ResponseHeaders, responseBody);
                 }
                 // Not-found uses code -2 so Execute stops at once instead of retrying.
                 if (responseCode == 404)

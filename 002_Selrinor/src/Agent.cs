@@ -214,10 +214,9 @@ namespace Selrinor {
             DateTime earliestNextBackupDateUtc;
             List<FError> errors;
             List<BackupPlan> backupPlans;
-            DateTime dateTime = DateTime.MaxValue;
             // DateTime.MaxValue serves as the "no future backup" marker; it is compared again
             // below with the same conversion.
-            earliestNextBackupDateUtc = dateTime.ToUniversalTime();
+            earliestNextBackupDateUtc = DateTime.MaxValue.ToUniversalTime();
             backupPlans = _arqServer.ActiveBackupPlans(out errors, ref error);
             if (backupPlans == null) {
                 log.Error("error reading backup plans: " + error.Description);
@@ -292,8 +291,7 @@ namespace Selrinor {
             }
 
             log.Debug("earliest next backup date: " + earliestNextBackupDateUtc.ToString() + " UTC");
-            dateTime = DateTime.MaxValue;
-            if (earliestNextBackupDateUtc.Equals(dateTime.ToUniversalTime())) {
+            if (earliestNextBackupDateUtc.Equals(DateTime.MaxValue.ToUniversalTime())) {
                 if (backupsStarted > 0) {
                     log.Debug("backups started: " + backupsStarted);
                 }

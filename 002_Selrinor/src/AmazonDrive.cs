@@ -65,8 +65,7 @@ namespace Selrinor
         public Dictionary<string, Item> ItemsByNameForItemId(string theItemId, OpDelegate theOD, ref FError error)
         {
             AmazonDriveFolderLister folderLister = new AmazonDriveFolderLister(_endpoint, theItemId, _refreshToken, null);
-            Dictionary<string, Item> itemsByName = folderLister.ItemsByName(theOD, ref error);
-            return itemsByName;
+            return folderLister.ItemsByName(theOD, ref error);
         }
         public bool ReadContentsOfRange(long offset, long length, string theItemId, MemoryStream theOutBuffer, DataTransferDelegate theDTD, OpDelegate theOD, ref FError error)
         {

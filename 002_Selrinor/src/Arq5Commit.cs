@@ -38,7 +38,7 @@ namespace Selrinor
 	        // "CommitV012" parses to version 12.
 	        byte[] bytes = Streams.ReadExactly(theStream, 10, ref error);
 	        if (bytes == null) {
-	            return (Arq5Commit)null;
+	            return null;
 	        }
             String str = Encoding.UTF8.GetString(bytes);
 
@@ -53,7 +53,7 @@ namespace Selrinor
 	        // would shift every later read.
 	        if (theCommitVersion > CURRENT_COMMIT_VERSION) {
 		        error = new FError(GetErrorDomain(), -1, "invalid Commit version: " + theCommitVersion);
-                return (Arq5Commit)null;
+                return null;
 	        }
 
 	        string theAuthor = null;
@@ -71,7 +71,7 @@ namespace Selrinor
 		        return null;
 	        }
 
-	        BlobKey theParentCommitBlobKey = (BlobKey)null;
+	        BlobKey theParentCommitBlobKey = null;
 	        // Every parent entry must still be read, even the ignored ones, so the stream stays
 	        // aligned for the tree key that follows.
 	        for (ulong i = 0; i < theParentsCount; i++) {
@@ -154,7 +154,7 @@ namespace Selrinor
 	        }
 
 	        // Creation date.
-	        DateTime? creationDate = (DateTime?)null;
+	        DateTime? creationDate = null;
 	        if (!DateIO.Read(ref creationDate, theStream, ref error)) {
 		        return null;
 	        }
@@ -205,7 +205,7 @@ namespace Selrinor
 
 	        // The version number read from the header is not passed on. The constructor always
 	        // stores CURRENT_COMMIT_VERSION.
-	        return new Arq5Commit(theAuthor, theComment, (BlobKey)theParentCommitBlobKey, theTreeBlobKey, location, (DateTime)creationDate, theCommitFailedFiles, hasMissingNodes, isComplete, theBucketXMLData, arqVersion);
+	        return new Arq5Commit(theAuthor, theComment, theParentCommitBlobKey, theTreeBlobKey, location, (DateTime)creationDate, theCommitFailedFiles, hasMissingNodes, isComplete, theBucketXMLData, arqVersion);
 		}
 
 		private static String GetErrorDomain() {

@@ -183,7 +183,7 @@ namespace Selrinor
             } catch (Exception e) {
                 log.Debug(e);
                 log.Error("error loading network interface list: " + e.ToString());
-                error = new FError(GetErrorDomain(), (int)FErrorCode.ErrorCode_Generic, e.Message);
+                error = new FError(GetErrorDomain(), FErrorCode.ErrorCode_Generic, e.Message);
                 return false;
             }
         }

@@ -85,7 +85,7 @@ namespace Selrinor {
                 // backup set storage figures.
                 if(plan.BackupSetIsInitialized && sl != null) {
                     try {
-                        using(BackupSetDB backupSetDB = BackupSetDB.New((long)sl.DbId, plan.PlanUUID, (string)sl.ProviderType, ref myError)) {
+                        using(BackupSetDB backupSetDB = BackupSetDB.New((long)sl.DbId, plan.PlanUUID, sl.ProviderType, ref myError)) {
                             if(backupSetDB == null) {
                                 log.Debug("stats: couldn't open BackupSetDB for plan " + plan.PlanUUID + ": " + (myError == null ? "" : myError.ToString()));
                             } else {
@@ -175,7 +175,7 @@ namespace Selrinor {
             // A failed error lookup is logged and gives an empty error list, not a failed
             // snapshot.
             if(activityErrors == null) {
-                log.Error("stats: error loading activity errors for " + (string)theActivity.UUID + ": " + (myError == null ? "" : myError.ToString()));
+                log.Error("stats: error loading activity errors for " + theActivity.UUID + ": " + (myError == null ? "" : myError.ToString()));
             } else {
                 foreach(ActivityError ae in activityErrors) {
                     Dictionary<string, object> err = new Dictionary<string, object>();
@@ -492,7 +492,7 @@ namespace Selrinor {
 			// if the backup plan is active, remove the record from its backup set DB too.
             bool latestBackupRecord = false;
             if(backupPlan != null) {
-			    using(BackupSetDB backupSetDB = BackupSetDB.New(theStorageLocationDbId, theBackupPlanUUID, (string)sl.ProviderType, ref error)) {
+			    using(BackupSetDB backupSetDB = BackupSetDB.New(theStorageLocationDbId, theBackupPlanUUID, sl.ProviderType, ref error)) {
 				    if(backupSetDB == null) {
 					    return false;
 				    }

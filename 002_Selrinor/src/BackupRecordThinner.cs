@@ -45,8 +45,7 @@ namespace Selrinor
 		
 		public bool ThinBackupRecords( OpDelegate theOD, ref FError error )
 		{
-			DateTime dateUtc = DateTime.UtcNow;
-			return ThinBackupRecordsAsOf( dateUtc, theOD, ref error );
+			return ThinBackupRecordsAsOf( DateTime.UtcNow, theOD, ref error );
 		}
 		
 		/// <summary>

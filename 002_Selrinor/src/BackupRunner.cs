@@ -98,7 +98,7 @@ namespace Selrinor
             long cpuUsage = _originalBackupPlan.CpuUsage;
             if (cpuUsage < 100)
             {
-                double factor = (double)(this.CpuUsageFactor);
+                double factor = this.CpuUsageFactor;
                 // cpuUsage == 0 -> sleep the longest
                 // cpuUsage == 99 -> sleep almost never
                 _iterationsBetweenSleeps = (int)((double)cpuUsage * factor);

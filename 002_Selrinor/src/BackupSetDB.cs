@@ -606,8 +606,7 @@ namespace Selrinor {
                 bool needsUpdate = false;
                 long? id = null;
                 if (rs.Next()) {
-                    long rowId = rs.GetLongForColumnIndex(0);
-                    id = rowId;
+                    id = rs.GetLongForColumnIndex(0);
                     // This is the only condition for the UPDATE below. Both columns are rewritten
                     // together even if only one was NULL.
                     needsUpdate = rs.ColumnIndexIsNull(1) || rs.ColumnIndexIsNull(2);

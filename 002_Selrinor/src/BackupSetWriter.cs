@@ -205,8 +205,8 @@ namespace Selrinor {
 					
 					// A length that differs means the stored object can't be what this data
 					// encrypts to. The row is ignored and a new copy is uploaded.
-					if (encryptedCompressedBuffer.Length != (long)length) {
-						log.Debug("existing blob " + blobIdentifier + " (" + relativePath + ") length " + ((long)length).ToString() + " doesn't match expected length " + encryptedCompressedBuffer.Length.ToString() + "; ignoring");
+					if (encryptedCompressedBuffer.Length != length) {
+						log.Debug("existing blob " + blobIdentifier + " (" + relativePath + ") length " + length.ToString() + " doesn't match expected length " + encryptedCompressedBuffer.Length.ToString() + "; ignoring");
 						blobLoc = null;
 					} else {
 						blobLoc = new BlobLoc(blobIdentifier,

@@ -30,8 +30,7 @@ namespace Selrinor
             {
                 // Relies on the stream having a known Length. Streams without one throw here and
                 // return null with error set.
-                Boolean ret = this._bytesReceived < this._stream.Length;
-                return ret;
+                return this._bytesReceived < this._stream.Length;
             }
             catch (Exception e)
             {
@@ -58,7 +57,7 @@ namespace Selrinor
                 }
                 // A single Read call can return fewer bytes than asked. Only amountRead is
                 // counted, so the next call continues from there.
-                int amountRead = (int)this._stream.Read(theBuffer.GetBuffer(), 0, (int)bytesToCopy);
+                int amountRead = this._stream.Read(theBuffer.GetBuffer(), 0, (int)bytesToCopy);
                 theBuffer.SetLength(amountRead);
                 this._bytesReceived += amountRead;
                 return true;

@@ -45,7 +45,7 @@ namespace Selrinor {
                 }
                 foreach (string setDir in Directory.GetDirectories(slCacheDir)) {
                     if (_delegate.CacheUsageReportShouldCancel()) {
-                        error = new FError(GetErrorDomain(), (int)FErrorCode.CANCELED, "cache usage report cancelled");
+                        error = new FError(GetErrorDomain(), FErrorCode.CANCELED, "cache usage report cancelled");
                         return null;
                     }
                     string backupSetUUID = Path.GetFileName(setDir);

@@ -36,10 +36,9 @@ namespace Selrinor {
                     return false;
                 }
             } else {
-                bool containsSlash = _containsSlash;
                 // A rule with a slash tests the whole real path; a rule without one tests only the
                 // filename.
-                if ( containsSlash ) {
+                if ( _containsSlash ) {
                     if ( _type == ExcludeExpressionType.kExcludeTypeStartsWith ) {
                         if ( theRealPathUppercase.StartsWith ( _uppercaseStringValue ) ) {
                             return true;
@@ -54,8 +53,7 @@ namespace Selrinor {
                         }
                     } else {
                         // kExcludeTypeNoWildcard
-                        bool isFullPath = _isFullPath;
-                        if ( isFullPath ) {
+                        if ( _isFullPath ) {
                             if ( theRealPathUppercase.Equals ( _uppercaseStringValue ) ) {
                                 return true;
                             }

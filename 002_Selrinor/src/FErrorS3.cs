@@ -11,7 +11,7 @@ namespace Selrinor
     {
         public static bool IsS3InvalidObjectStateError(this FError theError)
         {
-            return theError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, (int)SelrinorErrorCode.HTTPErrorResult)
+            return theError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, SelrinorErrorCode.HTTPErrorResult)
                 && theError.UserInfo.ContainsKey("AmazonCode")
                 && theError.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState");
         }

@@ -72,7 +72,7 @@ namespace Selrinor
 
         public bool LockFileAtPath(string thePath, DateTime theLockUntilUtc, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "object lock not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "object lock not available");
             return false;
         }
 
@@ -103,7 +103,7 @@ namespace Selrinor
             {
                 if (!isDir)
                 {
-                    error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, thePath + " exists and is not a directory");
+                    error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, thePath + " exists and is not a directory");
                     return null;
                 }
                 List<Stat> stats = _fm.ListDirectory(thePath, ref error);
@@ -158,7 +158,7 @@ namespace Selrinor
         {
             if (theIncludeDeletedItems)
             {
-                error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "includeDeletedItems not supported for this storage type");
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "includeDeletedItems not supported for this storage type");
                 return null;
             }
             return ItemsByNameInDirectory(thePath, theOD, ref error);
@@ -168,19 +168,19 @@ namespace Selrinor
 
         public byte[] ContentsOfFileWithGeneration(string thePath, string theGeneration, DataTransferDelegate theDTD, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "generation-aware read not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "generation-aware read not supported for this storage type");
             return null;
         }
 
         public bool RewriteFileAtPath(string thePath, string theGeneration, DateTime? theLockUntilUtc, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "rewrite not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "rewrite not supported for this storage type");
             return false;
         }
 
         public bool RecoverDeletedFileAtPath(string thePath, string theVersionIds, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "recover not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "recover not supported for this storage type");
             return false;
         }
 
@@ -289,7 +289,7 @@ namespace Selrinor
                     {
                         errorPath = tempPath;
                     }
-                    error = new FError(GetErrorDomain(), (Int32)POSIXErrorCode.EIO, errorPath + ": " + fe.Message);
+                    error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, errorPath + ": " + fe.Message);
                     return null;
                 }
             }
@@ -311,7 +311,7 @@ namespace Selrinor
             // Check temp file length
             if (tempStat.Length() != (UInt64)length)
             {
-                error = new FError(GetErrorDomain(), (Int32)POSIXErrorCode.EIO, "wrote " + length + " bytes to " + tempPath + " but on-disk size is " + tempStat.Length());
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "wrote " + length + " bytes to " + tempPath + " but on-disk size is " + tempStat.Length());
                 FError fileRemovalError = null;
                 if (!_fm.RemoveItemAtPath(tempPath, ref fileRemovalError))
                 {
@@ -350,7 +350,7 @@ namespace Selrinor
             }
             if (stat.IsDirectory())
             {
-                error = new FError(GetErrorDomain(), (Int32)POSIXErrorCode.EIO, msgPrefix + "reported success but destination is a directory");
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, msgPrefix + "reported success but destination is a directory");
                 return null;
             }
             // A destination of the wrong size is removed so a truncated backup file is not left
@@ -364,7 +364,7 @@ namespace Selrinor
                     log.Error("error removing bad-sized destination " + thePath + ": " + removeError.Description);
                 }
 
-                error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, msgPrefix + "reported success but on-disk size is " + stat.Length() + " (expected " + length + ")");
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, msgPrefix + "reported success but on-disk size is " + stat.Length() + " (expected " + length + ")");
                 return null;
             }
 
@@ -428,7 +428,7 @@ namespace Selrinor
 
         public string AclTextForPath(string thePath, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ACL not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ACL not available");
             return null;
         }
 
@@ -472,7 +472,7 @@ namespace Selrinor
             {
                 if (!isDir)
                 {
-                    error = new FError(GetErrorDomain(), (Int32)POSIXErrorCode.EIO, "Failed to create directory " + theDir + ": it exists and is not a directory");
+                    error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "Failed to create directory " + theDir + ": it exists and is not a directory");
                     return false;
                 }
             }
@@ -482,7 +482,7 @@ namespace Selrinor
                 // volume is not filled with a fresh directory tree on the parent disk.
                 if (theDir.Equals(_mountPoint))
                 {
-                    error = new FError(GetErrorDomain(), (Int32)POSIXErrorCode.ENOENT, "mount point " + _mountPoint + " does not exist");
+                    error = new FError(GetErrorDomain(), POSIXErrorCode.ENOENT, "mount point " + _mountPoint + " does not exist");
                     return false;
                 }
 

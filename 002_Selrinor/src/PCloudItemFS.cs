@@ -37,7 +37,7 @@ namespace Selrinor
 
         public bool LockFileAtPath(string thePath, DateTime theLockUntilUtc, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "object lock not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "object lock not available");
             return false;
         }
 
@@ -51,7 +51,7 @@ namespace Selrinor
             FError ignore = null;
             if (ItemsByNameInDirectory(thePath, null, ref ignore) == null)
             {
-                if (ignore.Code == (int)POSIXErrorCode.EAUTH || ignore.Code == 401)
+                if (ignore.Code == POSIXErrorCode.EAUTH || ignore.Code == 401)
                 {
                     storageLocationError = ignore;
                     return false;
@@ -76,7 +76,7 @@ namespace Selrinor
         {
             if (theIncludeDeletedItems)
             {
-                error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "includeDeletedItems not supported for this storage type");
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "includeDeletedItems not supported for this storage type");
                 return null;
             }
             return ItemsByNameInDirectory(thePath, theOD, ref error);
@@ -84,19 +84,19 @@ namespace Selrinor
  
         public byte[] ContentsOfFileWithGeneration(string thePath, string theGeneration, DataTransferDelegate theDTD, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "generation-aware read not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "generation-aware read not supported for this storage type");
             return null;
         }
 
         public bool RewriteFileAtPath(string thePath, string theGeneration, DateTime? theLockUntilUtc, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "rewrite not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "rewrite not supported for this storage type");
             return false;
         }
 
         public bool RecoverDeletedFileAtPath(string thePath, string theVersionIds, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "recover not supported for this storage type");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "recover not supported for this storage type");
             return false;
         }
         #endregion
@@ -124,7 +124,7 @@ namespace Selrinor
             {
                 // Only "not found" is turned into an empty listing. Every other lookup failure is
                 // returned to the caller.
-                if (itemIdForPathError.Code != (int)POSIXErrorCode.ENOENT)
+                if (itemIdForPathError.Code != POSIXErrorCode.ENOENT)
                 {
                     error = itemIdForPathError;
                     return null;
@@ -134,7 +134,7 @@ namespace Selrinor
             }
             if (!outIsDirectory)
             {
-                error = new FError(GoogleDriveConstants.ErrorDomain, (int)POSIXErrorCode.EIO, thePath + " is not a directory");
+                error = new FError(GoogleDriveConstants.ErrorDomain, POSIXErrorCode.EIO, thePath + " is not a directory");
                 return null;
             }
             Dictionary<string, Item> ret = _pCloud.GetItemsByName(dirId, theOD, ref error);
@@ -174,7 +174,7 @@ namespace Selrinor
             // The root has no parent to look it up in, so it is rejected.
             if (thePath.Equals("/"))
             {
-                error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "invalid Google Drive path: " + thePath);
+                error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "invalid Google Drive path: " + thePath);
                 return null;
             }
 
@@ -187,7 +187,7 @@ namespace Selrinor
             }
             if (!outIsDirectory)
             {
-                error = new FError(GoogleDriveConstants.ErrorDomain, (int)POSIXErrorCode.EIO, parentPath + " is not a directory");
+                error = new FError(GoogleDriveConstants.ErrorDomain, POSIXErrorCode.EIO, parentPath + " is not a directory");
                 return null;
             }
             return _pCloud.ItemInDirectoryItemId(parentItemId, Strings.GetLastPathComponent(thePath), theOD, ref error);
@@ -241,7 +241,7 @@ namespace Selrinor
             }
             if (outIsDirectory)
             {
-                error = new FError(GoogleDriveConstants.ErrorDomain, (int)POSIXErrorCode.EIO, "cannot get contents of " + thePath + " because it's a directory");
+                error = new FError(GoogleDriveConstants.ErrorDomain, POSIXErrorCode.EIO, "cannot get contents of " + thePath + " because it's a directory");
                 return false;
             }
 
@@ -316,7 +316,7 @@ namespace Selrinor
             {
                 // Only a missing parent leads to directory creation. Other lookup errors are
                 // returned.
-                if (parentItemIdError.Code != (int)POSIXErrorCode.ENOENT)
+                if (parentItemIdError.Code != POSIXErrorCode.ENOENT)
                 {
                     error = parentItemIdError;
                     return null;
@@ -402,7 +402,7 @@ namespace Selrinor
             string fileItemId = LockedItemIdForPath(thePath, out isDirectory, theOD, ref itemIdForPathError);
             if (fileItemId == null)
             {
-                if (itemIdForPathError.Code != (int)POSIXErrorCode.ENOENT)
+                if (itemIdForPathError.Code != POSIXErrorCode.ENOENT)
                 {
                     error = itemIdForPathError;
                     return false;
@@ -448,7 +448,7 @@ namespace Selrinor
             string dirItemId = LockedItemIdForPath(thePath, out isDirectory, theOD, ref itemIdForPathError);
             if (dirItemId == null)
             {
-                if (itemIdForPathError.Code != (int)POSIXErrorCode.ENOENT)
+                if (itemIdForPathError.Code != POSIXErrorCode.ENOENT)
                 {
                     error = itemIdForPathError;
                     return false;
@@ -494,38 +494,38 @@ namespace Selrinor
 
         public List<string> ItemNamesInDirectory(string thePath, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return null;
         }
         public Stat LstatPath(string thePath, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return null;
         }
 
         public string AclTextForPath(string thePath, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return null;
         }
 
         public bool ReadReparseTagAtPath(string thePath, out UInt32 outReparseTag, OpDelegate theOD, ref FError error)
         {
             outReparseTag = 0;
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return false;
         }
 
         public byte[] ReadReparsePointAtPath(string thePath, out UInt32 outReparseTag, OpDelegate theOD, ref FError error)
         {
             outReparseTag = 0;
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return null;
         }
 
         public FileStream OpenPathForReading(string thePath, OpDelegate theOD, ref FError error)
         {
-            error = new FError(GetErrorDomain(), (int)POSIXErrorCode.EIO, "ItemFS method not available");
+            error = new FError(GetErrorDomain(), POSIXErrorCode.EIO, "ItemFS method not available");
             return null;
         }
 
@@ -557,7 +557,7 @@ namespace Selrinor
             string itemId = LockedItemIdForPath(thePath, out isDirectory, theOD, ref itemIdForPathError);
             if (itemId == null)
             {
-                if (itemIdForPathError.Code != (int)POSIXErrorCode.ENOENT)
+                if (itemIdForPathError.Code != POSIXErrorCode.ENOENT)
                 {
                     error = itemIdForPathError;
                     return null;
@@ -603,7 +603,7 @@ namespace Selrinor
             }
             else if (!isDirectory)
             {
-                error = new FError(GoogleDriveConstants.ErrorDomain, (int)POSIXErrorCode.EIO, "cannot create directory: " + thePath + " already exists and is not a directory");
+                error = new FError(GoogleDriveConstants.ErrorDomain, POSIXErrorCode.EIO, "cannot create directory: " + thePath + " already exists and is not a directory");
                 return null;
             }
             return itemId;

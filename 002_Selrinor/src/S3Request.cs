@@ -160,7 +160,7 @@ namespace Selrinor
                 log.Debug("GetDataOnce failed: " + (error != null ? error.ToString() : null));
 
                 // A missing object is a final answer and is never retried.
-                if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), (int)S3ServiceErrorCode.FileNotFound))
+                if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), S3ServiceErrorCode.FileNotFound))
                 {
                     break;
                 }
@@ -168,7 +168,7 @@ namespace Selrinor
                 bool limitExceeded = false;
                 bool slowDown = false;
                 if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(),
-                                                   (int)SelrinorErrorCode.HTTPRedirect))
+                                                   SelrinorErrorCode.HTTPRedirect))
                 {
                     string redirectLocation = error.UserInfo.GetString("location");
                     log.Debug("redirecting to " + redirectLocation);
@@ -187,7 +187,7 @@ namespace Selrinor
                     retryImmediately = true;
                 }
                 else if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(),
-                                                        (int)SelrinorErrorCode.HTTPErrorResult))
+                                                        SelrinorErrorCode.HTTPErrorResult))
                 {
                     int httpStatusCode = error.UserInfo.GetInt("HTTPStatusCode");
                     string code = error.UserInfo.GetString("AmazonCode");
@@ -255,7 +255,7 @@ namespace Selrinor
                     retryImmediately = true;
                     needToSleep = true;
                 }
-                bool timeSkewed = (error.Code == (int)SelrinorErrorCode.HTTPRequestTimeTooSkewed);
+                bool timeSkewed = (error.Code == SelrinorErrorCode.HTTPRequestTimeTooSkewed);
                 // Apart from 500 and 503, a retry needs a retryable error, a non-null theOD, and
                 // theOD agreeing to continue. That call may replace error.
                 if (!limitExceeded && !slowDown && (!retryImmediately || theOD == null || !theOD.OpShouldContinue(ref error)))
@@ -431,14 +431,14 @@ namespace Selrinor
                 log.Debug("http response body: " + Encoding.UTF8.GetString(theResponseBody.ToArray()));
                 S3ErrorResult errorResult = new S3ErrorResult(_method + " " + url, theResponseBody.ToArray(), _httpResponseCode);
                 string errorMessage = url + " not found";
-                error = new FError(S3Service.GetErrorDomain(), (int)S3ServiceErrorCode.FileNotFound, errorMessage, errorResult.Error.UserInfo);
+                error = new FError(S3Service.GetErrorDomain(), S3ServiceErrorCode.FileNotFound, errorMessage, errorResult.Error.UserInfo);
                 return false;
             }
 
             if (_httpResponseCode == 405)
             {
                 log.Error(url + " 405 error");
-                error = new FError(S3Service.GetErrorDomain(), (int)HTTPErrorCode.Disallowed, url + " 405 error");
+                error = new FError(S3Service.GetErrorDomain(), HTTPErrorCode.Disallowed, url + " 405 error");
                 return false;
             }
 
@@ -447,7 +447,7 @@ namespace Selrinor
             if (_httpResponseCode == 307)
             {
                 string location = _responseHeaders["location"];
-                error = new FError(S3Service.GetErrorDomain(), (int)SelrinorErrorCode.HTTPRedirect, "redirect");
+                error = new FError(S3Service.GetErrorDomain(), SelrinorErrorCode.HTTPRedirect, "redirect");
                 error.UserInfo.Put("location", location);
                 return false;
             }

@@ -321,8 +321,7 @@ namespace Selrinor
                         // Save plaintext password in SMB_Credentials secret.
                         if (smbPassword != null)
                         {
-                            string encPassword = smbPassword;
-                            string plaintext = PasswordCryptor.Shared.Decrypt(encPassword, ref error);
+                            string plaintext = PasswordCryptor.Shared.Decrypt(smbPassword, ref error);
                             if (plaintext == null)
                             {
                                 return null;

@@ -434,10 +434,9 @@ namespace Selrinor {
 
             DateTime? objectLockExpirationDate = null;
             if (backupPlan.ObjectLockDays != null) {
-                var nowDateTime = DateTime.UtcNow;
                 // The lock runs for the lock days plus the update interval. For example, 30 days
                 // plus 7 gives 37 × OBJECT_LOCK_SECONDS_PER_DAY seconds from now.
-                objectLockExpirationDate = nowDateTime.AddSeconds((((double)backupPlan.ObjectLockDays + backupPlan.ObjectLockUpdateIntervalDays) * BackupRunner.OBJECT_LOCK_SECONDS_PER_DAY));
+                objectLockExpirationDate = DateTime.UtcNow.AddSeconds((((double)backupPlan.ObjectLockDays + backupPlan.ObjectLockUpdateIntervalDays) * BackupRunner.OBJECT_LOCK_SECONDS_PER_DAY));
             }
 
             var keyData = keySet.EncryptedRepresentation(ref error);
@@ -513,7 +512,7 @@ namespace Selrinor {
             if (newBackupPlan == null) {
                 return null;
             }
-            if (!Secret.SaveDerivedEncryptionKeyForBackupPlanDbId((byte[])keySet.DerivedEncryptionKey, (long)backupPlan.PlanDbId, ref error)) {
+            if (!Secret.SaveDerivedEncryptionKeyForBackupPlanDbId(keySet.DerivedEncryptionKey, (long)backupPlan.PlanDbId, ref error)) {
                 return null;
             }
             // Removing the legacy IA lifecycle rules is best effort; a failure is only logged and

@@ -47,8 +47,7 @@ namespace Selrinor {
             int count = 0;
             try {
                 while (count < length) {
-                    int count2 = length - count;
-                    int read = theFrom.Read(buf, count, count2);
+                    int read = theFrom.Read(buf, count, length - count);
                     if (read <= 0) {
                         log.Debug("Stream.Read returned " + read.ToString() + " from " + theFrom);
                         // Position and Length throw on non-seekable streams, so the diagnostic

@@ -159,7 +159,7 @@ namespace Selrinor
 					return null;
 				}
 			} else {
-				treeDbId = (long)db.LastInsertRowId;
+				treeDbId = db.LastInsertRowId;
 			}
 			
 			if (treeDbId == null) {

@@ -365,7 +365,7 @@ namespace Selrinor
 			}
 			// A short or long write is rejected here. Example: length 4096 with an on-share size
 			// of 4000 removes the temp file and fails this attempt.
-			if (theSize != (long)length)
+			if (theSize != length)
 			{
 				error = new FError(this.GetErrorDomain(), -1, "wrote " + length.ToString() + " bytes to " + tempPath + " but on-share size is " + theSize.ToString());
 				// Attempt to remove it
@@ -411,7 +411,7 @@ namespace Selrinor
 				}
 				// Size is checked again after the move. On a mismatch the destination itself is
 				// deleted, so a wrong-sized file is not left under the final name.
-				if (destSizeOnShare != (long)length)
+				if (destSizeOnShare != length)
 				{
 					FError removeError = null;
 					this._uncVolume.RemoveFileAtRelativePath(newItemRelativePath, ref removeError);
