@@ -29,7 +29,7 @@ namespace Selrinor
             this.PathIsDirectory = theJSON["pathIsDirectory"] != null && theJSON["pathIsDirectory"].Value<bool>();
             // AggregatedCount is at least 1: a missing field or a zero becomes 1, so each error
             // counts itself.
-            this.AggregatedCount = (uint) (theJSON["aggregatedCount"] != null ? theJSON["aggregatedCount"].Value<uint>() : 1);
+            this.AggregatedCount = theJSON["aggregatedCount"] != null ? theJSON["aggregatedCount"].Value<uint>() : 1;
             if (this.AggregatedCount == 0)
             {
                 this.AggregatedCount = 1;
@@ -101,8 +101,7 @@ namespace Selrinor
                     string localPathMessage = localPath + ": ";
                     if (this.ErrorMessage.StartsWith(localPathMessage, StringComparison.Ordinal))
                     {
-                        string msg = this.ErrorMessage.Substring(localPathMessage.Length);
-                        return msg;
+                        return this.ErrorMessage.Substring(localPathMessage.Length);
                     }
                 }
                 return this.ErrorMessage;

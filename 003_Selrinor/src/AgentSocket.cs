@@ -93,8 +93,7 @@ namespace Selrinor
                 return;
             }
 
-            string str = "ws://localhost:" + this._webSocketPort.ToString();
-            _socket = new WebSocket(str);
+            _socket = new WebSocket("ws://localhost:" + this._webSocketPort.ToString());
             // The final argument asks websocket-sharp to send the credentials up front rather than
             // waiting for an authentication challenge.
             _socket.SetCredentials("administrator", appPasswordUTF8, true);
@@ -228,8 +227,7 @@ namespace Selrinor
                 }
                 else if (command.Equals("fenneDorConfigDidChange"))
                 {
-                    JToken jcfg = message["fenneDorConfig"];
-                    JObject fenneDorConfig = (jcfg as JObject);
+                    JObject fenneDorConfig = message["fenneDorConfig"] as JObject;
                     Listener.AgentSocketFenneDorConfigDidChange(this, fenneDorConfig);
                 }
                 else if (command.Equals("arqServerLogLevelDidChange"))
