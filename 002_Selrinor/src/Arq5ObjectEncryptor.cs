@@ -70,7 +70,7 @@ namespace Selrinor {
 
             byte[] encryptionKey = null;
             FError myError = null;
-            if (_encryptionPassword == null) { error = new FError(Arq5ObjectEncryptor.GetErrorDomain(), -46, "no encryption password given"); return null; }
+            if (_encryptionPassword == null) { error = new FError(Arq5ObjectEncryptor.GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given"); return null; }
 
             EncryptionDatFile encryptionDatFile = EncryptionDatFile.New(theSLFS, theComputerUUID, theEncryptionPassword, theOD, ref myError);
             if (encryptionDatFile == null) {

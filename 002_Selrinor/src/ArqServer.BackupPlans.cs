@@ -618,7 +618,7 @@ namespace Selrinor {
 			} else {
 				// the keyset exists; decrypt it with the encryption password.
 				if(theEncryptionPassword == null) {
-					error = new FError(GetErrorDomain(), -46, "no encryption password given");
+					error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given");
 					return null;
 				}
 				keySet = KeySet.NewWithEncryptedRepresentationAndPassword(encryptedKeysetData, theEncryptionPassword, ref error);
@@ -726,7 +726,7 @@ namespace Selrinor {
 				// 	leave decryptor nil.
 			} else {
 				if(theEncryptionPassword == null) {
-					error = new FError(GetErrorDomain(), -46, "no encryption password given");
+					error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given");
 					return null;
 				}
 				keySet = KeySet.NewWithEncryptedRepresentationAndPassword(encryptedKeysetData, theEncryptionPassword, ref error);

@@ -236,7 +236,7 @@ namespace Selrinor{
             // A null password is refused even when validation is off, because the password must be
             // stored as a secret for the adopted plan.
             if (theEncryptionPassword == null) {
-                error = new FError (GetErrorDomain (), -46, "missing password for " + theBackupSetUUID);
+                error = new FError (GetErrorDomain (), FErrorCode.NoEncryptionPassword, "missing password for " + theBackupSetUUID);
                 return null;
             }
             // When validation is on, Arq5Bucket.Buckets must succeed with this password before

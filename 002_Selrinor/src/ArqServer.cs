@@ -761,7 +761,7 @@ namespace Selrinor
             try {
                 byte[] salt = APIAuthenticator.Salt;
                 using(Rfc2898DeriveBytes pbkdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(theAppPassword), salt, APIAuthenticator.APP_PASSWORD_DERIVATION_ROUNDS, HashAlgorithmName.SHA256)) {
-                    byte[] derivedPassword = pbkdf.GetBytes(64);
+                    byte[] derivedPassword = pbkdf.GetBytes(APIAuthenticator.DERIVED_APP_PASSWORD_LENGTH);
                     
                     // If Pro, store the app password as well as the derived password:
                     FError x = null;
@@ -824,7 +824,7 @@ namespace Selrinor
                         if(license == null || license.ProComputerUUID == null) {
                             config.AppPassword = null;
                         }
-                        config.DerivedAppPassword = pbkdf.GetBytes(64);
+                        config.DerivedAppPassword = pbkdf.GetBytes(APIAuthenticator.DERIVED_APP_PASSWORD_LENGTH);
                     }
                 }
                 catch(Exception e) {
@@ -861,7 +861,7 @@ namespace Selrinor
                 try {
                     byte[] salt = APIAuthenticator.Salt;
                     using(Rfc2898DeriveBytes pbkdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(appPassword), salt, APIAuthenticator.APP_PASSWORD_DERIVATION_ROUNDS, HashAlgorithmName.SHA256)) {
-                        config.DerivedAppPassword = pbkdf.GetBytes(64);
+                        config.DerivedAppPassword = pbkdf.GetBytes(APIAuthenticator.DERIVED_APP_PASSWORD_LENGTH);
                         ArqLicense license = ArqLicense.NewFromLocalFile(ref myError);
                         if(license == null || license.ProComputerUUID == null) {
                             config.AppPassword = null;

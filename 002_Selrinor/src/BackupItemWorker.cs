@@ -195,7 +195,7 @@ namespace Selrinor
                 log.Debug("abort requested; stopping work");
                 // -7 in this error domain marks an abort that came from the plan runner's stop
                 // request.
-                error = new FError(GetErrorDomain(), -7, "abort requested");
+                error = new FError(GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
                 return false;
             }
             return true;
@@ -211,7 +211,7 @@ namespace Selrinor
             if ((_backupRunnerRef.Target as BackupRunner).StopRequested())
             {
                 log.Debug("abort requested; stopping work");
-                error = new FError(GetErrorDomain(), -7, "abort requested");
+                error = new FError(GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
                 return false;
             }
             return true;

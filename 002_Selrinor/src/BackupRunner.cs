@@ -763,7 +763,7 @@ namespace Selrinor
                     // (-12) is expected when the plan is not allowed to delete locked versions.
                     // These are logged, the record is kept, and they are not reported as errors.
                     if (_originalBackupPlan.ObjectLockDays != null
-                        && error2.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -51002)
+                        && error2.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), SelrinorErrorCode.HTTPErrorResult)
                         && error2.UserInfo.ContainsKey("AmazonCode") && error2.UserInfo.GetString("AmazonCode").Equals("AccessDenied"))
                     {
                         // Object lock is enabled and backup-plan IAM doesn't have s3:DeleteObjectVersion.
@@ -841,7 +841,7 @@ namespace Selrinor
                 log.Debug("error occurred: " + theError.ToString());
                 // Code -7 is the "stop requested" error that OpShouldContinue creates. It is
                 // logged once as "Aborted" and is not recorded as a backup record error.
-                if (theError.Code == -7)
+                if (theError.Code == FErrorCode.AbortRequested)
                 {
                     if (!_loggedAbort)
                     {
@@ -1390,7 +1390,7 @@ namespace Selrinor
             if (StopRequested(out stopReason))
             {
                 log.Debug("opShouldContinue returning false: " + stopReason);
-                error = new FError(GetErrorDomain(), -7, stopReason);
+                error = new FError(GetErrorDomain(), FErrorCode.AbortRequested, stopReason);
                 return false;
             }
 
@@ -3476,7 +3476,7 @@ namespace Selrinor
             else if (Bytes.ContainsARQOHeader(jsonData))
             {
                 // Code -46 means encrypted data was found but no decryptor is available.
-                error = new FError(GetErrorDomain(), -46, "no encryption password given");
+                error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given");
                 return null;
             }
             return JSONSerialization.JObjectWithData(jsonData, ref error);
@@ -3636,7 +3636,7 @@ namespace Selrinor
                 }
                 else if (Bytes.ContainsARQOHeader(jsonData))
                 {
-                    error = new FError(GetErrorDomain(), -46, "encountered encrypted data but no encryption password available");
+                    error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "encountered encrypted data but no encryption password available");
                     return null;
                 }
                 JObject json = JSONSerialization.JObjectWithData(jsonData, ref bfError);

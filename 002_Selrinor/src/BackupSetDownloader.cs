@@ -230,7 +230,7 @@ namespace Selrinor
 		public bool OpShouldContinue(ref FError error) {
 			// Code -7 marks a user abort, distinct from the -1 used for other failures.
 			if (this._stopRequested) {
-				error = new FError(this.GetErrorDomain(), -7, "abort requested");
+				error = new FError(this.GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
 				return false;
 			}
 			

@@ -224,7 +224,7 @@ namespace Selrinor
 		public bool OpShouldContinue(ref FError error) {
 			// Code -7 marks a user abort.
 			if (this._stopRequested) {
-				error = new FError(this.GetErrorDomain(), -7, "abort requested");
+				error = new FError(this.GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
 				return false;
 			}
 			

@@ -548,7 +548,7 @@ namespace Selrinor {
 					log.Debug("remove " + theRelativePath + ": not found");
 				} else if ((this._backupPlan.ObjectLockDays != null) &&
 					dbErr != null &&
-					dbErr.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, -51002) &&
+					dbErr.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, SelrinorErrorCode.HTTPErrorResult) &&
 					(httpStatusCode == 403 || httpStatusCode == 400)) {
 					// Error unlocking/deleting object from storage service
 					log.Info("remove backup record " + theRelativePath + ": access denied (object lock enabled)");
@@ -666,7 +666,7 @@ namespace Selrinor {
 						log.Debug("remove " + relativePath + ": not found");
 					} else if ((this._backupPlan.ObjectLockDays != null) &&
 						dbError != null &&
-						dbError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, -51002) &&
+						dbError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, SelrinorErrorCode.HTTPErrorResult) &&
 						(httpStatusCode == 403 || httpStatusCode == 400)) {
 						// Error unlocking/deleting object from storage service
 						log.Info("remove pack file " + relativePath + ": access denied (object lock enabled)");
@@ -715,7 +715,7 @@ namespace Selrinor {
 						log.Debug("remove " + relativePath + ": not found");
 					} else if ((this._backupPlan.ObjectLockDays != null) &&
 						dbError != null &&
-						dbError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, -51002) &&
+						dbError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, SelrinorErrorCode.HTTPErrorResult) &&
 						(httpStatusCode == 403 || httpStatusCode == 400)) {
 						// Error unlocking/deleting object from storage service
 						log.Info("remove unpacked blob " + relativePath + ": access denied (object lock enabled)");

@@ -249,7 +249,7 @@ namespace Selrinor
                 }
                 // CBC padding turns the IV-plus-key pair into exactly 64 bytes. Any other length
                 // would break the fixed header layout that readers expect.
-                if (encryptedKeys.Length != 64)
+                if (encryptedKeys.Length != ArqConstants.ENCRYPTED_DATA_IV_AND_SYMMETRIC_KEY_LEN)
                 {
                     error = new FError(GetErrorDomain(), -1, "unexpected encrypted metadata length " + encryptedKeys.Length);
                     return false;
@@ -301,7 +301,7 @@ namespace Selrinor
                 byte[] magicBytes = Encoding.UTF8.GetBytes("ARQO");
                 theOutBuffer.Write(magicBytes, 0, 4);
                 theOutBuffer.Write(sha256, 0, ArqConstants.SHA256_DIGEST_LEN);
-                theOutBuffer.Write(masterIV, 0, 16);
+                theOutBuffer.Write(masterIV, 0, ArqConstants.AES_256_IV_LENGTH);
                 theOutBuffer.Write(encryptedKeys, 0, encryptedKeys.Length);
                 ret = true;
 

@@ -160,7 +160,7 @@ namespace Selrinor
                 Thread.Sleep((int)(lSleepPeriod * 1000));
 
                 // sleep longer on the next retry
-                lSleepSeconds *= 2.0;
+                lSleepSeconds *= RETRY_SLEEP_GROWTH_FACTOR;
                 if (lSleepSeconds > MAX_RETRY_SLEEP)
                 {
                     lSleepSeconds = MAX_RETRY_SLEEP;

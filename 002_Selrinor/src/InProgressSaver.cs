@@ -80,7 +80,7 @@ namespace Selrinor
             if (stopRequested)
             {
                 log.Debug("abort requested; stopping work");
-                error = new FError(GetErrorDomain(), -7, "abort requested");
+                error = new FError(GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
                 return false;
             }
             return true;

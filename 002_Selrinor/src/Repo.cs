@@ -217,7 +217,7 @@ namespace Selrinor {
 								packedBuf.Position = 0;
 								packedBuf.Read(headerBuf, 0, 4);
 								if (Encoding.UTF8.GetString(headerBuf).Equals("ARQO")) {
-									error = new FError(GetErrorDomain(), -46, "no encryption password given");
+									error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given");
 									return null;
 								}
 							}

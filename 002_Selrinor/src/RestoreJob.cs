@@ -233,7 +233,7 @@ namespace Selrinor
 			
 			// Code -7 is the abort error produced by OpShouldContinue. It is neither recorded nor
 			// counted in the error total, and it is logged at most once per job.
-			if (theError.Code == -7) {
+			if (theError.Code == FErrorCode.AbortRequested) {
 				if (!_loggedAbort) {
 					// A stop forced by finding an unexpected Glacier object mid-restore also
 					// surfaces as -7. It is only logged as an abort if Glacier objects were
@@ -446,7 +446,7 @@ namespace Selrinor
 		/// </summary>
 		public bool OpShouldContinue(ref FError error) {
 			if (_stopRequested) {
-				error = new FError(GetErrorDomain(), -7, "abort requested");
+				error = new FError(GetErrorDomain(), FErrorCode.AbortRequested, "abort requested");
 				return false;
 			}
 			return true;

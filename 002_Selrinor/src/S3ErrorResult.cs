@@ -85,7 +85,7 @@ namespace Selrinor
                         message = "unknown error";
                     }
 
-                    myError = new FError(S3Service.GetErrorDomain(), -51002, message);
+                    myError = new FError(S3Service.GetErrorDomain(), SelrinorErrorCode.HTTPErrorResult, message);
                     myError.UserInfo.Put("HTTPStatusCode", theHTTPStatusCode);
                     foreach (string key in values.Keys)
                     {
@@ -104,13 +104,13 @@ namespace Selrinor
             {
                 if (theHTTPStatusCode == 500)
                 {
-                    myError = new FError(S3Service.GetErrorDomain(), -51002, "S3 error 500");
+                    myError = new FError(S3Service.GetErrorDomain(), SelrinorErrorCode.HTTPErrorResult, "S3 error 500");
                     myError.UserInfo.Put("HTTPStatusCode", 500);
                     myError.UserInfo.Put("AmazonCode", "InternalError");
                 }
                 else
                 {
-                    myError = new FError(S3Service.GetErrorDomain(), -51002, "S3 error " + theHTTPStatusCode);
+                    myError = new FError(S3Service.GetErrorDomain(), SelrinorErrorCode.HTTPErrorResult, "S3 error " + theHTTPStatusCode);
                     myError.UserInfo.Put("HTTPStatusCode", theHTTPStatusCode);
                     myError.UserInfo.Put("AmazonCode", "ServiceUnavailable");
                 }

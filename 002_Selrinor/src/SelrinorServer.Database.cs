@@ -731,7 +731,7 @@ namespace Selrinor
             }
             if (keySet == null)
             {
-                error = new FError(GetErrorDomain(), -46, "No encryption password given for backup set");
+                error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "No encryption password given for backup set");
                 return null;
             }
 

@@ -107,7 +107,7 @@ namespace Selrinor
                     }
                     else if (Bytes.ContainsARQOHeader(backupFolderData))
                     {
-                        error = new FError(GetErrorDomain(), -46, "no encryption password given");
+                        error = new FError(GetErrorDomain(), FErrorCode.NoEncryptionPassword, "no encryption password given");
                         return false;
                     }
 

@@ -113,7 +113,7 @@ namespace Selrinor
         {
             // Set on cloud placeholders whose content is not stored locally. Checking this
             // attribute lets the backup avoid opening the item, which could trigger a download.
-            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)0x00400000;
+            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)StatConstants.FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
             try
             {
                 return (_directoryInfo.Attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) != 0;
@@ -188,7 +188,7 @@ namespace Selrinor
         public bool? IsDataless(ref FError error)
         {
             // Same attribute test as the directory stats, applied to a file.
-            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)0x00400000;
+            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)StatConstants.FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
             try
             {
                 return (_fileInfo.Attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) != 0;
@@ -261,7 +261,7 @@ namespace Selrinor
 
         public bool? IsDataless(ref FError error)
         {
-            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)0x00400000;
+            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)StatConstants.FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
             try
             {
                 return (_directoryInfo.Attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) != 0;
@@ -335,7 +335,7 @@ namespace Selrinor
 
         public bool? IsDataless(ref FError error)
         {
-            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)0x00400000;
+            const FileAttributes FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = (FileAttributes)StatConstants.FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
             try
             {
                 return (_fileInfo.Attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) != 0;

@@ -527,7 +527,7 @@ namespace Selrinor
 					// Storage that answers a versioned DELETE with HTTP 501 is retried once with
 					// no versionId. The recursion cannot repeat, because the retry passes a null
 					// version id and never reaches this branch again.
-					if (theVersionId != null && error.Code == -51002 && error.UserInfo.GetInt("HTTPStatusCode") == 501) {
+					if (theVersionId != null && error.Code == SelrinorErrorCode.HTTPErrorResult && error.UserInfo.GetInt("HTTPStatusCode") == 501) {
 						Log.Warn(thePath + ": versioned DELETE not implemented by the storage; retrying without versionId");
 						return this.DoRemoveFile(thePath, null, theOD, out outVersionId, ref error);
 					}
@@ -594,13 +594,13 @@ namespace Selrinor
 					if (!request.Execute(bodyStream, 0, bodyStream.Length, responseStream, null, theOD, ref error)) {
 						// HTTP 409 means a restore is already in progress, so the request is
 						// reported as successful.
-						if (error.Code == -51002 && error.UserInfo.GetInt("HTTPStatusCode") == 409) {
+						if (error.Code == SelrinorErrorCode.HTTPErrorResult && error.UserInfo.GetInt("HTTPStatusCode") == 409) {
 							Log.Debug("restore already in process: " + thePath);
 							return true;
 						}
 						// A 403 with InvalidObjectState is also treated as success, so callers do
 						// not fail on this object.
-						if (error.Code == -51002 && error.UserInfo.GetInt("HTTPStatusCode") == 403 && error.UserInfo.GetString("AmazonCode") == "InvalidObjectState") {
+						if (error.Code == SelrinorErrorCode.HTTPErrorResult && error.UserInfo.GetInt("HTTPStatusCode") == 403 && error.UserInfo.GetString("AmazonCode") == "InvalidObjectState") {
 							return true;
 						}
 						return false;
@@ -696,7 +696,7 @@ namespace Selrinor
 						// retain-until date than the one requested, because compliance mode cannot
 						// shorten a lock. If that date cannot be read, or is not later, the call
 						// fails.
-						if(error.Code == -51002 && error.UserInfo.GetInt("HTTPStatusCode") == 403) {
+						if(error.Code == SelrinorErrorCode.HTTPErrorResult && error.UserInfo.GetInt("HTTPStatusCode") == 403) {
 							// Get the object's current retain-until date.
 							FError retainUntilDateError = null;
 							DateTime? retainUntilDate = RetainUntilDateForPath(thePath, theOD, ref retainUntilDateError);

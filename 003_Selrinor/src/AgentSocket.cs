@@ -75,7 +75,7 @@ namespace Selrinor
                 // The socket password is not the app password itself but 64 bytes derived from it:
                 // the 32-byte encryption key followed by the 32-byte HMAC key, sent as Base64.
                 DerivedKeyPairCache.KeyPair keys = DerivedKeyPairCache.Shared.GetPBKDF2SHA256DerivedKeys(thePassword, APIAuthenticator.Salt, APIAuthenticator.APP_PASSWORD_DERIVATION_ROUNDS);
-                byte[] all = new byte[64];
+                byte[] all = new byte[APIAuthenticator.DERIVED_APP_PASSWORD_LENGTH];
                 System.Buffer.BlockCopy(keys.EncryptionKey, 0, all, 0, 32);
                 System.Buffer.BlockCopy(keys.HMACKey, 0, all, 32, 32);
 
