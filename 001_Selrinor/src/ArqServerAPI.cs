@@ -81,10 +81,9 @@ namespace Selrinor {
 						Dictionary<string, Activity> activitiesOfPlan = new Dictionary<string, Activity>();
 						foreach (JToken item in arr) {
 							Activity activity = new Activity(item);
-							// Keys are each activity's PlanUUID, so two activities with the same
-							// PlanUUID in one array make Add throw; the catch below turns that
-							// into an error and nothing partial is returned.
-							activitiesOfPlan.Add(activity.PlanUUID, activity);
+							// Keys are each activity's UUID, as the activities of one array share
+							// their PlanUUID.
+							activitiesOfPlan.Add(activity.UUID, activity);
 						}
 						activitiesByPlanUUID.Add(planUUID, activitiesOfPlan);
 					}

@@ -158,8 +158,6 @@ namespace Selrinor
         
         private bool Load(ref FError error) {
             try {
-                // Stops at the primary interface, so interfaces listed after it are absent from
-                // GetAllInterfaces.
                 foreach (NetworkInterface netInterface in NetworkInterface.GetAllNetworkInterfaces()) {
                     string name = netInterface.Name;
                     string displayName = netInterface.Name;
@@ -176,7 +174,6 @@ namespace Selrinor
                             && _primaryNetworkInterfaceName == null
                             && netInterface.OperationalStatus == OperationalStatus.Up) {
                         _primaryNetworkInterfaceName = ani.BSDName;
-                        break;
                     }
                 }
                 return true;

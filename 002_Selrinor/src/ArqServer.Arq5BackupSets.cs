@@ -578,12 +578,16 @@ namespace Selrinor
             if (sl == null) {
                 return false;
             }
+            // Read now, so that settings which fail the connection test leave the stored secrets
+            // as they were.
+            FError oldSecretError = null;
+            Secret oldPassword = Secret.ExistingPasswordForStorageLocationId(theSLDbId, ref oldSecretError);
+            Secret oldPrivateKeyPassphrase = Secret.ExistingPrivateKeyPassphraseForStorageLocationId(theSLDbId, ref oldSecretError);
 
             sl.Username = theUsername;
             if (thePassword != null) {
-                // The secrets are written or deleted before the connection test, so when the test
-                // fails the secret store already holds the new values while the saved location
-                // keeps the old ones.
+                // The secrets are written or deleted before the connection test, which reads them
+                // from the secret store.
                 if (!Secret.NewPasswordForStorageLocationId(thePassword, theSLDbId).Save(ref error)) {
                     return false;
                 }
@@ -614,9 +618,11 @@ namespace Selrinor
             
             StorageLocationFS sfs = StorageLocationFS.New(sl, null, ref error);
             if (sfs == null) {
+                RestoreStorageLocationSecrets(theSLDbId, oldPassword, oldPrivateKeyPassphrase);
                 return false;
             }
             if (sfs.ItemsByName("/", null, ref error) == null) {
+                RestoreStorageLocationSecrets(theSLDbId, oldPassword, oldPrivateKeyPassphrase);
                 return false;
             }
 
@@ -625,6 +631,24 @@ namespace Selrinor
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Puts back the secrets a location had before an update (a null one is deleted).
+        /// </summary>
+        private static void RestoreStorageLocationSecrets(long theSLDbId, Secret theOldPassword, Secret theOldPrivateKeyPassphrase)
+        {
+            FError restoreError = null;
+            if (theOldPassword != null) {
+                theOldPassword.Save(ref restoreError);
+            } else {
+                Secret.DeleteExistingPasswordForStorageLocationId(theSLDbId, ref restoreError);
+            }
+            if (theOldPrivateKeyPassphrase != null) {
+                theOldPrivateKeyPassphrase.Save(ref restoreError);
+            } else {
+                Secret.DeleteExistingPrivateKeyPassphraseForStorageLocationId(theSLDbId, ref restoreError);
+            }
         }
 
         public Boolean SetDualStackHostname(long theSLDbId, Boolean theUseDualStack, ref FError error)

@@ -140,11 +140,6 @@ namespace Selrinor {
 				if (blobIdentifier == null) {
 					return null;
 				}
-				
-				blobIdentifier = this.BlobIdentifierForBuffer(theBufferSet.PlainTextBuffer, ref error);
-				if (blobIdentifier == null) {
-					return null;
-				}
 			} else {
 				blobIdentifier = this.BlobIdentifierForBuffer(theBufferSet.PlainTextBuffer, ref error);
 				if (blobIdentifier == null) {
@@ -172,7 +167,7 @@ namespace Selrinor {
 				CompressionType? compressionType;
 				bool? unpackedStretchEncryptionKey;
 				long length;
-				string relativePath = this._backupSetDB.RelativePathForValidUnpackedBlobWithBlobIdentifier(blobIdentifier, theStorageClass, out length, out unpackedStretchEncryptionKey, out compressionType, out itemChecksum, out newestValidUnpackedBlobDbId, out _, ref error);
+				string relativePath = this._backupSetDB.RelativePathForValidUnpackedBlobWithBlobIdentifier(blobIdentifier, theStorageClass, out length, out unpackedStretchEncryptionKey, out compressionType, out itemChecksum, out newestValidUnpackedBlobDbId, out _, ref e2);
 				if (relativePath == null) {
 					if (e2.Code != -2) {
 						error = e2;
@@ -713,6 +708,11 @@ namespace Selrinor {
 					// If upload timed out then this file doesn't exist
 					if (dbError.Code == -2) {
 						log.Debug("remove " + relativePath + ": not found");
+						// The object is already gone, so its row goes as after a removal.
+						if (!this._backupSetDB.DeleteUnpackedBlobWithRelativePath(relativePath, ref error)) {
+							return false;
+						}
+						continue;
 					} else if ((this._backupPlan.ObjectLockDays != null) &&
 						dbError != null &&
 						dbError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, SelrinorErrorCode.HTTPErrorResult) &&

@@ -60,8 +60,11 @@ namespace Selrinor
 									item.VersionIds = item.VersionIds + " " + entry.Value.VersionIds;
 								}
 							}
-							// The deleted state of the latest page wins for a name seen across
-							// pages.
+							// The size, checksum, timestamp and deleted state of the latest page
+							// win for a name seen across pages.
+							item.FileSize = entry.Value.FileSize;
+							item.Checksum = entry.Value.Checksum;
+							item.FileLastModifiedUtc = entry.Value.FileLastModifiedUtc;
 							item.IsDeleted = entry.Value.IsDeleted;
 						}
 						else {
@@ -170,7 +173,8 @@ namespace Selrinor
 					}
 					else {
 						// Sorting oldest first makes the oldest item the result, with the newest
-						// item's deleted state. Version ids end up ordered oldest to newest.
+						// item's size, checksum, timestamp and deleted state. Version ids end up
+						// ordered oldest to newest.
 						items.Sort(delegate(Item a, Item b) {
 							return DateTime.Compare(a.FileLastModifiedUtc, b.FileLastModifiedUtc);
 						});
@@ -187,6 +191,9 @@ namespace Selrinor
 								else if (item.VersionIds != null && item.VersionIds.Length > 0) {
 									resultItem.VersionIds = resultItem.VersionIds + " " + item.VersionIds;
 								}
+								resultItem.FileSize = item.FileSize;
+								resultItem.Checksum = item.Checksum;
+								resultItem.FileLastModifiedUtc = item.FileLastModifiedUtc;
 								resultItem.IsDeleted = item.IsDeleted;
 							}
 						}

@@ -161,11 +161,6 @@ namespace Selrinor
                 {
                     return null;
                 }
-                sha1String = BlobIdentifierForBuffer(theBufferSet.PlainTextBuffer, ref error);
-                if (sha1String == null)
-                {
-                    return null;
-                }
             }
             else
             {

@@ -73,10 +73,18 @@ namespace Selrinor
                 {
                     // Deleted items are filtered only after all pages are merged, so an item whose newest
                     // version is a delete marker drops out while older versions stay in the merge.
-                    // A later page holds older versions, so its version ids go first.
+                    // A later page holds older versions, so its version ids go first, and the earlier
+                    // page's data is kept where it has a version that is not a delete marker.
                     Item existing;
                     if (items.TryGetValue(partialItem.Name, out existing) && !existing.IsDirectory && !partialItem.IsDirectory)
                     {
+                        if (existing.StorageClass != null)
+                        {
+                            partialItem.FileSize = existing.FileSize;
+                            partialItem.Checksum = existing.Checksum;
+                            partialItem.FileLastModifiedUtc = existing.FileLastModifiedUtc;
+                            partialItem.StorageClass = existing.StorageClass;
+                        }
                         if (string.IsNullOrEmpty(partialItem.VersionIds))
                         {
                             partialItem.VersionIds = existing.VersionIds;
@@ -306,12 +314,20 @@ namespace Selrinor
                         // Merge
                         if (mergedItem == null)
                         {
-                            // The oldest version object itself becomes the merged item, so its
-                            // size, checksum and timestamp are the ones kept.
+                            // The oldest version object itself becomes the merged item; each newer
+                            // version that is not a delete marker gives it its size, checksum,
+                            // timestamp and storage class, so the current version's are kept.
                             mergedItem = nextItem;
                         }
                         else
                         {
+                            if (!nextItem.IsDeleted)
+                            {
+                                mergedItem.FileSize = nextItem.FileSize;
+                                mergedItem.Checksum = nextItem.Checksum;
+                                mergedItem.FileLastModifiedUtc = nextItem.FileLastModifiedUtc;
+                                mergedItem.StorageClass = nextItem.StorageClass;
+                            }
                             if (string.IsNullOrEmpty(mergedItem.VersionIds))
                             {
                                 mergedItem.VersionIds = nextItem.VersionIds;

@@ -151,6 +151,12 @@ namespace Selrinor.Tests {
             location["name"] = "Renamed location";
             Call("/api/v1/storagelocations/save", location);
             Assert.Contains(Call("/api/v1/storagelocations/all"), l => l["name"].Value<string>() == "Renamed location" && l["id"].Value<long>() == locationId);
+            // New settings that fail the connection test (a file for a folder) keep the old password.
+            string notAFolder = Path.Combine(_dir, "not a folder");
+            File.WriteAllText(notAFolder, "");
+            string body;
+            Assert.Equal(500, Get("/api/v1/storagelocations/update", Credential(), out body, new JObject { { "slDbId", locationId }, { "password", "new password" }, { "path", notAFolder } }));
+            Assert.Equal("location password", Secret.ExistingPasswordForStorageLocationId(locationId, ref error).StringValue);
 
             Call("/api/v1/backups/delete", new JObject { { "id", planId } });
             Assert.DoesNotContain(Call("/api/v1/backups/active"), p => p["id"].Value<long>() == planId);
